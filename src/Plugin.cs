@@ -1,0 +1,20 @@
+using System;
+
+namespace CalvaVo
+{
+ public abstract class Plugin : ViewModelBase
+{
+    /// <summary>
+    /// Set by Load implementations. MenuEnabled treats a non-zero pluginInstance as the plugin
+    /// being available.
+    /// </summary>
+    public IntPtr hModule = IntPtr.Zero;
+    public IntPtr pluginInstance = IntPtr.Zero;
+
+    public abstract bool Load();
+    public abstract void Unload();
+    public abstract bool Configure(string config = null);
+
+}
+
+}

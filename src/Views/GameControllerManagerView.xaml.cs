@@ -1,0 +1,27 @@
+using System.Windows;
+using System.Windows.Input;
+using CalvaVo.Components;
+using CalvaVo.Properties;
+using CalvaVo.Utilities;
+
+namespace CalvaVo.Views;
+
+/// <summary>
+/// Interaction logic for GameControllerManagerView.xaml
+/// </summary>
+public partial class GameControllerManagerView : System.Windows.Controls.UserControl
+{
+    public GameControllerManagerView()
+    {
+        InitializeComponent();
+        // Taken once at construction; if the project instance changes later, this view keeps the
+        // old component.
+        DataContext = Project.Instance.GetComponent<GameControllerManager>();
+        Tag = Properties.Resources.game_controller_manager;
+    }
+    private void OnDock(object sender, MouseButtonEventArgs e)
+    {
+        // Hands this existing instance to the dock manager rather than creating a new view.
+        DockTabsManager.Instance.Dock<GameControllerManagerView>(this);
+    }
+}
