@@ -1,7 +1,13 @@
+using Newtonsoft.Json;
 using System;
 
 namespace CalvaVo
 {
+ /// <summary>
+ /// Saved with the project by type alone: no member is serialized, so the native handles and
+ /// delegates stay out of the file.
+ /// </summary>
+ [JsonObject(MemberSerialization.OptIn)]
  public abstract class Plugin : ViewModelBase
 {
     /// <summary>

@@ -21,12 +21,17 @@ namespace CalvaVo
         public Dictionary<string, Dictionary<string, Setting>>? Categories { get; private set; }
 
         /// <summary>
+        /// Name of the embedded schema under Resources/Config.
+        /// </summary>
+        protected virtual string SchemaName => "ProjectSettingsSchema";
+
+        /// <summary>
         /// Builds Categories from the embedded schema, fills every unset value with its default,
         /// then overlays the saved differences from Settings.
         /// </summary>
         public void Load()
         {
-            using Stream? fileStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CalvaVo.Resources.Config.ProjectSettingsSchema.json");
+            using Stream? fileStream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"CalvaVo.Resources.Config.{SchemaName}.json");
             if (fileStream != null)
             {
                 using StreamReader reader = new(fileStream);

@@ -1,11 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
-using CalvaVo.Animation;
-using CalvaVo.Components.Editors;
-using CalvaVo.FileOut.Base;
-using CalvaVo.Interfaces;
 using CalvaVo.Utilities;
-using NeoIkon;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -23,12 +18,10 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.Animation;
-using CalvaVo.Generic;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Collections.ObjectModel;
 using System.Windows.Media.Imaging;
-using Util = CalvaVo.Utilities.Util;
 using System.Windows.Input;
 
 namespace CalvaVo.Components

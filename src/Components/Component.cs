@@ -22,7 +22,7 @@ namespace CalvaVo.Components
             set
             {
                 _isEnabled = value;
-                OnPropertyChanged(nameof(Transform));
+                OnPropertyChanged(nameof(IsEnabled));
             }
         }
 

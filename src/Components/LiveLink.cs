@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using CalvaVo.DllImports;
-using CalvaVo.NeoGFX;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -11,7 +10,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using static CalvaVo.DllImports.LiveLinkPlugin;
-using static CalvaVo.NeoGFX.Math;
 
 namespace CalvaVo.Components
 {

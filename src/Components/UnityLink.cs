@@ -3,8 +3,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Windows.Media.Media3D;
 using Newtonsoft.Json;
-using CalvaVo.Services;
-using CalvaVo.UI;
 using CalvaVo.Utilities;
 using CalvaVo.DllImports;
 

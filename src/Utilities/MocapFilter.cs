@@ -1,4 +1,4 @@
-using CalvaVo.Components.Recorder;
+using static CalvaVo.Components.Recorder;
 using System.Collections.Generic;
 
 namespace CalvaVo.Utilities

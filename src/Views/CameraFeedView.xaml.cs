@@ -1,13 +1,8 @@
-using Cameras;
-using MODNet;
 using CalvaVo.Components;
 using CalvaVo.Utilities;
 using CalvaVo.Utilities.Controls;
-using CalvaVo.Utilities.Licensing;
-using CalvaVo.Views.ViewModesControl;
 using CalvaVo.WebView;
 using CalvaVo.WebView.Tracking3DView;
-using NeWPF.Controls.DataTree;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

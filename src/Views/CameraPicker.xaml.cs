@@ -8,7 +8,6 @@ using Application = System.Windows.Application;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using CalvaVo.Utilities.Media;
 using System.Windows.Media;
 using static CalvaVo.Utilities.CamKitNeoImport;
 

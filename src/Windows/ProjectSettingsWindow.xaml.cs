@@ -1,7 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using CalvaVo.Components;
-using CalvaVo.Core;
 using CalvaVo.DllImports;
 using System;
 using System.Collections.Generic;

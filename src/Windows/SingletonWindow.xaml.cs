@@ -1,5 +1,4 @@
 using System;
-using CalvaVo.Core;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

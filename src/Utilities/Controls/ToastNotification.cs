@@ -153,3 +153,11 @@ public partial class ToastNotification : UserControl
 		CloseRequested?.Invoke(this, EventArgs.Empty);
 	}
 }
+
+public enum ToastType
+{
+	Default,
+	Info,
+	Warning,
+	Error
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CalvaVo
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace CalvaVo.Utilities
+{
+    public interface IUndoRedo
+    {
+        string Name { get; }
+        void Undo();
+        void Redo();
+    }
+}
