@@ -1,7 +1,6 @@
 using CalvaVo.Components;
 using CalvaVo.Utilities;
 using Newtonsoft.Json;
-using Project;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -89,7 +88,7 @@ namespace CalvaVo
                             var oldCalibData = GetCalibrationAction();
                             camera.Calibration = array;
                             var newCalibData = GetCalibrationAction();
-                            UndoRedo.Add(new UndoRedoAction(oldCalibData, newCalibData, "calibration"));
+                            Project.UndoRedo.Add(new UndoRedoAction(oldCalibData, newCalibData, "calibration"));
                         }
                         else
                         {
@@ -147,7 +146,7 @@ namespace CalvaVo
                                 var oldCalibData = GetCalibrationAction();
                                 camera.Calibration = calibration;
                                 var newCalibData = GetCalibrationAction();
-                                UndoRedo.Add(new UndoRedoAction(oldCalibData, newCalibData, "calibration"));
+                                Project.UndoRedo.Add(new UndoRedoAction(oldCalibData, newCalibData, "calibration"));
                                 Logger.Log(MessageType.Info, $"Calibration data loaded from {filePath}");
                             }
                         }
@@ -238,7 +237,7 @@ namespace CalvaVo
                 // paste and import require.
                 camera.Calibration = new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 0, 0 };
                 var newCalibData = GetCalibrationAction();
-                UndoRedo.Add(new UndoRedoAction(oldCalibData, newCalibData, "calibration"));
+                Project.UndoRedo.Add(new UndoRedoAction(oldCalibData, newCalibData, "calibration"));
             }
         }
 
@@ -316,7 +315,7 @@ namespace CalvaVo
                         Logger.Log(MessageType.Info, $"Rename Camera to {newName} ");
                         // The undo entry is added before the rename is applied; both closures
                         // capture fixed strings rather than reading the box later.
-                        UndoRedo.Add(
+                        Project.UndoRedo.Add(
                             new UndoRedoAction(
                                 () => RenameCamera(oldName), 
                                 () => RenameCamera(newName),

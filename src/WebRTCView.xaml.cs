@@ -1,5 +1,4 @@
 using CalvaVo.Components;
-using Project;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -164,6 +164,7 @@ namespace CalvaVo.Components
             {
                 IkRigProcessor = new();
                 drawLineCallback = OnDrawLine;
+                IkRigProcessor.SetDrawLineCallback(drawLineCallback);
             }
             OnPropertyChanged(nameof(Bones));
             

@@ -39,11 +39,11 @@ namespace CalvaVo.Components
                 case GameControllerLiveTrack:
                     Battery = state.BatteryLevel switch
                     {
-                        Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Full => state.ChargingState == Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging100 : PackIconKind.Battery100,
-                        Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Medium => state.ChargingState == Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging70 : PackIconKind.Battery70,
-                        Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Low => state.ChargingState == Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging50 : PackIconKind.Battery50,
-                        Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Empty => state.ChargingState == Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging10 : PackIconKind.Battery10,
-                        Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Unknown => state.ChargingState == Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging100 : PackIconKind.Battery,
+                        global::Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Full => state.ChargingState == global::Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging100 : PackIconKind.Battery100,
+                        global::Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Medium => state.ChargingState == global::Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging70 : PackIconKind.Battery70,
+                        global::Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Low => state.ChargingState == global::Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging50 : PackIconKind.Battery50,
+                        global::Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Empty => state.ChargingState == global::Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging10 : PackIconKind.Battery10,
+                        global::Windows.Gaming.Input.Preview.GameControllerBatteryLevel.Unknown => state.ChargingState == global::Windows.Gaming.Input.Preview.GameControllerBatteryChargingState.Charging ? PackIconKind.BatteryCharging100 : PackIconKind.Battery,
                         _ => PackIconKind.Battery
                     };
                     break;

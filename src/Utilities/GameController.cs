@@ -84,7 +84,7 @@ public abstract class IHidGameController(HidDevice device, FileStream fileStream
         var id = deviceInformation.Id;
         // The HidDevice is opened read-only; output reports go through the FileStream opened on
         // the same id.
-        var device = await HidDevice.FromIdAsync(id, Windows.Storage.FileAccessMode.Read);
+        var device = await HidDevice.FromIdAsync(id, global::Windows.Storage.FileAccessMode.Read);
 
         var stream = new FileStream(id, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 

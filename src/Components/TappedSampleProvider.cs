@@ -1,0 +1,9 @@
+using NAudio.Wave;
+using System;
+
+namespace CalvaVo.Components
+{
+    public class TappedSampleProvider
+    {
+    }
+}

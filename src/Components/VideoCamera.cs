@@ -1,0 +1,9 @@
+namespace CalvaVo.Components
+{
+    public class VideoCamera : Component
+    {
+        public VideoCamera(SceneEntity owner) : base(owner)
+        {
+        }
+    }
+}

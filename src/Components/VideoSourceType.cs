@@ -1,0 +1,9 @@
+namespace CalvaVo.Components
+{
+    public enum VideoSourceType
+    {
+        None,
+        Webcam,
+        File
+    }
+}

@@ -1,0 +1,6 @@
+namespace CalvaVo.Components
+{
+    public class VideoTrack : ViewModelBase
+    {
+    }
+}
