@@ -7,6 +7,7 @@ using CalvaVo.Utilities;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using AudioFileReader = NAudio.Wave.AudioFileReader;
 using Microsoft.Win32;
 using System.Windows.Threading;
 
@@ -206,7 +207,7 @@ namespace CalvaVo.Components
 							// Event-sync WASAPI capture with 10 ms latency. The 100 ms buffer
 							// drops overflow instead of growing, so a stalled output cannot pile
 							// up delay.
-							track.WasapiCap = new WasapiCapture(cap, useEventSync: true, latency: 10);
+							track.WasapiCap = new WasapiCapture(cap, useEventSync: true, audioBufferMillisecondsLength: 10);
 							track.MicBuffer = new BufferedWaveProvider(track.WasapiCap.WaveFormat)
 							{
 								BufferDuration = TimeSpan.FromMilliseconds(100),
@@ -329,7 +330,7 @@ namespace CalvaVo.Components
 				Project.UndoRedo.Add(new UndoRedoAction(
 					undo: () => { ClearTrackSource(track); track.Dispose(); Tracks.Remove(track); RecalcTimelineDuration(); },
 					redo: () => { Tracks.Add(track); RecalcTimelineDuration(); },
-					description: $"Add {track.Name}"));
+					name: $"Add {track.Name}"));
 			});
 
 			RemoveTrackCommand = new RelayCommand<AudioTrack>(track =>
@@ -346,7 +347,7 @@ namespace CalvaVo.Components
 				Project.UndoRedo.Add(new UndoRedoAction(
 					undo: () => { Tracks.Insert(Math.Min(idx, Tracks.Count), track); RestoreTrackSnapshot(track, snapshot); RecalcTimelineDuration(); },
 					redo: () => { ClearTrackSource(track); track.Dispose(); Tracks.Remove(track); RecalcTimelineDuration(); },
-					description: $"Remove {track.Name}"));
+					name: $"Remove {track.Name}"));
 			});
 
 			LoadFileCommand = new RelayCommand<AudioTrack>(track =>
@@ -368,7 +369,7 @@ namespace CalvaVo.Components
 					Project.UndoRedo.Add(new UndoRedoAction(
 						undo: () => { ClearTrackSource(track); RestoreTrackSnapshot(track, oldSnapshot); },
 						redo: () => { SetFileSource(track, filePath); },
-						description: $"Load file on {track.Name}"));
+						name: $"Load file on {track.Name}"));
 				}
 			});
 
@@ -388,7 +389,7 @@ namespace CalvaVo.Components
 				Project.UndoRedo.Add(new UndoRedoAction(
 					undo: () => { ClearTrackSource(track); RestoreTrackSnapshot(track, oldSnapshot); },
 					redo: () => { SetMicSource(track, deviceIndex); },
-					description: $"Load mic on {track.Name}"));
+					name: $"Load mic on {track.Name}"));
 			});
 
 			ClearSourceCommand = new RelayCommand<AudioTrack>(track =>
@@ -400,7 +401,7 @@ namespace CalvaVo.Components
 				Project.UndoRedo.Add(new UndoRedoAction(
 					undo: () => { RestoreTrackSnapshot(track, oldSnapshot); },
 					redo: () => { ClearTrackSource(track); },
-					description: $"Clear source on {track.Name}"));
+					name: $"Clear source on {track.Name}"));
 			});
 
 			PlayPauseCommand = new RelayCommand<object>(_ =>
@@ -488,7 +489,7 @@ namespace CalvaVo.Components
 			{
 				using var enumerator = new MMDeviceEnumerator();
 				var cap = enumerator.GetDevice(MicDeviceIds[deviceIndex]);
-				track.WasapiCap = new WasapiCapture(cap, useEventSync: true, latency: 10);
+				track.WasapiCap = new WasapiCapture(cap, useEventSync: true, audioBufferMillisecondsLength: 10);
 				var captureFormat = track.WasapiCap.WaveFormat;
 				track.MicBuffer = new BufferedWaveProvider(captureFormat)
 				{
