@@ -1,3 +1,4 @@
+using CalvaVo.Components;
 using CalvaVo.Utilities;
 using System;
 using System.Linq.Expressions;
@@ -86,6 +87,11 @@ namespace CalvaVo.DllImports
         {
             if (disposing)
             {
+                // The WebRTC components' streams were made by this library, so they are
+                // disconnected and destroyed before it is freed.
+                if (Project.Instance?._persistentEntities != null)
+                    foreach (SceneEntity entity in Project.Instance._persistentEntities)
+                        entity.GetComponent<WebRTC>()?.RemoveSubject();
 
                 if (hModule != IntPtr.Zero)
                 {
@@ -157,6 +163,12 @@ namespace CalvaVo.DllImports
         public override bool Configure(string config = null)
         {
             pluginInstance = nint.MaxValue;
+
+            // WebRTC components added while the plugin was off create their streams now.
+            if (Project.Instance?._persistentEntities != null)
+                foreach (SceneEntity entity in Project.Instance._persistentEntities)
+                    entity.GetComponent<WebRTC>()?.Activate();
+
             return true;
         }
 

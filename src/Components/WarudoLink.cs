@@ -1,0 +1,164 @@
+using Newtonsoft.Json;
+using CalvaVo.DllImports;
+using CalvaVo.Utilities;
+using System;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using System.Threading;
+
+namespace CalvaVo.Components
+{
+    internal class WarudoLink : Component, IDataSink
+    {
+        private string _name = "";
+
+        [JsonProperty]
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                if (_name != value)
+                {
+                    _name = value;
+                    OnPropertyChanged(nameof(Name));
+                }
+            }
+        }
+
+        private CancellationTokenSource _sendCts;
+        private Task _sendTask;
+        /// <summary>
+        /// Holds rig byte arrays. Each one is a private copy, because the send thread reads it
+        /// after the caller has returned.
+        /// </summary>
+        private Channel<byte[]> _rigChannel = CreateRigChannel();
+        private bool _rigChannelClosed;
+
+        private static Channel<byte[]> CreateRigChannel()
+        {
+            return Channel.CreateBounded<byte[]>(
+                new BoundedChannelOptions(16)
+                {
+                    SingleReader = true,
+                    SingleWriter = false,
+                    FullMode = BoundedChannelFullMode.DropOldest
+                });
+        }
+
+        public WarudoLink() : base(new SceneEntity())
+        {
+            Name = "Actor 0";
+        }
+
+        public WarudoLink(SceneEntity owner) : base(owner)
+        {
+            Name = owner.GetComponent<Actor>()?.Name;
+            Owner.AddComponent(this);
+        }
+
+        public void AddSubject()
+        {
+            WarudoPlugin warudoPlugin = Project.Instance?.GetPlugin(typeof(WarudoPlugin)) as WarudoPlugin;
+            warudoPlugin?.AddSubject(this.Name);
+        }
+
+        public void RemoveSubject()
+        {
+            WarudoPlugin warudoPlugin = Project.Instance?.GetPlugin(typeof(WarudoPlugin)) as WarudoPlugin;
+            warudoPlugin?.RemoveSubject(this.Name);
+        }
+
+        public override void Activate()
+        {
+            base.Activate();
+            AddSubject();
+            ResetSendChannel();
+            EnsureSendLoop();
+        }
+
+        public override void Deactivate()
+        {
+            base.Deactivate();
+            RemoveSubject();
+            StopSendLoop();
+        }
+
+        private void ResetSendChannel()
+        {
+            if (_rigChannelClosed)
+            {
+                // A completed channel cannot be reopened, so activating again after a stop needs a
+                // fresh one.
+                _rigChannel = CreateRigChannel();
+                _rigChannelClosed = false;
+            }
+        }
+
+        private void StopSendLoop()
+        {
+            _sendCts?.Cancel();
+            // Completing the writer lets a reader blocked on ReadAsync exit even before it notices
+            // cancellation.
+            _rigChannel.Writer.TryComplete();
+            _rigChannelClosed = true;
+        }
+
+        private void EnsureSendLoop()
+        {
+            if (_sendTask != null && !_sendTask.IsCompleted)
+                return;
+
+            _sendCts = new CancellationTokenSource();
+            _sendTask = Task.Run(() => SendLoopAsync(_sendCts.Token));
+        }
+
+        private async Task SendLoopAsync(CancellationToken token)
+        {
+            while (!token.IsCancellationRequested)
+            {
+                byte[] rig;
+                try
+                {
+                    rig = await _rigChannel.Reader.ReadAsync(token);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (ChannelClosedException)
+                {
+                    break;
+                }
+
+                if (Project.Instance?.GetPlugin(typeof(WarudoPlugin)) is WarudoPlugin plugin)
+                {
+                    // Name is read at send time, not at enqueue, so a rename applies to rigs that
+                    // are already queued.
+                    plugin.SendSkeleton(ref rig, Name);
+                }
+            }
+        }
+
+        private void EnqueueRig(byte[] rig)
+        {
+            ResetSendChannel();
+            EnsureSendLoop();
+            _rigChannel.Writer.TryWrite(rig);
+        }
+
+        public void OnRig(byte[] rig, double timecode)
+        {
+            // Empty rigs are never queued.
+            if (rig == null || rig.Length == 0)
+                return;
+
+            byte[] rigCopy = new byte[rig.Length];
+            Array.Copy(rig, rigCopy, rig.Length);
+            EnqueueRig(rigCopy);
+        }
+
+        public void OnBlendshape(float[] bs, double timecode) { }
+        public void OnAudio(float[] audio, TimeSpan time) { }
+    }
+}
