@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using CalvaVo.DllImports;
 using CalvaVo.Utilities;
 using System;
+using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 
 namespace CalvaVo.Components
@@ -160,9 +161,10 @@ namespace CalvaVo.Components
             if (webRTCPlugin == null)
                 return;
 
-            short[] samples = audio.ToShort();
-            byte[] pcm = new byte[samples.Length * sizeof(short)];
-            Buffer.BlockCopy(samples, 0, pcm, 0, pcm.Length);
+            // Clamped, because a mix of several tracks can go past full scale.
+            byte[] pcm = new byte[audio.Length * sizeof(short)];
+            for (int i = 0; i < audio.Length; i++)
+                BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * sizeof(short)), (short)(Math.Clamp(audio[i], -1f, 1f) * short.MaxValue));
             webRTCPlugin.SendAudio(_streamInterface, pcm, pcm.Length, 48000, 2, Name);
         }
     }
