@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using CalvaVo.DllImports;
 using CalvaVo.Utilities;
 using System;
-using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 
 namespace CalvaVo.Components
@@ -161,10 +160,7 @@ namespace CalvaVo.Components
             if (webRTCPlugin == null)
                 return;
 
-            // Clamped, because a mix of several tracks can go past full scale.
-            byte[] pcm = new byte[audio.Length * sizeof(short)];
-            for (int i = 0; i < audio.Length; i++)
-                BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * sizeof(short)), (short)(Math.Clamp(audio[i], -1f, 1f) * short.MaxValue));
+            byte[] pcm = MemoryMarshal.AsBytes(audio.ToShort().AsSpan()).ToArray();
             webRTCPlugin.SendAudio(_streamInterface, pcm, pcm.Length, 48000, 2, Name);
         }
     }

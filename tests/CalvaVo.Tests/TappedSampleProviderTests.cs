@@ -37,3 +37,12 @@ public class TappedSampleProviderTests
         Assert.All(chunks, c => Assert.Equal((960, 48000, 2), (c.Samples.Length, c.SampleRate, c.Channels)));
     }
 }
+
+public class AudioUtilsTests
+{
+    [Fact]
+    public void ToShortSaturatesInsteadOfWrapping()
+    {
+        Assert.Equal(new short[] { 32767, -32767, 16383 }, CalvaVo.Utilities.AudioFrameExtension.ToShort(new[] { 1.2f, -1.5f, 0.5f }));
+    }
+}
