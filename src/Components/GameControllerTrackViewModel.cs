@@ -22,6 +22,7 @@ namespace CalvaVo.Components
             if (gameControllerTrack is GameControllerVirtualTrack virt)
             {
                 Axis = virt.Axis;
+                Battery = PackIconKind.Battery;
                 return;
             }
 
