@@ -158,6 +158,10 @@ namespace CalvaVo.Components
 
 		public override void Activate()
 		{
+			// A new project activates its built-in components twice (AddComponent, then the
+			// start's own pass); the second would hook every timer and event again.
+			if (IsEnabled)
+				return;
 			base.Activate();
 
 			InitCommands();
@@ -428,6 +432,11 @@ namespace CalvaVo.Components
 				int idx = Tracks.IndexOf(track);
 				if (idx >= 0 && idx < Tracks.Count - 1) Tracks.Move(idx, idx + 1);
 			});
+
+			// A loaded project's view has bound to this mixer before Activate made the commands.
+			OnPropertyChanged(nameof(AddTrackCommand));
+			OnPropertyChanged(nameof(PlayPauseCommand));
+			OnPropertyChanged(nameof(StopCommand));
 		}
 
 		public void RefreshMicDevices()
@@ -902,7 +911,7 @@ namespace CalvaVo.Components
 					double delay = clipStart - timelinePositionSeconds;
 					source = new OffsetSampleProvider(track.FileReader)
 					{
-					SkipOver = TimeSpan.FromSeconds(delay),
+					DelayBy = TimeSpan.FromSeconds(delay),
 						Take = TimeSpan.FromSeconds(trimmedDuration)
 					};
 				}
@@ -1149,15 +1158,13 @@ namespace CalvaVo.Components
 				track.MuteChanged += OnTrackMuteChanged;
 			}
 
-		// With no audio recorders for this take, the mode is undone. The original tracks stay
-		// hidden and mic outputs stay stopped, because ExitTakePlayback is not called.
-		if (_playbackTracks.Count == 0)
-		{
-		_isTakePlayback = false;
-		OnPropertyChanged(nameof(IsTakePlaybackActive));
-
-		return;
-}
+			// With no audio recorders for this take, the mode is left again at once: the original
+			// tracks are shown and the mic outputs play again.
+			if (_playbackTracks.Count == 0)
+			{
+				ExitTakePlayback();
+				return;
+			}
 
 			// Set timeline duration to match take length
 			TimelineDurationSeconds = take.Duration / 1000.0;
