@@ -120,8 +120,10 @@ public class AudioTrack : ViewModelBase, IDisposable
     /// </summary>
     public string DurationDisplay => !(DurationSeconds > 0) ? "--:--" : TimeSpan.FromSeconds(DurationSeconds).ToString(@"mm\:ss\.ff");
 
+    // Both trims are saved and loaded through their fields, so loading restores the in-point
+    // without clamping it to an out-point that is not read yet.
+    [JsonProperty(nameof(TrimInSeconds))]
     private double _TrimInSeconds;
-    [JsonProperty]
     public double TrimInSeconds
     {
         get => _TrimInSeconds;
@@ -130,8 +132,8 @@ public class AudioTrack : ViewModelBase, IDisposable
         set { double v = Math.Max(0, Math.Min(value, TrimOutSeconds)); if (Math.Abs(_TrimInSeconds - v) > 0.001) { _TrimInSeconds = v; OnPropertyChanged(nameof(TrimInSeconds)); } }
     }
 
+    [JsonProperty(nameof(TrimOutSeconds))]
     private double _TrimOutSeconds;
-    [JsonProperty]
     public double TrimOutSeconds
     {
         get => _TrimOutSeconds;
