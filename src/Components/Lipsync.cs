@@ -164,7 +164,8 @@ namespace CalvaVo.Components
 
         }
 
-        [JsonConstructor]
+        // Loading uses the parameterless constructor, as for the other components: this one adds
+        // and activates the component, which a project being read must not do.
         public Lipsync(SceneEntity owner) : base(owner)
         {
             actor = owner?.GetComponent<Actor>();
