@@ -54,7 +54,21 @@ namespace CalvaVo.WebView.Tracking3DView
             };
             Loaded += Tracking3DControl_Loaded;
             KeyDown += Tracking3DControl_KeyDown;
+
+            Mediator.Instance.Register("ToggleTracking", ToggleTracking);
+            Mediator.Instance.Register("SendSkeleton", OnSkeleton);
+            Mediator.Instance.Register("DrawLine", DrawLine);
+            Mediator.Instance.Register("ToggleAvatar", ToggleAvatar);
+            Mediator.Instance.Register("ToggleSkeleton", ToggleSkeleton);
+            Project.InstanceChanged += ReloadEntities;
         }
+
+        /// <summary>
+        /// Scripts reach the page only once it has loaded: until then CoreWebView2 is null or the
+        /// page's functions don't exist, and ReloadEntities sends the whole state when it is ready.
+        /// </summary>
+        private Task RunScript(string script) =>
+            _webViewReady ? webView.CoreWebView2.ExecuteScriptAsync(script) : Task.CompletedTask;
 
         private async void ToggleTracking(object mode)
         {
@@ -70,7 +84,7 @@ namespace CalvaVo.WebView.Tracking3DView
                 lock (_actorFrameLock)
                     _pendingActorFrames.Clear();
 
-                await webView.CoreWebView2.ExecuteScriptAsync("reset()");
+                await RunScript("reset()");
 
                 lock (_actorFrameLock)
                     _pendingActorFrames.Clear();
@@ -101,6 +115,8 @@ namespace CalvaVo.WebView.Tracking3DView
         /// </summary>
         private async void ReloadEntities(object sender, EventArgs e)
         {
+            if (!_webViewReady)
+                return;
             if (FilteredCameraEntities.View != null)
                 FilteredCameraEntities.View.CollectionChanged -= Cameras_CollectionChanged;
             if (FilteredActorEntities.View != null)
@@ -108,8 +124,8 @@ namespace CalvaVo.WebView.Tracking3DView
 
             await Dispatcher.InvokeAsync(async () =>
             {
-                await webView.CoreWebView2.ExecuteScriptAsync("removeAllActorsWrapper()");
-                await webView.CoreWebView2.ExecuteScriptAsync("removeAllCamerasWrapper()");
+                await RunScript("removeAllActorsWrapper()");
+                await RunScript("removeAllCamerasWrapper()");
                 FilteredCameraEntities.Source = Project.Instance._persistentEntities;
                 FilteredActorEntities.Source = Project.Instance._persistentEntities;
                 FilteredActorEntities.View?.Refresh();
@@ -127,7 +143,7 @@ namespace CalvaVo.WebView.Tracking3DView
                         if (cam_transform != null)
                             cam_transform.PropertyChanged += CameraTransformChanged;
                         string js = $"createVideoCameraWrapper('{cam.GUID}','{System.Web.HttpUtility.JavaScriptStringEncode(cam.CameraName)}')";
-                        await webView.CoreWebView2.ExecuteScriptAsync(js);
+                        await RunScript(js);
                         // Sends the initial pose right after the camera is created on the page,
                         // since no transform change may follow.
                         CameraTransformChanged(cam_transform, new PropertyChangedEventArgs("Transform"));
@@ -143,7 +159,7 @@ namespace CalvaVo.WebView.Tracking3DView
                         int index = list.IndexOf(entity);
                         string skel = Newtonsoft.Json.JsonConvert.SerializeObject(actor.skeleton_buffer);
                         string str = $"createActorWrapper('{System.Web.HttpUtility.JavaScriptStringEncode(actor.Name)}',{skel}, {index})";
-                        await webView.CoreWebView2.ExecuteScriptAsync(str);
+                        await RunScript(str);
                     }
                 }
                 if (FilteredCameraEntities.View != null)
@@ -168,7 +184,7 @@ namespace CalvaVo.WebView.Tracking3DView
             string script = $"updateSkeleton('{System.Web.HttpUtility.JavaScriptStringEncode(actor.Name)}',{arrayAsString});";
             Dispatcher.BeginInvoke(new Action(async () =>
             {
-                 await webView.CoreWebView2.ExecuteScriptAsync(script.ToString());
+                 await RunScript(script.ToString());
             }));
         }
 
@@ -176,8 +192,8 @@ namespace CalvaVo.WebView.Tracking3DView
         {
             Dispatcher.BeginInvoke(new Action(async () =>
             {
-                string call = $"draw_line({((object[])o)[0]}, {((object[])o)[1]}, {((object[])o)[2]}, {((object[])o)[3]}, {((object[])o)[4]}, {((object[])o)[5]}, 0xff00ff)";
-                await webView.CoreWebView2.ExecuteScriptAsync(call);
+                string call = FormattableString.Invariant($"draw_line({((object[])o)[0]}, {((object[])o)[1]}, {((object[])o)[2]}, {((object[])o)[3]}, {((object[])o)[4]}, {((object[])o)[5]}, 0xff00ff)");
+                await RunScript(call);
             }));
         }
 
@@ -187,7 +203,7 @@ namespace CalvaVo.WebView.Tracking3DView
             {
                 string conv = Newtonsoft.Json.JsonConvert.SerializeObject(o);
                 string s = "draw_lines(" + conv + ", 0xff00ff)";
-                await webView.CoreWebView2.ExecuteScriptAsync(s);
+                await RunScript(s);
             }));
         }
 
@@ -196,7 +212,7 @@ namespace CalvaVo.WebView.Tracking3DView
             Dispatcher.BeginInvoke(new Action(async () =>
             {
                 string s = "clear_debug_lines()";
-                await webView.CoreWebView2.ExecuteScriptAsync(s);
+                await RunScript(s);
             }));
         }
 
@@ -207,7 +223,7 @@ namespace CalvaVo.WebView.Tracking3DView
                 Dispatcher.BeginInvoke(new Action(async () =>
                 {
                     string script = $"toggleAvatarWrapper('{(bool)mode}')";
-                    await webView.CoreWebView2.ExecuteScriptAsync(script);
+                    await RunScript(script);
                 }));
             }
         }
@@ -219,7 +235,7 @@ namespace CalvaVo.WebView.Tracking3DView
                 Dispatcher.BeginInvoke(new Action(async () =>
                 {
                     string script = $"toggleSkeletonWrapper('{(bool)mode}')";
-                    await webView.CoreWebView2.ExecuteScriptAsync(script);
+                    await RunScript(script);
                 }));
             }
         }
@@ -242,7 +258,7 @@ namespace CalvaVo.WebView.Tracking3DView
                             await Dispatcher.BeginInvoke(new Action(async () =>
                             {
                                 string evalScript = $"removeActorWrapper('{System.Web.HttpUtility.JavaScriptStringEncode(actor.Name)}')";
-                                await webView.CoreWebView2.ExecuteScriptAsync(evalScript);
+                                await RunScript(evalScript);
                             }));
                         }
                     }
@@ -267,7 +283,7 @@ namespace CalvaVo.WebView.Tracking3DView
                                 string skel = Newtonsoft.Json.JsonConvert.SerializeObject(actor.skeleton_buffer);
                                 string script = $"createActorWrapper('{System.Web.HttpUtility.JavaScriptStringEncode(actor.Name)}',{skel}, {index})";
 
-                                await webView.CoreWebView2.ExecuteScriptAsync(script);
+                                await RunScript(script);
                             }));
                         }
                     }
@@ -278,7 +294,7 @@ namespace CalvaVo.WebView.Tracking3DView
                 await Dispatcher.BeginInvoke(new Action(async () =>
                 {
                     string script = $"removeAllActorsWrapper()";
-                    await webView.CoreWebView2.ExecuteScriptAsync(script);
+                    await RunScript(script);
                 }));
             }
         }
@@ -302,8 +318,11 @@ namespace CalvaVo.WebView.Tracking3DView
                             Dispatcher.BeginInvoke(new Action(async () =>
                             {
                                 string script = $"createVideoCameraWrapper('{camera.GUID}','{System.Web.HttpUtility.JavaScriptStringEncode(camera.CameraName)}')";
-                                await webView.CoreWebView2.ExecuteScriptAsync(script);
+                                await RunScript(script);
                             }));
+                            // An entity added back (undo of a removal) keeps its pose, which no
+                            // transform change may follow.
+                            CameraTransformChanged(cam_transform, new PropertyChangedEventArgs("Transform"));
                         }
                     }
                 }
@@ -325,7 +344,7 @@ namespace CalvaVo.WebView.Tracking3DView
                             Dispatcher.BeginInvoke(new Action(async () =>
                             {
                                 string script = $"deleteVideoCameraWrapper('{camera.GUID}')";
-                                await webView.CoreWebView2.ExecuteScriptAsync(script);
+                                await RunScript(script);
                             }));
                         }
                     }
@@ -349,7 +368,7 @@ namespace CalvaVo.WebView.Tracking3DView
                             Dispatcher.BeginInvoke(new Action(async () =>
                             {
                                 string script = $"deleteVideoCameraWrapper('{camera.GUID}')";
-                                await webView.CoreWebView2.ExecuteScriptAsync(script);
+                                await RunScript(script);
                             }));
                         }
                     }
@@ -379,7 +398,7 @@ namespace CalvaVo.WebView.Tracking3DView
                     Dispatcher.BeginInvoke(new Action(async () =>
                     {
                         string script = $"toggleTrackingWrapper('{System.Web.HttpUtility.JavaScriptStringEncode(actor.Name)}','{actor.Tracking}')";
-                        await webView.CoreWebView2.ExecuteScriptAsync(script);
+                        await RunScript(script);
                     }));
                 }
             }
@@ -541,8 +560,8 @@ namespace CalvaVo.WebView.Tracking3DView
                 {
                     Dispatcher.BeginInvoke(new Action(async () =>
                     {
-                        string script = $"updateVideoCameraTransformWrapper('{transform?.PosX}', '{transform?.PosY}', '{transform?.PosZ}','{transform?.Quat.X}', '{transform?.Quat.Y}', '{transform?.Quat.Z}','{transform?.Quat.W}','{updatedCamera.GUID}')";
-                        await webView.CoreWebView2.ExecuteScriptAsync(script);
+                        string script = FormattableString.Invariant($"updateVideoCameraTransformWrapper('{transform?.PosX}', '{transform?.PosY}', '{transform?.PosZ}','{transform?.Quat.X}', '{transform?.Quat.Y}', '{transform?.Quat.Z}','{transform?.Quat.W}','{updatedCamera.GUID}')");
+                        await RunScript(script);
                     }));
                 }
             }
@@ -566,7 +585,7 @@ namespace CalvaVo.WebView.Tracking3DView
                             string b64 = Convert.ToBase64String(updatedCamera.VideoData);
                             string base64_b64_string_escaped = System.Web.HttpUtility.JavaScriptStringEncode(b64);
                             string script = $"updateVideoCameraWrapper('data:image/jpeg;base64,{base64_b64_string_escaped}', '{updatedCamera.GUID}')";
-                            await webView.CoreWebView2.ExecuteScriptAsync(script);
+                            await RunScript(script);
                         }
                     }));
                 }
@@ -624,9 +643,9 @@ namespace CalvaVo.WebView.Tracking3DView
                     webView.CoreWebView2.WebResourceResponseReceived += (object sender, CoreWebView2WebResourceResponseReceivedEventArgs args) =>
                     {
                     };
-                    // The render pump and the "WebViewInitialized" notification wait for a
-                    // successful navigation; on failure only an error is logged and no frames are
-                    // ever flushed.
+                    // The render pump, the project's entities and the "WebViewInitialized"
+                    // notification wait for a successful navigation; on failure only an error is
+                    // logged and no frames are ever flushed.
                     webView.CoreWebView2.NavigationCompleted += (object s, CoreWebView2NavigationCompletedEventArgs e) =>
                     {
                         if (e.IsSuccess)
@@ -634,6 +653,7 @@ namespace CalvaVo.WebView.Tracking3DView
                             Logger.Log(MessageType.Info, "3D View initialized successfully.");
                             _webViewReady = true;
                             StartRenderPump();
+                            ReloadEntities(this, EventArgs.Empty);
                             Mediator.Instance.Notify("WebViewInitialized");
                         }
                         else
@@ -704,7 +724,7 @@ namespace CalvaVo.WebView.Tracking3DView
                 if(_show_tracking_fps == false)
                     Dispatcher.BeginInvoke(async () =>
                     {
-                        await webView.CoreWebView2.ExecuteScriptAsync($"updateTrackingFps(0.0)");
+                        await RunScript($"updateTrackingFps(0.0)");
                     });
             }
         }
