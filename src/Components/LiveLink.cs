@@ -167,8 +167,10 @@ namespace CalvaVo.Components
                                 qy = -bone.rotation.y,
                                 qz = -bone.rotation.z,
                                 qw = bone.rotation.w,
+                                sx = bone.scale.x,
+                                sy = bone.scale.y,
+                                sz = bone.scale.z,
                                 parentIndex = bone.parent,
-
                             };
                             // Slots are indexed by id, not by list order, so ids need not be
                             // contiguous while boneCount is the list length.
