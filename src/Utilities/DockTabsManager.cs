@@ -44,7 +44,6 @@ public class DockTabsManager : ViewModelBase
             ContentType = typeof(LoggerView)
         });
 
-        // Later code depends on Tabs.First() existing to fall back to when a tab is undocked.
         Selected = Tabs.First();
     }
 
@@ -58,8 +57,9 @@ public class DockTabsManager : ViewModelBase
 
         if (tabToRemove != null)
         {
-            // Selection moves to the first tab before removal so it never points at a removed tab.
-            Selected = Tabs.First();
+            // Selection moves to the first other tab before removal so it never points at a removed
+            // tab; with no other tab it is cleared.
+            Selected = Tabs.FirstOrDefault(tab => tab != tabToRemove);
             Tabs.Remove(tabToRemove);
             // The floating window receives a fresh TView instance, not the passed view.
             SingletonWindow.ShowSingleton(Activator.CreateInstance<TView>());
