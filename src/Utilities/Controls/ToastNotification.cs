@@ -132,24 +132,19 @@ public partial class ToastNotification : UserControl
 	}
 
 	/// <summary>
-	/// Runs the action only when DataContext is a ToastNotificationData with an action set, then
-	/// requests closing; otherwise nothing happens and the toast stays open.
+	/// Runs the toast's action, then requests closing; with no action set nothing happens and the
+	/// toast stays open.
 	/// </summary>
 	private void ActionButton_Click(object sender, RoutedEventArgs e)
 	{
-		ToastNotificationData data = DataContext as ToastNotificationData;
+		Action action = ActionButton;
 
-		if (data == null)
+		if (action == null)
 		{
 			return;
 		}
 
-		if (data.ActionButton == null)
-		{
-			return;
-		}
-
-		data.ActionButton();
+		action();
 		CloseRequested?.Invoke(this, EventArgs.Empty);
 	}
 }
