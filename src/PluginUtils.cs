@@ -79,19 +79,19 @@ namespace CalvaVo
             switch (menuItemIdentifier)
             {
                 case "LiveLink":
-                    return Project.Instance?.GetPlugin("LiveLink")?.pluginInstance != null;
+                    return (Project.Instance?.GetPlugin("LiveLink")?.pluginInstance ?? IntPtr.Zero) != IntPtr.Zero;
                 case "UnityLink":
-                    return Project.Instance?.GetPlugin("Unity")?.pluginInstance != null;
+                    return (Project.Instance?.GetPlugin("Unity")?.pluginInstance ?? IntPtr.Zero) != IntPtr.Zero;
                 case "MobuLink":
-                    return Project.Instance?.GetPlugin("MotionBuilder")?.pluginInstance != null;
+                    return (Project.Instance?.GetPlugin("MotionBuilder")?.pluginInstance ?? IntPtr.Zero) != IntPtr.Zero;
                 case "WarudoLink":
-                    return Project.Instance?.GetPlugin("Warudo")?.pluginInstance != null;
+                    return (Project.Instance?.GetPlugin("Warudo")?.pluginInstance ?? IntPtr.Zero) != IntPtr.Zero;
                 case "WebRTCLink":
-                    return Project.Instance?.GetPlugin("WebRTC")?.pluginInstance != null;
+                    return (Project.Instance?.GetPlugin("WebRTC")?.pluginInstance ?? IntPtr.Zero) != IntPtr.Zero;
                 case "Recorder":
                     return true;
                 case "Lipsync":
-                    return Project.Instance?.GetPlugin("Lipsync")?.pluginInstance != null;
+                    return (Project.Instance?.GetPlugin("Lipsync")?.pluginInstance ?? IntPtr.Zero) != IntPtr.Zero;
 
                 default:
                     return false;

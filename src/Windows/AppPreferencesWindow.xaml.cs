@@ -26,8 +26,9 @@ namespace CalvaVo.Windows
             PopulateCategories();
 
             // Runs when a "button" setting whose Default is "OptimizeModels" is clicked; the
-            // settings were already saved by that click.
-            Mediator.Instance.Register("OptimizeModels", (object data) =>
+            // settings were already saved by that click. It is unregistered when this window
+            // closes, so one click runs it once.
+            Action<object> optimizeModels = (object data) =>
             {
                 var oview = Project.Instance.GetPlugin<OmniViewCapture>();
                 if (oview == null)
@@ -49,7 +50,9 @@ namespace CalvaVo.Windows
                     oview.ConfigureAndOptimizeModels(iCams, iActors);
                 }                
                 this.Close();
-            });
+            };
+            Mediator.Instance.Register("OptimizeModels", optimizeModels);
+            Closed += (s, e) => Mediator.Instance.Unregister("OptimizeModels", optimizeModels);
         }
 
         /// <summary>
@@ -184,12 +187,16 @@ namespace CalvaVo.Windows
                         input = valueLabel;
                         break;
 
-                    // A non-bool value shows as unchecked, and toggling the box is never written
-                    // back to the setting.
+                    // A non-bool value shows as unchecked.
                     case "bool":
                         CheckBox checkBox = new CheckBox { 
                             IsChecked = setting.Value.Value as bool? ?? false,
                             Margin = new Thickness(5, 0, 0, 0)
+                        };
+                        checkBox.Click += (s, e) =>
+                        {
+                            setting.Value.Value = checkBox.IsChecked == true;
+                            OnEdited(setting.Value);
                         };
                         input = checkBox;
                        
