@@ -33,10 +33,12 @@ namespace CalvaVo
             MainWindow.Show();
 
             // A .json project passed on the command line is opened; otherwise, or when the file
-            // does not exist, a new project is created.
+            // does not exist or can't be read (Load then hands back the blank Instance), a new
+            // project is created.
             string file = e.Args.FirstOrDefault(a => Path.GetExtension(a).Equals(".json", StringComparison.OrdinalIgnoreCase));
+            Project blank = Project.Instance;
             Project project = file != null ? await Project.Load(file) : null;
-            if (project == null)
+            if (project == null || project == blank)
                 await NewProject();
 
             splash.Close();

@@ -71,8 +71,13 @@ namespace CalvaVo
             if (dialog.ShowDialog(this) != true)
                 return;
 
-            await Project.Instance.Unload();
-            await Project.Load(dialog.FileName);
+            Project unloaded = Project.Instance;
+            await unloaded.Unload();
+            // Load hands back the unloaded project when the file can't be read: a new one
+            // replaces it then.
+            Project project = await Project.Load(dialog.FileName);
+            if (project == null || project == unloaded)
+                await App.NewProject();
         }
 
         private void OnSaveProject(object sender, RoutedEventArgs e)
@@ -81,7 +86,7 @@ namespace CalvaVo
             if (string.IsNullOrEmpty(Project.Instance.Path))
                 OnSaveAsProject(sender, e);
             else
-                Project.Instance.SaveProject(Project.Instance.Path);
+                Project.Instance.SaveCommand.Execute(null);
         }
 
         private void OnSaveAsProject(object sender, RoutedEventArgs e)

@@ -444,6 +444,11 @@ namespace CalvaVo
             }
             , x => UndoRedo.RedoList.Any());
 
+            SaveCommand = new RelayCommand<object>((x) =>
+            {
+                SaveProject(Path);
+            });
+
             AddPersistentEntityCommand = new RelayCommand<SceneEntity>((x) =>
             {
                 AddPersistentEntity(x, -1);
