@@ -56,20 +56,13 @@ namespace CalvaVo
         }
 
         /// <summary>
-        /// Creates an empty project with its built-in entities and activates their components, as
-        /// Project.Load does for a loaded one.
+        /// Creates an empty project with its built-in entities; AddComponent has activated their
+        /// components.
         /// </summary>
         internal static async Task NewProject()
         {
             Project project = new Project("Untitled Project", "");
             await project.InitPlugins();
-
-            foreach (var p in project._persistentEntities)
-            {
-                if (p.Components != null)
-                    foreach (var comp in p.Components)
-                        comp.Activate();
-            }
         }
     }
 }

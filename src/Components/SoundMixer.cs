@@ -158,10 +158,6 @@ namespace CalvaVo.Components
 
 		public override void Activate()
 		{
-			// A new project activates its built-in components twice (AddComponent, then the
-			// start's own pass); the second would hook every timer and event again.
-			if (IsEnabled)
-				return;
 			base.Activate();
 
 			InitCommands();
