@@ -18,13 +18,18 @@ namespace CalvaVo.Components
         /// Kept in step with _rotation: Quat derives the Euler angles from it, and the
         /// RotX/RotY/RotZ setters rebuild it from the Euler angles.
         /// </summary>
-        private Quaternion _quaternion; // Underlying quaternion value
+        private Quaternion _quaternion = Quaternion.Identity; // Underlying quaternion value
         private Vector3 _rotation;
         /// <summary>
         /// Starts at unit scale so that a fresh transform composes to a matrix with no scaling.
         /// </summary>
         private Vector3 _scale = new Vector3(1f, 1f, 1f);
-        private Matrix4x4 _transform;
+        private Matrix4x4 _transform = Matrix4x4.Identity;
+        /// <summary>
+        /// Set while TransformM pushes its parts back, so the whole-vector setters do not recompose
+        /// the matrix being set.
+        /// </summary>
+        private bool _fromMatrix;
 
         public Transform(SceneEntity owner) : base(owner)
         {
@@ -38,6 +43,8 @@ namespace CalvaVo.Components
                 if (_position != value)
                 {
                     _position = value;
+                    if (!_fromMatrix)
+                        _transform = ComposeTransform(_position, _quaternion, _scale);
 
                     OnPropertyChanged(nameof(PosX));
                     OnPropertyChanged(nameof(PosY));
@@ -73,6 +80,11 @@ namespace CalvaVo.Components
                 if (_rotation != value)
                 {
                     _rotation = value;
+                    if (!_fromMatrix)
+                    {
+                        _quaternion = ToQuaternion(_rotation);
+                        _transform = ComposeTransform(_position, _quaternion, _scale);
+                    }
 
                     OnPropertyChanged(nameof(RotX));
                     OnPropertyChanged(nameof(RotY));
@@ -91,6 +103,8 @@ namespace CalvaVo.Components
                 if (_scale != value)
                 {
                     _scale = value;
+                    if (!_fromMatrix)
+                        _transform = ComposeTransform(_position, _quaternion, _scale);
                     OnPropertyChanged(nameof(ScaleX));
                     OnPropertyChanged(nameof(ScaleY));
                     OnPropertyChanged(nameof(ScaleZ));
@@ -112,11 +126,13 @@ namespace CalvaVo.Components
                     // Setting the matrix pushes its parts back into Position, Quat and Scale, and
                     // each of those only notifies when its value actually changes.
                     DecomposeTransform(_transform, out Vector3 position, out Quaternion rotation, out Vector3 scale);
+                    _fromMatrix = true;
                     Position = position;
                     // Rotation is set through Quat, so the Euler angles are rederived and
                     // normalized into the 0 to 360 range.
                     Quat = rotation;
                     Scale = scale;
+                    _fromMatrix = false;
                 }
             }
         }
