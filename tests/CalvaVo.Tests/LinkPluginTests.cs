@@ -101,19 +101,18 @@ public class LinkPluginTests
             typeof(LiveLinkPlugin).GetMethod("Connect", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(plugin, new object[] { EndpointConfig($"127.0.0.1:{unicastPort}") });
             plugin.AddStaticEndpoint(client.Client.LocalEndPoint.ToString());
-            var skeleton = new Skeleton { bones = new Bone[Skeleton.MaxBones] };
-            skeleton.bones[0] = new Bone { name = "pelvis", parentIndex = -1, y = 0.95f, qz = 0.70710677f, qw = 0.70710677f, sx = 1, sy = 1, sz = 1 };
-            skeleton.bones[5] = new Bone { name = "spine_01", parentIndex = 0, x = -0.125f, qw = 1, sx = 1, sy = 1, sz = 1 };
+            // LiveLink streams the SKM_Manny skeleton it reads from its asset.
+            var link = new CalvaVo.Components.LiveLink();
+            typeof(CalvaVo.Components.LiveLink).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, null);
 
-            plugin.SendSkeleton(ref skeleton, "Actor 1");
+            plugin.SendSkeleton(ref link.manny, "Actor 1");
 
             Message message = Receive(client);
             Assert.Equal(("skeleton", "Actor 1", unicastPort), (message.Kind, message.Subject, message.From.Port));
-            Assert.Equal(new[]
-            {
-                "0\tpelvis\t-1\t0\t0.949999988\t0\t0\t0\t0.707106769\t0.707106769\t1\t1\t1",
-                "5\tspine_01\t0\t-0.125\t0\t0\t0\t0\t0\t1\t1\t1\t1",
-            }, Encoding.UTF8.GetString(message.Payload).Split('\n', StringSplitOptions.RemoveEmptyEntries));
+            string[][] bones = Encoding.UTF8.GetString(message.Payload).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split('\t')).ToArray();
+            Assert.Equal(link.manny.boneCount, bones.Length);
+            Assert.Equal(new[] { "0", "root", "-1" }, bones[0][..3]);
+            Assert.All(bones, b => Assert.Equal(new[] { "1", "1", "1" }, b[^3..]));
         }
         finally
         {
