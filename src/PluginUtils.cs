@@ -30,6 +30,8 @@ namespace CalvaVo
                     return typeof(FbxPlugin);
                 case "BVH":
                     return typeof(BvhPlugin);
+                case "glTF":
+                    return typeof(GltfPlugin);
                 case "Warudo":
                     return typeof(WarudoPlugin);
                 case "Lipsync":

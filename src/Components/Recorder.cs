@@ -372,9 +372,66 @@ namespace CalvaVo.Components
                     }
                 }
             }
+            else if (type == ExportType.GLTF)
+            {
+                var gltf_plugin = Project.Instance?.GetPlugin(typeof(GltfPlugin)) as GltfPlugin;
 
-            // Audio is exported for every export type, including GLTF, which has no animation
-            // branch. Nothing is written when the take has no audio.
+                if (gltf_plugin != null)
+                {
+                    // GLB has no settings window: the take is written on the actor's own NeoBot rig.
+                    var skeleton_from = ParseSkeletonData("NeoBot.json");
+                    var skeleton_to = ParseSkeletonData("NeoBot.json");
+                    var init_payload = new Dictionary<string, object?> { ["mapping"] = skeleton_to.mapping, ["actor"] = Owner.GetComponent<Actor>()?.Name };
+                    gltf_plugin.Initialize(ref skeleton_to.skeleton, Newtonsoft.Json.JsonConvert.SerializeObject(init_payload));
+
+                    List<Keyframe>? keyframe_animations = null;
+                    List<Keyframe>? keyframe_keypoints = null;
+
+                    if (_keyframeAnimations.ContainsKey(take.Slate) && _keyframeAnimations[take.Slate].ContainsKey(take.Name))
+                        keyframe_animations = _keyframeAnimations[take.Slate][take.Name];
+
+                    if (_inMemoryKeyframeKeypoints.ContainsKey(take.Slate) && _inMemoryKeyframeKeypoints[take.Slate].ContainsKey(take.Name))
+                        keyframe_keypoints = _inMemoryKeyframeKeypoints[take.Slate][take.Name];
+
+                    if (keyframe_animations != null)
+                    {
+                        var index = 0;
+                        using var ik_rig_processor = new CalvaVo.DllImports.IKRigProcessor();
+                        foreach (var frame in keyframe_animations)
+                        {
+                            // Missing filtered keypoints fall back to the frame's own, as for BVH.
+                            var frame_temp = keyframe_keypoints != null && index < keyframe_keypoints.Count ? keyframe_keypoints[index] : new Keyframe();
+                            index += 1;
+
+                            if (frame_temp.keypoints == null)
+                            {
+                                frame_temp.keypoints = new float[236];
+                                Array.Copy(frame.keypoints, frame_temp.keypoints, 92);
+                            }
+
+                            var frame_keypoints = (float[])frame.keypoints.Clone();
+                            frame_keypoints[95] = 1f;
+                            var from_temp = CloneSkeleton(in skeleton_from.skeleton);
+                            ik_rig_processor.FitSkeleton(ref from_temp, frame_keypoints, frame_temp.keypoints);
+                            var to_temp = CloneSkeleton(in skeleton_to.skeleton);
+                            var remapped = ik_rig_processor.Retarget(ref to_temp, skeleton_to.mapping);
+                            if (remapped == null)
+                            {
+                                Logger.Log(MessageType.Error, "GLB export failed to retarget a frame.");
+                                continue;
+                            }
+
+                            var sk = remapped.Value;
+                            gltf_plugin.Key(ref sk, frame.timecode);
+                        }
+
+                        gltf_plugin.Save(path + "\\" + file_name + ".glb");
+                    }
+                }
+            }
+
+            // Audio is exported for every export type. Nothing is written when the take has no
+            // audio.
             ExportAudio(path + "\\" + file_name + ".wav", take);
         }
 
@@ -493,12 +550,14 @@ namespace CalvaVo.Components
 
             Keyframe? currentFrame = null;
 
+            // Take audio (allowSkip false) plays every frame in order from the head, frame 0 first,
+            // and gets null after the last one, which ends the take's sound.
+            if (!allowSkip)
+                return last_keyframe_head >= 0 && last_keyframe_head < frames.Count ? frames[last_keyframe_head++] : null;
+
             //sync recording and playback speed
             if (frames[Math.Clamp(last_keyframe_head, 0, frames.Count - 1)].timecode < currentPlaybackTime)
             {
-                if (!allowSkip)
-                    return frames[Math.Clamp(++last_keyframe_head, 0, frames.Count - 1)];
-
                 //fast-forward
                 for (int i = last_keyframe_head; i < frames.Count; i++)
                 {
@@ -533,9 +592,14 @@ namespace CalvaVo.Components
             return GetNextFrameForPlayback(_keyframeAudio, takeInfo, playbackTimeMs, ref head, allowSkip: false);
         }
 
+        /// <summary>
+        /// Puts the audio head on the last frame that starts before the time (frame 0 when none
+        /// does), so the take audio goes on from there.
+        /// </summary>
         internal void SeekAudio(TakeRecorder.Take takeInfo, double playbackTimeMs, ref int head)
         {
-            GetNextFrameForPlayback(_keyframeAudio, takeInfo, playbackTimeMs, ref head);
+            if (_keyframeAudio.TryGetValue(takeInfo.Slate, out var takes) && takes.TryGetValue(takeInfo.Name, out var frames))
+                head = Math.Max(0, frames.FindLastIndex(frame => frame.timecode < playbackTimeMs));
         }
 
         internal bool HasAudioData(TakeRecorder.Take take)

@@ -83,6 +83,28 @@ public class GltfPlugin : Plugin, IDisposable
         return true;
     }
 
+    public void Initialize(ref Skeleton skeleton, string config)
+    {
+        if (pluginInstance == IntPtr.Zero)
+        {
+            Logger.Log(MessageType.Error, "GltfExporter instance is not created.");
+            return;
+        }
+
+        InitializeFbx(pluginInstance, ref skeleton, config);
+    }
+
+    public void Save(string file)
+    {
+        if (pluginInstance == IntPtr.Zero)
+        {
+            Logger.Log(MessageType.Error, "GltfExporter instance is not created.");
+            return;
+        }
+
+        SaveFbx(pluginInstance, file);
+    }
+
     ~GltfPlugin()
     {
     }

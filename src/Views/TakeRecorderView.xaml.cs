@@ -356,11 +356,53 @@ public partial class TakeRecorderView : UserControl, IComponentConnector, IStyle
     }
     private void OnExportAsGlb(object sender)
     {
-        // The GLB menu item passes itself as the parameter, so the take is read from the item's
-        // DataContext or from its parent menu's.
+        // The GLB menu item passes itself as the parameter; its menu's DataContext is this view,
+        // so the take is read from the row's icon the menu was opened on.
         var item = sender as MenuItem;
-        TakeRecorder.Take? take = (item?.DataContext ?? (item?.Parent as ContextMenu)?.DataContext) as TakeRecorder.Take?;
-        Mediator.Instance.Notify("ToggleTracking", false);
+        if (((item?.Parent as ContextMenu)?.PlacementTarget as FrameworkElement)?.DataContext is TakeRecorder.Take take)
+        {
+            var dialog = new OpenFolderDialog
+            {
+                AddToRecent = true,
+                Title = "Export Location"
+            };
+
+            if (dialog.ShowDialog() == true)
+            {
+                var path = dialog.FolderName;
+                var fileNames = takeRecorder?.GetExportFileNames(take);
+                if (fileNames != null)
+                {
+                    // Same overwrite rule as the other exports: the first Yes stops the check, a No
+                    // aborts.
+                    foreach (var str in fileNames)
+                    {
+                        if (File.Exists(dialog.FolderName + "/" + str + ".glb"))
+                        {
+                            var messageBox = new NeoMessageBox(Properties.Resources.overwrite_file + " " + str, "File Exists",
+                                MessageBoxButton.YesNo, MessageBoxImage.Exclamation)
+                            {
+                                Owner = Window.GetWindow(this)
+                            };
+
+                            messageBox.ShowDialog();
+                            if (messageBox.Result == MessageBoxResult.Yes)
+                            {
+                                break;
+                            }
+                            else
+                            {
+                                return;
+                            }
+                        }
+                    }
+                }
+
+                Mediator.Instance.Notify("ToggleTracking", false);
+
+                takeRecorder?.Export(take, path, Recorder.ExportType.GLTF, new object());
+            }
+        }
     }
 
     private void OnDock(object sender, MouseButtonEventArgs e)
