@@ -28,7 +28,7 @@ typedef struct
     float *poses;  /* frames * count * POSE_FLOATS */
 } Track;
 
-static void quat_normalize(float q[4])
+static inline void quat_normalize(float q[4])
 {
     double n = sqrt((double)q[0] * q[0] + (double)q[1] * q[1] + (double)q[2] * q[2] + (double)q[3] * q[3]);
     if (n < 1e-12)
@@ -41,7 +41,7 @@ static void quat_normalize(float q[4])
         q[i] = (float)(q[i] / n);
 }
 
-static void track_reset(Track *t, const Skeleton *skeleton)
+static inline void track_reset(Track *t, const Skeleton *skeleton)
 {
     int index_of[MAX_BONES];
     free(t->times);
@@ -75,7 +75,7 @@ static void track_reset(Track *t, const Skeleton *skeleton)
 }
 
 /* Stores the pose of every listed slot of the keyed skeleton at the given time. */
-static void track_key(Track *t, const Skeleton *skeleton, double time_ms)
+static inline void track_key(Track *t, const Skeleton *skeleton, double time_ms)
 {
     if (t->count == 0)
         return;
@@ -104,12 +104,12 @@ static void track_key(Track *t, const Skeleton *skeleton, double time_ms)
     t->times[t->frames++] = time_ms;
 }
 
-static float *track_pose(const Track *t, int frame, int bone)
+static inline float *track_pose(const Track *t, int frame, int bone)
 {
     return t->poses + ((size_t)frame * t->count + bone) * POSE_FLOATS;
 }
 
-static void track_free(Track *t)
+static inline void track_free(Track *t)
 {
     free(t->times);
     free(t->poses);
@@ -119,7 +119,7 @@ static void track_free(Track *t)
 }
 
 /* The rotation matrix (column vectors) of a unit quaternion x y z w. */
-static void quat_to_matrix(const float q[4], double m[3][3])
+static inline void quat_to_matrix(const float q[4], double m[3][3])
 {
     double x = q[0], y = q[1], z = q[2], w = q[3];
     m[0][0] = 1 - 2 * (y * y + z * z); m[0][1] = 2 * (x * y - z * w);     m[0][2] = 2 * (x * z + y * w);
@@ -127,24 +127,19 @@ static void quat_to_matrix(const float q[4], double m[3][3])
     m[2][0] = 2 * (x * z - y * w);     m[2][1] = 2 * (y * z + x * w);     m[2][2] = 1 - 2 * (x * x + y * y);
 }
 
-static double clamp1(double v)
-{
-    return v > 1 ? 1 : (v < -1 ? -1 : v);
-}
-
 /* Degrees from radians, with rounding noise around zero written as 0. */
-static double degrees(double radians)
+static inline double degrees(double radians)
 {
     double d = radians * 180 / PI_D;
     return fabs(d) < 1e-6 ? 0.0 : d;
 }
 
 /* Euler angles in degrees with R = Rz * Ry * Rx (x applied first): FBX's default order. */
-static void quat_to_euler_xyz(const float q[4], double out[3])
+static inline void quat_to_euler_xyz(const float q[4], double out[3])
 {
     double m[3][3];
     quat_to_matrix(q, m);
-    double y = asin(-clamp1(m[2][0]));
+    double y = atan2(-m[2][0], hypot(m[0][0], m[1][0]));
     double x, z;
     if (fabs(m[2][0]) < 0.9999999)
     {
@@ -163,11 +158,11 @@ static void quat_to_euler_xyz(const float q[4], double out[3])
 
 /* Euler angles in degrees (x, y, z) with R = Rz * Rx * Ry: the BVH channel order
    Zrotation Xrotation Yrotation. */
-static void quat_to_euler_zxy(const float q[4], double out[3])
+static inline void quat_to_euler_zxy(const float q[4], double out[3])
 {
     double m[3][3];
     quat_to_matrix(q, m);
-    double x = asin(clamp1(m[2][1]));
+    double x = atan2(m[2][1], hypot(m[0][1], m[1][1]));
     double y, z;
     if (fabs(m[2][1]) < 0.9999999)
     {
@@ -185,7 +180,7 @@ static void quat_to_euler_zxy(const float q[4], double out[3])
 }
 
 /* Moves each angle by whole turns to the one nearest the previous frame's, so curves don't jump. */
-static void unwrap_degrees(double angles[3], const double previous[3])
+static inline void unwrap_degrees(double angles[3], const double previous[3])
 {
     for (int i = 0; i < 3; i++)
     {
@@ -196,7 +191,7 @@ static void unwrap_degrees(double angles[3], const double previous[3])
     }
 }
 
-static void quat_slerp(const float a[4], const float b[4], double t, float out[4])
+static inline void quat_slerp(const float a[4], const float b[4], double t, float out[4])
 {
     double dot = (double)a[0] * b[0] + (double)a[1] * b[1] + (double)a[2] * b[2] + (double)a[3] * b[3];
     double sign = dot < 0 ? -1 : 1;
@@ -214,7 +209,7 @@ static void quat_slerp(const float a[4], const float b[4], double t, float out[4
 }
 
 /* The value after "key": in a flat JSON object, or NULL. */
-static const char *json_value(const char *json, const char *key)
+static inline const char *json_value(const char *json, const char *key)
 {
     if (!json)
         return NULL;
@@ -238,7 +233,7 @@ static const char *json_value(const char *json, const char *key)
 }
 
 /* A number, or a string holding one; the fallback when the key is missing or null. */
-static double json_number(const char *json, const char *key, double fallback)
+static inline double json_number(const char *json, const char *key, double fallback)
 {
     const char *v = json_value(json, key);
     if (!v)
@@ -251,7 +246,7 @@ static double json_number(const char *json, const char *key, double fallback)
 }
 
 /* A string value copied into out (escapes kept as their character); fallback when missing. */
-static void json_string(const char *json, const char *key, const char *fallback, char *out, size_t size)
+static inline void json_string(const char *json, const char *key, const char *fallback, char *out, size_t size)
 {
     const char *v = json_value(json, key);
     size_t n = 0;
