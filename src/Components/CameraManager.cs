@@ -331,6 +331,8 @@ namespace CalvaVo.Components
         }
 
         private DispatcherTimer _positionTimer;
+        /// <summary>The loop rate Play started with; a step moves one frame at it.</summary>
+        private double _playbackFps = 60.0;
         private double _playbackDurationSeconds;
         private double _playbackPositionSeconds;
         private bool _isRecording;
@@ -384,6 +386,10 @@ namespace CalvaVo.Components
         public ICommand PlayCommand  { get; private set; }
         public ICommand PauseCommand { get; private set; }
         public ICommand StopCommand  { get; private set; }
+        public ICommand TogglePlayPauseCommand { get; private set; }
+        public ICommand PlayFromStartCommand   { get; private set; }
+        public ICommand StepBackCommand        { get; private set; }
+        public ICommand StepForwardCommand     { get; private set; }
 
         // ── Command init ──────────────────────────────────────────────
 
@@ -392,6 +398,10 @@ namespace CalvaVo.Components
             PlayCommand  = new RelayCommand<object>(_ => Play(),  _ => CanPlay);
             PauseCommand = new RelayCommand<object>(_ => Pause(), _ => CanPause);
             StopCommand  = new RelayCommand<object>(_ => Stop(),  _ => CanStop);
+            TogglePlayPauseCommand = new RelayCommand<object>(_ => { if (CanPause) Pause(); else Play(); });
+            PlayFromStartCommand   = new RelayCommand<object>(_ => { SeekTo(0); Play(); });
+            StepBackCommand        = new RelayCommand<object>(_ => SeekTo(PlaybackPositionSeconds - 1.0 / _playbackFps), _ => CanStop);
+            StepForwardCommand     = new RelayCommand<object>(_ => SeekTo(PlaybackPositionSeconds + 1.0 / _playbackFps), _ => CanStop);
         }
 
         // ── Transport ─────────────────────────────────────────────────
@@ -471,6 +481,7 @@ namespace CalvaVo.Components
             // The first opened file sets the loop rate for every track. A rate of zero or less
             // means the file reported none, so 60 fps is used instead.
             if (playbackFps <= 0) playbackFps = 60.0;
+            _playbackFps = playbackFps;
 
             // ── Map native playback cameras to VideoCamera components ─
             var videoCameras = Project.Instance?.GetComponents<VideoCamera>().ToList()

@@ -66,6 +66,12 @@ namespace CalvaVo.Views
         private void RemoveTrack_Click(object sender, MouseButtonEventArgs e)
             => _manager?.RemoveTrackCommand.Execute(GetTrack(sender));
 
+        private void MoveTrackUp_Click(object sender, MouseButtonEventArgs e)
+            => _manager?.MoveTrackUpCommand.Execute(GetTrack(sender));
+
+        private void MoveTrackDown_Click(object sender, MouseButtonEventArgs e)
+            => _manager?.MoveTrackDownCommand.Execute(GetTrack(sender));
+
         private void LoadFile_Click(object sender, MouseButtonEventArgs e)
             => _manager?.LoadFileCommand.Execute(GetTrack(sender));
 
@@ -183,8 +189,8 @@ namespace CalvaVo.Views
         }
 
         /// <summary>
-        /// Playback also moves the value through the CurrentFrame binding; only changes made while
-        /// dragging are sent as seeks.
+        /// Playback also moves the value through the PlaybackPositionSeconds binding; only changes
+        /// made while dragging are sent as seeks.
         /// </summary>
         private void PlaybackSlider_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
         {
