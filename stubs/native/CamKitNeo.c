@@ -571,13 +571,13 @@ static int DeviceThread(void *arg)
         dev->frame++;
         int fps = dev->fps, width = dev->width, height = dev->height;
 
-        /* The first running device clocks the frames-arrived rounds unless a loop plays. */
+        /* The first running device clocks the frames-arrived rounds while no playback loop runs. */
         void *running[DEVICE_COUNT];
         int runningCount = 0;
         for (int i = 0; i < DEVICE_COUNT; i++)
             if (devices[i].listenerCount > 0)
                 running[runningCount++] = &devices[i];
-        FramesArrivedCallback round = running[0] == dev && !(activeLoop && !activeLoop->paused) ? framesArrived : NULL;
+        FramesArrivedCallback round = running[0] == dev && !activeLoop ? framesArrived : NULL;
         mtx_unlock(&lock);
 
         mtx_lock(&ioLock);
@@ -865,7 +865,8 @@ EXPORT void RemovePlaybackCameraCallback(void *camera, FrameArrivedCallback call
 
 /* Each round moves every file camera to the loop's position, calls its callbacks and then the
    frames-arrived callback with the loop's cameras; the position then advances one tick and stops
-   at the end of the longest file. A paused loop only delivers the frames a seek asks for. */
+   at the end of the longest file. A paused loop only delivers the round a seek asks for. While a
+   loop runs, its rounds are the frames-arrived rounds. */
 static int LoopThread(void *arg)
 {
     Loop *loop = arg;
@@ -905,7 +906,7 @@ static int LoopThread(void *arg)
                 listeners[count++] = pb->listeners[j];
             }
         }
-        FramesArrivedCallback round = !paused && delivered ? framesArrived : NULL;
+        FramesArrivedCallback round = delivered ? framesArrived : NULL;
         if (!paused)
             position = position + 1.0 / loop->fps < duration ? position + 1.0 / loop->fps : duration;
         mtx_unlock(&lock);
