@@ -311,8 +311,9 @@ namespace CalvaVo.Components
                 throw new ArgumentException("Matrix must have 16 elements (4x4).");
             }
 
-            // The source array is transposed into the matrix, so matrix[12], matrix[13] and
-            // matrix[14] become M41, M42 and M43, the translation row read by DecomposeTransform.
+            // The source array is row-major and is transposed into the matrix, so matrix[3],
+            // matrix[7] and matrix[11] become M41, M42 and M43, the translation row read by
+            // DecomposeTransform.
             return new Matrix4x4(
                 (float)matrix[0], (float)matrix[4], (float)matrix[8], (float)matrix[12],
                 (float)matrix[1], (float)matrix[5], (float)matrix[9], (float)matrix[13],
