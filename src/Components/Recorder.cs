@@ -319,57 +319,8 @@ namespace CalvaVo.Components
 
                     bvh_plugin.Initialize(ref skeleton_to.skeleton, json);
 
-                    var actor = Owner.GetComponent<Actor>();
-                    List<Keyframe>? keyframe_animations = null;
-                    List<Keyframe>? keyframe_keypoints = null;
-
-                    if (_keyframeAnimations.ContainsKey(take.Slate) && _keyframeAnimations[take.Slate].ContainsKey(take.Name))
-                    {
-                        keyframe_animations = _keyframeAnimations[take.Slate][take.Name];
-                    }
-
-                    if (_inMemoryKeyframeKeypoints.ContainsKey(take.Slate) && _inMemoryKeyframeKeypoints[take.Slate].ContainsKey(take.Name))
-                    {
-                        keyframe_keypoints = _inMemoryKeyframeKeypoints[take.Slate][take.Name];
-                    }
-
-                    if (keyframe_animations != null)
-                    {
-                        var index = 0;
-                        var count = keyframe_animations.Count;
-
-                        using var rust_ik_rig_processor = new CalvaVo.DllImports.IKRigProcessor();
-                        foreach (var frame in keyframe_animations)
-                        {
-                            var frame_temp = keyframe_keypoints != null && index < keyframe_keypoints.Count ? keyframe_keypoints[index] : new Keyframe();
-                            index += 1;
-
-                            float progress = count > 0 ? (float)index / count : 0.0f;
-
-                            if (frame_temp.keypoints == null)
-                            {
-                                frame_temp.keypoints = new float[236];
-                                Array.Copy(frame.keypoints, frame_temp.keypoints, 92);
-                            }
-
-                            var frame_keypoints = (float[])frame.keypoints.Clone();
-                            frame_keypoints[95] = 1f;
-                            var from_temp = CloneSkeleton(in skeleton_from.skeleton);
-                            rust_ik_rig_processor.FitSkeleton(ref from_temp, frame_keypoints, frame_temp.keypoints);
-                            var to_temp = CloneSkeleton(in skeleton_to.skeleton);
-                            var remapped = rust_ik_rig_processor.Retarget(ref to_temp, skeleton_to.mapping);
-                            if (remapped == null)
-                            {
-                                Logger.Log(MessageType.Error, "BVH export failed to retarget a frame.");
-                                continue;
-                            }
-
-                            var sk = remapped.Value;
-                            bvh_plugin.Key(ref sk, frame.timecode);
-                        }
-
+                    if (KeyRetargetedFrames(take, skeleton_from, skeleton_to, "BVH", bvh_plugin.Key))
                         bvh_plugin.Save(path + "\\" + file_name + ".bvh");
-                    }
                 }
             }
             else if (type == ExportType.GLTF)
@@ -384,55 +335,76 @@ namespace CalvaVo.Components
                     var init_payload = new Dictionary<string, object?> { ["mapping"] = skeleton_to.mapping, ["actor"] = Owner.GetComponent<Actor>()?.Name };
                     gltf_plugin.Initialize(ref skeleton_to.skeleton, Newtonsoft.Json.JsonConvert.SerializeObject(init_payload));
 
-                    List<Keyframe>? keyframe_animations = null;
-                    List<Keyframe>? keyframe_keypoints = null;
-
-                    if (_keyframeAnimations.ContainsKey(take.Slate) && _keyframeAnimations[take.Slate].ContainsKey(take.Name))
-                        keyframe_animations = _keyframeAnimations[take.Slate][take.Name];
-
-                    if (_inMemoryKeyframeKeypoints.ContainsKey(take.Slate) && _inMemoryKeyframeKeypoints[take.Slate].ContainsKey(take.Name))
-                        keyframe_keypoints = _inMemoryKeyframeKeypoints[take.Slate][take.Name];
-
-                    if (keyframe_animations != null)
-                    {
-                        var index = 0;
-                        using var ik_rig_processor = new CalvaVo.DllImports.IKRigProcessor();
-                        foreach (var frame in keyframe_animations)
-                        {
-                            // Missing filtered keypoints fall back to the frame's own, as for BVH.
-                            var frame_temp = keyframe_keypoints != null && index < keyframe_keypoints.Count ? keyframe_keypoints[index] : new Keyframe();
-                            index += 1;
-
-                            if (frame_temp.keypoints == null)
-                            {
-                                frame_temp.keypoints = new float[236];
-                                Array.Copy(frame.keypoints, frame_temp.keypoints, 92);
-                            }
-
-                            var frame_keypoints = (float[])frame.keypoints.Clone();
-                            frame_keypoints[95] = 1f;
-                            var from_temp = CloneSkeleton(in skeleton_from.skeleton);
-                            ik_rig_processor.FitSkeleton(ref from_temp, frame_keypoints, frame_temp.keypoints);
-                            var to_temp = CloneSkeleton(in skeleton_to.skeleton);
-                            var remapped = ik_rig_processor.Retarget(ref to_temp, skeleton_to.mapping);
-                            if (remapped == null)
-                            {
-                                Logger.Log(MessageType.Error, "GLB export failed to retarget a frame.");
-                                continue;
-                            }
-
-                            var sk = remapped.Value;
-                            gltf_plugin.Key(ref sk, frame.timecode);
-                        }
-
+                    if (KeyRetargetedFrames(take, skeleton_from, skeleton_to, "GLB", gltf_plugin.Key))
                         gltf_plugin.Save(path + "\\" + file_name + ".glb");
-                    }
                 }
             }
 
             // Audio is exported for every export type. Nothing is written when the take has no
             // audio.
             ExportAudio(path + "\\" + file_name + ".wav", take);
+        }
+
+        private delegate void KeySkeleton(ref Skeleton skeleton, double timecode);
+
+        /// <summary>
+        /// Fits every animation frame of the take on skeleton_from, retargets it onto skeleton_to
+        /// and keys the result; false when the take has no animation.
+        /// </summary>
+        private bool KeyRetargetedFrames(TakeRecorder.Take take, SkeletonInfo skeleton_from, SkeletonInfo skeleton_to, string format, KeySkeleton key)
+        {
+            List<Keyframe>? keyframe_animations = null;
+            List<Keyframe>? keyframe_keypoints = null;
+
+            if (_keyframeAnimations.ContainsKey(take.Slate) && _keyframeAnimations[take.Slate].ContainsKey(take.Name))
+            {
+                keyframe_animations = _keyframeAnimations[take.Slate][take.Name];
+            }
+
+            if (_inMemoryKeyframeKeypoints.ContainsKey(take.Slate) && _inMemoryKeyframeKeypoints[take.Slate].ContainsKey(take.Name))
+            {
+                keyframe_keypoints = _inMemoryKeyframeKeypoints[take.Slate][take.Name];
+            }
+
+            if (keyframe_animations != null)
+            {
+                var index = 0;
+                var count = keyframe_animations.Count;
+
+                using var rust_ik_rig_processor = new CalvaVo.DllImports.IKRigProcessor();
+                foreach (var frame in keyframe_animations)
+                {
+                    var frame_temp = keyframe_keypoints != null && index < keyframe_keypoints.Count ? keyframe_keypoints[index] : new Keyframe();
+                    index += 1;
+
+                    float progress = count > 0 ? (float)index / count : 0.0f;
+
+                    if (frame_temp.keypoints == null)
+                    {
+                        frame_temp.keypoints = new float[236];
+                        Array.Copy(frame.keypoints, frame_temp.keypoints, 92);
+                    }
+
+                    var frame_keypoints = (float[])frame.keypoints.Clone();
+                    frame_keypoints[95] = 1f;
+                    var from_temp = CloneSkeleton(in skeleton_from.skeleton);
+                    rust_ik_rig_processor.FitSkeleton(ref from_temp, frame_keypoints, frame_temp.keypoints);
+                    var to_temp = CloneSkeleton(in skeleton_to.skeleton);
+                    var remapped = rust_ik_rig_processor.Retarget(ref to_temp, skeleton_to.mapping);
+                    if (remapped == null)
+                    {
+                        Logger.Log(MessageType.Error, $"{format} export failed to retarget a frame.");
+                        continue;
+                    }
+
+                    var sk = remapped.Value;
+                    key(ref sk, frame.timecode);
+                }
+
+                return true;
+            }
+
+            return false;
         }
 
         public void ExportAudio(string path, TakeRecorder.Take take)

@@ -305,7 +305,7 @@ public partial class TakeRecorderView : UserControl, IComponentConnector, IStyle
             }
         }
     }
-    private void OnExportAsBvh(object sender)
+    private void OnExportAsBvh(object sender, string extension = ".bvh", Recorder.ExportType type = Recorder.ExportType.BVH)
     {
         if (sender is TakeRecorder.Take take)
         {
@@ -325,7 +325,7 @@ public partial class TakeRecorderView : UserControl, IComponentConnector, IStyle
                     // aborts.
                     foreach (var str in fileNames)
                     {
-                        if (File.Exists(dialog.FolderName + "/" + str + ".bvh"))
+                        if (File.Exists(dialog.FolderName + "/" + str + extension))
                         {
                             var messageBox = new NeoMessageBox(Properties.Resources.overwrite_file + " " + str, "File Exists",
                                 MessageBoxButton.YesNo, MessageBoxImage.Exclamation)
@@ -346,63 +346,21 @@ public partial class TakeRecorderView : UserControl, IComponentConnector, IStyle
                     }
                 }
 
-                // BVH has no settings dialog, so an empty object takes the place of the settings
-                // argument.
+                // BVH and GLB have no settings dialog, so an empty object takes the place of the
+                // settings argument.
                 Mediator.Instance.Notify("ToggleTracking", false);
 
-                takeRecorder?.Export(take, path, Recorder.ExportType.BVH, new object());
+                takeRecorder?.Export(take, path, type, new object());
             }
         }
     }
     private void OnExportAsGlb(object sender)
     {
         // The GLB menu item passes itself as the parameter; its menu's DataContext is this view,
-        // so the take is read from the row's icon the menu was opened on.
+        // so the take is read from the row's icon the menu was opened on. GLB has no settings
+        // either: it takes BVH's folder dialog and overwrite check.
         var item = sender as MenuItem;
-        if (((item?.Parent as ContextMenu)?.PlacementTarget as FrameworkElement)?.DataContext is TakeRecorder.Take take)
-        {
-            var dialog = new OpenFolderDialog
-            {
-                AddToRecent = true,
-                Title = "Export Location"
-            };
-
-            if (dialog.ShowDialog() == true)
-            {
-                var path = dialog.FolderName;
-                var fileNames = takeRecorder?.GetExportFileNames(take);
-                if (fileNames != null)
-                {
-                    // Same overwrite rule as the other exports: the first Yes stops the check, a No
-                    // aborts.
-                    foreach (var str in fileNames)
-                    {
-                        if (File.Exists(dialog.FolderName + "/" + str + ".glb"))
-                        {
-                            var messageBox = new NeoMessageBox(Properties.Resources.overwrite_file + " " + str, "File Exists",
-                                MessageBoxButton.YesNo, MessageBoxImage.Exclamation)
-                            {
-                                Owner = Window.GetWindow(this)
-                            };
-
-                            messageBox.ShowDialog();
-                            if (messageBox.Result == MessageBoxResult.Yes)
-                            {
-                                break;
-                            }
-                            else
-                            {
-                                return;
-                            }
-                        }
-                    }
-                }
-
-                Mediator.Instance.Notify("ToggleTracking", false);
-
-                takeRecorder?.Export(take, path, Recorder.ExportType.GLTF, new object());
-            }
-        }
+        OnExportAsBvh(((item?.Parent as ContextMenu)?.PlacementTarget as FrameworkElement)?.DataContext, ".glb", Recorder.ExportType.GLTF);
     }
 
     private void OnDock(object sender, MouseButtonEventArgs e)
