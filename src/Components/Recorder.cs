@@ -330,12 +330,11 @@ namespace CalvaVo.Components
                 if (gltf_plugin != null)
                 {
                     // GLB has no settings window: the take is written on the actor's own NeoBot rig.
-                    var skeleton_from = ParseSkeletonData("NeoBot.json");
-                    var skeleton_to = ParseSkeletonData("NeoBot.json");
-                    var init_payload = new Dictionary<string, object?> { ["mapping"] = skeleton_to.mapping, ["actor"] = Owner.GetComponent<Actor>()?.Name };
-                    gltf_plugin.Initialize(ref skeleton_to.skeleton, Newtonsoft.Json.JsonConvert.SerializeObject(init_payload));
+                    var skeleton = ParseSkeletonData("NeoBot.json");
+                    var init_payload = new Dictionary<string, object?> { ["mapping"] = skeleton.mapping, ["actor"] = Owner.GetComponent<Actor>()?.Name };
+                    gltf_plugin.Initialize(ref skeleton.skeleton, Newtonsoft.Json.JsonConvert.SerializeObject(init_payload));
 
-                    if (KeyRetargetedFrames(take, skeleton_from, skeleton_to, "GLB", gltf_plugin.Key))
+                    if (KeyRetargetedFrames(take, skeleton, skeleton, "GLB", gltf_plugin.Key))
                         gltf_plugin.Save(path + "\\" + file_name + ".glb");
                 }
             }
