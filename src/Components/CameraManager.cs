@@ -534,6 +534,8 @@ namespace CalvaVo.Components
             if (!_isPlaying || _isPaused) return;
             _positionTimer?.Stop();
             CamKitNeoImport.PausePlaybackLoop();
+            // Steps go from the frame on screen, not the timer's last reading.
+            SeekTo(CamKitNeoImport.GetPlaybackPosition());
             IsPaused = true;
         }
 

@@ -540,6 +540,13 @@ namespace CalvaVo.Components
                         break;
                     }
                 }
+
+                // Past the last frame's timecode: hold the last frame.
+                if (currentFrame == null)
+                {
+                    last_keyframe_head = frames.Count - 1;
+                    currentFrame = frames[last_keyframe_head];
+                }
             }
             else
             {

@@ -153,9 +153,8 @@ namespace CalvaVo.Components
                     // the matrix so TransformM always matches the edited axis.
                     _position = new Vector3((float)value, _position.Y, _position.Z);
                     OnPropertyChanged(nameof(PosX));
-                    // Recomposing runs through TransformM, which decomposes again and can nudge
-                    // the other components by float rounding.
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    // Recomposes the field only, so no decomposition nudges the other components.
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -172,7 +171,7 @@ namespace CalvaVo.Components
                 {
                     _position = new Vector3(_position.X, (float)value, _position.Z);
                     OnPropertyChanged(nameof(PosY));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -189,7 +188,7 @@ namespace CalvaVo.Components
                 {
                     _position = new Vector3(_position.X, _position.Y, (float)value);
                     OnPropertyChanged(nameof(PosZ));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -206,10 +205,10 @@ namespace CalvaVo.Components
                 {
                     _rotation = new Vector3((float)value, _rotation.Y, _rotation.Z);
                     // The quaternion is rebuilt from all three Euler angles, and only after that
-                    // is the matrix recomposed, since ComposeTransform reads Quat.
+                    // is the matrix recomposed, since ComposeTransform reads the quaternion.
                     _quaternion = ToQuaternion(_rotation);
                     OnPropertyChanged(nameof(RotX));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -227,7 +226,7 @@ namespace CalvaVo.Components
                     _rotation = new Vector3(_rotation.X, (float)value, _rotation.Z);
                     _quaternion = ToQuaternion(_rotation);
                     OnPropertyChanged(nameof(RotY));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -245,7 +244,7 @@ namespace CalvaVo.Components
                     _rotation = new Vector3(_rotation.X, _rotation.Y, (float)value);
                     _quaternion = ToQuaternion(_rotation);
                     OnPropertyChanged(nameof(RotZ));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -262,7 +261,7 @@ namespace CalvaVo.Components
                 {
                     _scale = new Vector3((float)value, _scale.Y, _scale.Z);
                     OnPropertyChanged(nameof(ScaleX));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -279,7 +278,7 @@ namespace CalvaVo.Components
                 {
                     _scale = new Vector3(_scale.X, (float)value, _scale.Z);
                     OnPropertyChanged(nameof(ScaleY));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }
@@ -296,7 +295,7 @@ namespace CalvaVo.Components
                 {
                     _scale = new Vector3(_scale.X, _scale.Y, (float)value);
                     OnPropertyChanged(nameof(ScaleZ));
-                    TransformM = ComposeTransform(Position, Quat, Scale);
+                    _transform = ComposeTransform(_position, _quaternion, _scale);
                 }
             }
         }

@@ -864,8 +864,8 @@ EXPORT void RemovePlaybackCameraCallback(void *camera, FrameArrivedCallback call
 /* ---- The playback loop ---- */
 
 /* Each round moves every file camera to the loop's position, calls its callbacks and then the
-   frames-arrived callback with the loop's cameras; the position then advances one tick and stops
-   at the end of the longest file. A paused loop only delivers the round a seek asks for. While a
+   frames-arrived callback with the loop's cameras; after the tick the position advances one frame
+   and stops at the end of the longest file. A paused loop only delivers the round a seek asks for. While a
    loop runs, its rounds are the frames-arrived rounds. */
 static int LoopThread(void *arg)
 {
@@ -907,8 +907,6 @@ static int LoopThread(void *arg)
             }
         }
         FramesArrivedCallback round = delivered ? framesArrived : NULL;
-        if (!paused)
-            position = position + 1.0 / loop->fps < duration ? position + 1.0 / loop->fps : duration;
         mtx_unlock(&lock);
 
         for (int i = 0; i < count; i++)
@@ -926,6 +924,10 @@ static int LoopThread(void *arg)
         if (!paused)
             WaitTick(&next, 1.0 / loop->fps);
         mtx_lock(&lock);
+        /* The position stays at the delivered frame until its tick ends, unless a pause or seek
+           came in meanwhile. */
+        if (!loop->paused && !loop->refresh)
+            position = position + 1.0 / loop->fps < duration ? position + 1.0 / loop->fps : duration;
     }
     if (activeLoop == loop)
         activeLoop = NULL;

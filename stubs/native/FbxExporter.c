@@ -5,7 +5,7 @@
    "mapping" entries were already applied by the caller's retarget. KeyFbx keeps each pose,
    KeyFbxBlendShapes each weight set, with times in milliseconds. SaveFbx writes an ASCII FBX 7.x
    scene: one LimbNode model per bone with its rest pose, one animation stack and layer with Euler
-   rotation curves per bone and translation curves on the roots, and the blend-shape weights as
+   translation and rotation curves per bone, and the blend-shape weights as
    animated user properties of a "BlendShapes" null. */
 #include <time.h>
 #include "export_common.h"
@@ -153,14 +153,11 @@ EXPORT void SaveFbx(void *exporter, const char *filepath)
         return;
 
     int n = t->count, frames = t->frames;
-    int roots = 0;
-    for (int i = 0; i < n; i++)
-        roots += t->parent[i] < 0;
     int animated = frames > 0;
     int shapes = e->bs_frames > 0 ? e->shapes : 0;
-    int curve_nodes = animated ? n + roots : 0;
+    int curve_nodes = animated ? 2 * n : 0;
     curve_nodes += shapes;
-    int curves = (animated ? (n + roots) * 3 : 0) + shapes;
+    int curves = (animated ? 6 * n : 0) + shapes;
 
     double start = 0, stop = 0;
     if (frames > 0)
@@ -266,11 +263,8 @@ EXPORT void SaveFbx(void *exporter, const char *filepath)
             c[0] = p[0]; c[1] = p[1]; c[2] = p[2];
             c[3] = (float)euler[0]; c[4] = (float)euler[1]; c[5] = (float)euler[2];
         }
-        if (t->parent[i] < 0)
-        {
-            write_curve_node3(f, next_id, next_id + 1, "T", frames, t->times, channels, 6);
-            next_id += 4;
-        }
+        write_curve_node3(f, next_id, next_id + 1, "T", frames, t->times, channels, 6);
+        next_id += 4;
         write_curve_node3(f, next_id, next_id + 1, "R", frames, t->times, channels + 3, 6);
         next_id += 4;
     }
@@ -296,7 +290,7 @@ EXPORT void SaveFbx(void *exporter, const char *filepath)
     next_id = anim_id;
     for (int i = 0; i < n && channels; i++)
     {
-        for (int pass = t->parent[i] < 0 ? 0 : 1; pass < 2; pass++)
+        for (int pass = 0; pass < 2; pass++)
         {
             fprintf(f, "\tC: \"OO\",%lld,%lld\n", next_id, layer_id);
             fprintf(f, "\tC: \"OP\",%lld,%lld, \"%s\"\n", next_id, model_id + i, pass == 0 ? "Lcl Translation" : "Lcl Rotation");

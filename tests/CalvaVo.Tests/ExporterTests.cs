@@ -77,6 +77,7 @@ public class ExporterTests : IDisposable
         for (int k = 0; k < 3; k++)
         {
             var pose = Pose(k);
+            pose.bones[1].x = k * 0.1f; // a moving bone under a parent, as pelvis under root
             plugin.Key(ref pose, k * 20.0);
             plugin.Key(new[] { k * 0.5f, 1f }, k * 20.0);
         }
@@ -90,12 +91,13 @@ public class ExporterTests : IDisposable
         foreach (var bone in new[] { "Hips", "Spine", "LeftUpLeg", "Head" })
             Assert.Contains($"\"Model::{bone}\", \"LimbNode\"", text);
         Assert.Contains("\"AnimStack::Actor 1\"", text);
-        // Rotation curves on the four bones, translation on the root, one curve per blend shape.
-        Assert.Equal(5 * 3 + 2, CountOf(text, "AnimationCurve: "));
+        // Translation and rotation curves on the four bones, one curve per blend shape.
+        Assert.Equal(8 * 3 + 2, CountOf(text, "AnimationCurve: "));
         var curves = text.Split("KeyValueFloat: *3 {").Skip(1)
             .Select(c => c.Split('\n')[1].Trim()[3..].Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
         Assert.Contains(curves, c => Math.Abs(c[0]) < 1e-4 && Math.Abs(c[1] - 10) < 1e-4 && Math.Abs(c[2] - 20) < 1e-4);
         Assert.Contains(curves, c => c.SequenceEqual(new[] { 0, 0.5, 1 }));
+        Assert.Contains(curves, c => Math.Abs(c[0]) < 1e-6 && Math.Abs(c[1] - 0.1) < 1e-6 && Math.Abs(c[2] - 0.2) < 1e-6);
         Assert.Contains("\"BlendShape_01\", \"Number\", \"\", \"A+U\"", text);
     }
 

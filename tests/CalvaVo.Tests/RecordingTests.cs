@@ -93,4 +93,17 @@ public class RecordingTests
         recorder.SeekAudio(Take, 15, ref head);
         Assert.Equal(10.0, recorder.GetNextAudioFrame(Take, 15, ref head)!.Value.timecode);
     }
+
+    [Fact]
+    public void PlaybackShowsTheFrameBeforeTheClockAndHoldsTheLastPastTheEnd()
+    {
+        var recorder = new Recorder(new SceneEntity());
+        var store = new TakeStore { [Take.Slate] = new() { [Take.Name] = Frames(30, 1000.0 / 30, 1, (i, j) => i) } };
+        int head = 0;
+
+        Assert.Equal(14f, recorder.GetNextFrameForPlayback(store, Take, 480, ref head)!.Value.keypoints[0]);
+        Assert.Equal(29f, recorder.GetNextFrameForPlayback(store, Take, 990, ref head)!.Value.keypoints[0]);
+        Assert.Equal(29, head);
+        Assert.Equal(3f, recorder.GetNextFrameForPlayback(store, Take, 110, ref head)!.Value.keypoints[0]);
+    }
 }

@@ -56,6 +56,17 @@ public class TransformTests
         // The per-axis setters still recompose from the whole values.
         transform.PosX = 5;
         Assert.Equal(new Vector3(5, 2, 3), transform.TransformM.Translation);
+
+        // A typed angle reads back as typed and raises none of the whole-value names that
+        // TransformView takes for an undo or redo restore.
+        transform.Rotation = new Vector3(10, 20, 30);
+        var raised = new List<string>();
+        transform.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        transform.RotY = 50;
+        Assert.Equal(new Vector3(10, 50, 30), transform.Rotation);
+        Assert.DoesNotContain(nameof(Transform.Rotation), raised);
+        Assert.DoesNotContain(nameof(Transform.Scale), raised);
+        Assert.Equal(Transform.ComposeTransform(transform.Position, Transform.ToQuaternion(new Vector3(10, 50, 30)), transform.Scale), transform.TransformM);
     }
 }
 
