@@ -123,7 +123,8 @@ namespace CalvaVo
 
         private void OnConsole(object sender, RoutedEventArgs e)
         {
-            ConsoleWindow.ShowSingleton(new LoggerView());
+            if (!SelectDockedTab<LoggerView>())
+                ConsoleWindow.ShowSingleton(new LoggerView());
         }
 
         private void OnSoundMixer(object sender, RoutedEventArgs e)
@@ -152,11 +153,16 @@ namespace CalvaVo
         /// </summary>
         private static void ShowPanel<TView>() where TView : FrameworkElement, new()
         {
+            if (!SelectDockedTab<TView>())
+                SingletonWindow.ShowSingleton(new TView());
+        }
+
+        private static bool SelectDockedTab<TView>()
+        {
             DockTabViewModel tab = DockTabsManager.Instance.Tabs.FirstOrDefault(t => t.ContentType == typeof(TView));
             if (tab != null)
                 DockTabsManager.Instance.Selected = tab;
-            else
-                SingletonWindow.ShowSingleton(new TView());
+            return tab != null;
         }
 
         private async void OnCheckUpdate(object sender, RoutedEventArgs e)

@@ -101,6 +101,9 @@ namespace CalvaVo.Components
                 }, name: "Delete Virtual Controller " + vm.Name));
             });
 
+            // A loaded project's view has bound to this manager before Activate made the commands.
+            OnPropertyChanged(nameof(AddTrackCommand));
+            OnPropertyChanged(nameof(DeleteTrackCommand));
         }
 
         /// <summary>

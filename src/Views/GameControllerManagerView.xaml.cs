@@ -14,11 +14,16 @@ public partial class GameControllerManagerView : System.Windows.Controls.UserCon
     public GameControllerManagerView()
     {
         InitializeComponent();
-        // Taken once at construction; if the project instance changes later, this view keeps the
-        // old component.
-        DataContext = Project.Instance.GetComponent<GameControllerManager>();
+        Reset();
         Tag = Properties.Resources.game_controller_manager;
+        Project.InstanceChanged += (_, _) => Reset();
     }
+
+    void Reset()
+    {
+        DataContext = Project.Instance.GetComponent<GameControllerManager>();
+    }
+
     private void OnDock(object sender, MouseButtonEventArgs e)
     {
         // Hands this existing instance to the dock manager rather than creating a new view.

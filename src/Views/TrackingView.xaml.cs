@@ -90,6 +90,7 @@ namespace CalvaVo.Views
                 // new one is named Actor_3. If the view is null the count is null and the name is
                 // just "Actor_".
                 Actor actor = new Actor(actorEntity) { Name = "Actor_" + (entities?.Count + 1) };
+                actorEntity.Name = actor.Name;
 
                 Project.Instance.AddPersistentEntityCommand?.Execute(actorEntity);
                 outliner.SelectedItem = actorEntity;
