@@ -865,8 +865,8 @@ EXPORT void RemovePlaybackCameraCallback(void *camera, FrameArrivedCallback call
 
 /* Each round moves every file camera to the loop's position, calls its callbacks and then the
    frames-arrived callback with the loop's cameras; after the tick the position advances one frame
-   and stops at the end of the longest file. A paused loop only delivers the round a seek asks for. While a
-   loop runs, its rounds are the frames-arrived rounds. */
+   and stops at the end of the longest file. A paused loop only delivers the round a seek asks
+   for. While a loop runs, its rounds are the frames-arrived rounds. */
 static int LoopThread(void *arg)
 {
     Loop *loop = arg;
