@@ -86,9 +86,11 @@ namespace CalvaVo.Components
                     pb = value;
                     OnPropertyChanged(nameof(SelectedTrackId));
                     OnPropertyChanged(nameof(SelectedTrack));
-                    // Any change drops the old track's handlers and zeroes all weights before the
-                    // new track is attached.
-                    ResubscribeAudioTrack();
+                    // While active, any change drops the old track's handlers and zeroes all weights
+                    // before the new track is attached; otherwise Activate attaches it, so no audio
+                    // is queued with no sink loop to drain it.
+                    if (IsEnabled)
+                        ResubscribeAudioTrack();
                 }
             }
         }
@@ -314,12 +316,17 @@ namespace CalvaVo.Components
                 return;
 
             IsEnabled = true;
-            // The processor is created off the UI thread, so Activate returns before it exists.
+            // The processor is created off the UI thread, so Activate returns before it exists. One
+            // that it replaces, or that arrives after Deactivate, is disposed.
             Task.Run(() =>
             {
                 LipsyncPlugin plugin = Project.Instance.GetPlugin<LipsyncPlugin>();
                 if (plugin != null)
-                    lipsync = plugin.CreateLipsyncProcessor();
+                {
+                    Interlocked.Exchange(ref lipsync, plugin.CreateLipsyncProcessor())?.Dispose();
+                    if (!IsEnabled)
+                        Interlocked.Exchange(ref lipsync, null)?.Dispose();
+                }
             });
             ActivateController();
             morphSubscription = StartMorphSubscription();
@@ -355,9 +362,8 @@ namespace CalvaVo.Components
             Mediator.Instance.Unregister("ToggleTracking", ToggleTracking);
             UnsubscribeFromSoundMixer();
             UnsubscribeAudioTrack();
-            lipsync?.Dispose();
-            lipsync = null;
             IsEnabled = false;
+            Interlocked.Exchange(ref lipsync, null)?.Dispose();
             // Throws if Deactivate runs before any Activate, because morphSubscription is still
             // null.
             morphSubscription.Dispose();
@@ -430,9 +436,9 @@ namespace CalvaVo.Components
 
         private void StartAudioSinkLoop()
         {
-            // A loop that is still running is reused. After Deactivate it ends once it sees
-            // cancellation, and a later Activate starts a new one.
-            if (_sinkAudioTask is { IsCompleted: false })
+            // A loop that is still running and not cancelled is reused. After Deactivate it ends
+            // once it sees cancellation, and a later Activate starts a new one.
+            if (_sinkAudioTask is { IsCompleted: false } && !_sinkAudioCts.IsCancellationRequested)
                 return;
 
             _sinkAudioCts = new CancellationTokenSource();

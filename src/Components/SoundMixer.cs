@@ -382,13 +382,14 @@ namespace CalvaVo.Components
 				if (args[1] is not int deviceIndex) return;
 
 				var oldSnapshot = CaptureTrackSnapshot(track);
-				// The device index refers to the current MicDeviceIds order. Redo reuses that
-				// index, so it may open a different device if the list has been refreshed since.
+				// The device index refers to the current MicDeviceIds order. Redo finds the device
+				// again by its ID, since the list may have been refreshed since.
+				string deviceId = MicDeviceIds.ElementAtOrDefault(deviceIndex);
 				SetMicSource(track, deviceIndex);
 
 				Project.UndoRedo.Add(new UndoRedoAction(
 					undo: () => { ClearTrackSource(track); RestoreTrackSnapshot(track, oldSnapshot); },
-					redo: () => { SetMicSource(track, deviceIndex); },
+					redo: () => { SetMicSource(track, MicDeviceIds.IndexOf(deviceId)); },
 					name: $"Load mic on {track.Name}"));
 			});
 
@@ -596,8 +597,10 @@ namespace CalvaVo.Components
 			track.MuteChanged -= OnTrackMuteChanged;
 
 			// Microphone teardown is left to the track. This method then resets every
-			// source-related field, whatever the previous source was.
+			// source-related field, whatever the previous source was. A running mix reads the file
+			// reader on the audio thread, so its output is stopped before the reader is disposed.
 			track.StopMic();
+			if (IsPlaying && !_isTakePlayback) lock (_playbackLock) _masterOutput?.Stop();
 			track.FileReader?.Dispose();
 			track.FileReader = null;
 			track.FilePath = null;
@@ -669,6 +672,8 @@ namespace CalvaVo.Components
 					}
 
 					_masterVolumeProvider = new VolumeSampleProvider(_mixer) { Volume = MasterVolume };
+					// A paused output is released before the new one replaces it.
+					if (_masterOutput is not null) { try { _masterOutput.Stop(); } catch { } _masterOutput.Dispose(); }
 					_masterOutput = new WaveOutEvent { DesiredLatency = 150 };
 					_masterOutput.Init(_masterVolumeProvider);
 					_masterOutput.Play();

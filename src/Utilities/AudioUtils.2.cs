@@ -42,13 +42,14 @@ public class Microphone : IDisposable
     /// </summary>
     public static async Task<Microphone?> StartMicrophone(DeviceInformation info, AudioEncodingProperties prop, Action<float[], TimeSpan> callback)
     {
+        AudioGraph graph = null;
         try
         {
             Logger.Log(MessageType.Warning, $"Starting Microphone {info.Id} {prop.SampleRate}");
 
             var res = await AudioGraph.CreateAsync(new AudioGraphSettings(AudioRenderCategory.Media));
 
-            var graph = res.Graph;
+            graph = res.Graph;
 
             var deviceResult = await graph.CreateDeviceInputNodeAsync(MediaCategory.Media, prop, info);
 
@@ -87,6 +88,8 @@ public class Microphone : IDisposable
         catch (Exception ex)
         {
             Logger.Log(MessageType.Error, $"StartMicrophone {info.Id} error ${ex.Message}");
+            // A graph made before the failing step is released with it.
+            graph?.Dispose();
         }
         return null;
     }
@@ -135,13 +138,15 @@ public class AudioFileWriter
 {
     public static async Task Write(string path, AudioEncodingProperties prop, Func<Span<float>, bool> callback)
     {
-        var graphResult = await AudioGraph.CreateAsync(new AudioGraphSettings(AudioRenderCategory.GameChat));
-
-        var graph = graphResult.Graph;
-
+        // The folder and file come first, so a missing folder or a denied file leaves no graph
+        // behind.
         var folderResult = await StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(Path.GetFullPath(path)));
 
         var fileResult = await folderResult.CreateFileAsync(Path.GetFileName(path), CreationCollisionOption.ReplaceExisting);
+
+        var graphResult = await AudioGraph.CreateAsync(new AudioGraphSettings(AudioRenderCategory.GameChat));
+
+        var graph = graphResult.Graph;
 
         var nodeResult = await graph.CreateFileOutputNodeAsync(fileResult);
 
@@ -196,10 +201,11 @@ public class AudioFileReader : IDisposable
     /// </summary>
     public static async Task<AudioFileReader> Create(string path, AudioEncodingProperties prop, Action<float[], TimeSpan> callback, bool play = false)
     {
+        // The file comes first, so a missing or unreadable one leaves no graph behind.
+        var fileResult = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
+
         var graphResult = await AudioGraph.CreateAsync(new AudioGraphSettings(AudioRenderCategory.GameChat));
         var graph = graphResult.Graph;
-        
-        var fileResult = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
 
         var nodeResult = await graph.CreateFileInputNodeAsync(fileResult);
         var fileInput = nodeResult.FileInputNode;

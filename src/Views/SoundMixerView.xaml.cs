@@ -22,10 +22,14 @@ public partial class SoundMixerView : System.Windows.Controls.UserControl
     {
         InitializeComponent();
         Tag = Properties.Resources.sound_mixer;
-        // The view follows project swaps by rebinding to the new project's mixer.
+        // The view follows project swaps by rebinding to the new project's mixer while it is
+        // shown; a closed view leaves the static event, so it is not kept alive by it.
         Reset();
-        Project.InstanceChanged += (_, _) => Reset();
+        Loaded += (_, _) => { Reset(); Project.InstanceChanged -= OnInstanceChanged; Project.InstanceChanged += OnInstanceChanged; };
+        Unloaded += (_, _) => Project.InstanceChanged -= OnInstanceChanged;
     }
+
+    void OnInstanceChanged(object sender, EventArgs e) => Reset();
 
     void Reset()
     {
