@@ -18,6 +18,11 @@ namespace CalvaVo
     {
         IntPtr processorInstance = IntPtr.Zero;
         Actors actors;
+        /// <summary>
+        /// Held by the background configure tasks while they use the processor and by Dispose,
+        /// so Unload never destroys a processor or frees its library under them.
+        /// </summary>
+        private readonly object _processorLock = new();
 
         private bool _ready
         {
@@ -61,10 +66,9 @@ namespace CalvaVo
             string name = "OmniViewModule";
             try
             {
-                // Any null along this chain leaves name null, which replaces the default assigned
-                // above, so LoadLibrary then receives null. A missing key in an indexer throws and
-                // is only logged, keeping the default name.
-                name = Project.Instance?.settings?.Categories?["Motion Capture"]?["OmniView"]?.Properties?["Plugin"]?.Value?.ToString();
+                // Any null along this chain, or a missing key in an indexer (which throws and is
+                // only logged), keeps the default name assigned above.
+                name = Project.Instance?.settings?.Categories?["Motion Capture"]?["OmniView"]?.Properties?["Plugin"]?.Value?.ToString() ?? name;
             }
             catch (JsonException ex)
             {
@@ -115,16 +119,18 @@ namespace CalvaVo
             // Native cleanup only runs when disposing. The finalizer path releases nothing.
             if (disposing)
             {
-                if (processorInstance != IntPtr.Zero)
+                lock (_processorLock)
                 {
-                    if (DestroyProcessor != null)
+                    if (processorInstance != IntPtr.Zero)
                     {
-                        DestroyProcessor(processorInstance);
+                        if (DestroyProcessor != null)
+                        {
+                            DestroyProcessor(processorInstance);
+                        }
+                        processorInstance = IntPtr.Zero;
                     }
-                    processorInstance = IntPtr.Zero;
 
-                    // The library is freed only when a processor was created. A loaded library
-                    // whose CreateProcessor returned zero stays loaded.
+                    // The library is freed also when CreateProcessor returned zero.
                     if (hModule != IntPtr.Zero)
                     {
                         Interop.FreeLibrary(hModule);
@@ -164,7 +170,7 @@ namespace CalvaVo
         private bool ConfigureInternal(string json_config)
         {
             int unreadingModelsStage = 0;
-            if (UnreadyModels != null)
+            if (UnreadyModels != null && processorInstance != IntPtr.Zero)
             {
                 unreadingModelsStage = UnreadyModels(processorInstance, json_config);
             }
@@ -284,54 +290,66 @@ namespace CalvaVo
                 }
 
                 List<IntPtr> pointerToFree = new();
-
-                // Each model name becomes its own key holding [address, size] of the loaded bytes,
-                // for example "pose": [address, 1048576]. Duplicate names in the list make Add
-                // throw and end the task without setting Ready.
-                if (Project.Instance?.settings.Categories?["Motion Capture"]?["OmniView"]?.Properties["Models"].Value is Newtonsoft.Json.Linq.JArray jArray)
+                try
                 {
-                    // Convert JArray to List<string>
-
-                    foreach (var model in jArray.ToObject<List<string>>())
+                    // Each model name becomes its own key holding [address, size] of the loaded
+                    // bytes, for example "pose": [address, 1048576]. Duplicate names in the list
+                    // make Add throw, which is logged below, and Ready is not set.
+                    if (Project.Instance?.settings.Categories?["Motion Capture"]?["OmniView"]?.Properties["Models"].Value is Newtonsoft.Json.Linq.JArray jArray)
                     {
-                        // Load models resources and stores their address in the config dictionnary
-                        IntPtr model_ptr = ResourceLoader.LoadResource("Models/" + model + ".onnx", out int modelSize);
-                        pointerToFree.Add(model_ptr);
-                        configData.Add(model, new long[2] { model_ptr.ToInt64(), modelSize });
-                    }
-                }
+                        // Convert JArray to List<string>
 
-                if (Project.Instance?.settings.Categories["Motion Capture"]["OmniView"] != null)
-                {
-                    configData.Add("variant", Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["Variant"].Value);
-                    // With AutoRoom off, the room is centred on the origin in X and Y and starts
-                    // at zero height. For a width of 4 the range is -2 to 2, and a height of 3
-                    // gives a Z range of 0 to 3. float.Parse uses the current culture, so a
-                    // decimal comma or point must match it.
-                    if (Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["AutoRoom"].Value.ToString() == "False")
+                        foreach (var model in jArray.ToObject<List<string>>())
+                        {
+                            // Load models resources and stores their address in the config
+                            // dictionnary
+                            IntPtr model_ptr = ResourceLoader.LoadResource("Models/" + model + ".onnx", out int modelSize);
+                            pointerToFree.Add(model_ptr);
+                            configData.Add(model, new long[2] { model_ptr.ToInt64(), modelSize });
+                        }
+                    }
+
+                    if (Project.Instance?.settings.Categories["Motion Capture"]["OmniView"] != null)
                     {
-                        float sizeX = float.Parse(Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["RoomWidth"].Value.ToString());
-                        float sizeY = float.Parse(Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["RoomDepth"].Value.ToString());
-                        float sizeZ = float.Parse(Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["RoomHeight"].Value.ToString());
-                        configData.Add("room_min_x", -sizeX/2);
-                        configData.Add("room_max_x", sizeX/2);
-                        configData.Add("room_min_y", -sizeY/2);
-                        configData.Add("room_max_y", sizeY/2);
-                        configData.Add("room_max_z", sizeZ);
-                        configData.Add("voxel_size", Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["Voxel"].Value);
+                        configData.Add("variant", Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["Variant"].Value);
+                        // With AutoRoom off, the room is centred on the origin in X and Y and
+                        // starts at zero height. For a width of 4 the range is -2 to 2, and a
+                        // height of 3 gives a Z range of 0 to 3. float.Parse uses the current
+                        // culture, so a decimal comma or point must match it.
+                        if (Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["AutoRoom"].Value.ToString() == "False")
+                        {
+                            float sizeX = float.Parse(Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["RoomWidth"].Value.ToString());
+                            float sizeY = float.Parse(Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["RoomDepth"].Value.ToString());
+                            float sizeZ = float.Parse(Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["RoomHeight"].Value.ToString());
+                            configData.Add("room_min_x", -sizeX/2);
+                            configData.Add("room_max_x", sizeX/2);
+                            configData.Add("room_min_y", -sizeY/2);
+                            configData.Add("room_max_y", sizeY/2);
+                            configData.Add("room_max_z", sizeZ);
+                            configData.Add("voxel_size", Project.Instance.settings.Categories["Motion Capture"]["OmniView"].Properties["Voxel"].Value);
+                        }
                     }
+
+                    // Serialize the JSON configuration
+                    string jsonConfig = JsonConvert.SerializeObject(configData);
+
+                    // Configure the plugin with the optimized models
+                    bool ok;
+                    lock (_processorLock)
+                        ok = ConfigureInternal(jsonConfig);
+                    Ready = ok;
                 }
-
-                // Serialize the JSON configuration
-                string jsonConfig = JsonConvert.SerializeObject(configData);
-
-                // Configure the plugin with the optimized models
-                Ready = ConfigureInternal(jsonConfig);
-
-                // Clean up allocated memory for models
-                foreach (IntPtr ptr in pointerToFree)
+                catch (Exception ex)
                 {
-                    Marshal.FreeHGlobal(ptr);
+                    Logger.Log(MessageType.Error, "OmniView configuration failed: " + ex.Message);
+                }
+                finally
+                {
+                    // Clean up allocated memory for models
+                    foreach (IntPtr ptr in pointerToFree)
+                    {
+                        Marshal.FreeHGlobal(ptr);
+                    }
                 }
             });
 
@@ -361,53 +379,68 @@ namespace CalvaVo
             
             _ = Task.Run(() =>
             {
-                // Without the OptimizeModels export nothing is optimized or configured, and Ready
-                // keeps its previous value.
-                if (OptimizeModels == null) return;
+                // Without the OptimizeModels export or a processor nothing is optimized or
+                // configured, and Ready keeps its previous value.
+                if (OptimizeModels == null || processorInstance == IntPtr.Zero) return;
 
                 List<IntPtr> pointerToFree = [];
-                
-                if (omniViewSettings.Properties["Models"].Value is Newtonsoft.Json.Linq.JArray jArray)
+                try
                 {
-                    // Convert JArray to List<string>
-                    
-                    foreach (var model in jArray.ToObject<List<string>>())
+                    if (omniViewSettings.Properties["Models"].Value is Newtonsoft.Json.Linq.JArray jArray)
                     {
-                        // Load models resources and stores their address in the config dictionnary
-                        IntPtr model_ptr = ResourceLoader.LoadResource("Models/" + model + ".onnx", out int modelSize);
-                        pointerToFree.Add(model_ptr);
-                        configData.Add(model, new long[2] { model_ptr.ToInt64(), modelSize });
+                        // Convert JArray to List<string>
+                        
+                        foreach (var model in jArray.ToObject<List<string>>())
+                        {
+                            // Load models resources and stores their address in the config
+                            // dictionnary
+                            IntPtr model_ptr = ResourceLoader.LoadResource("Models/" + model + ".onnx", out int modelSize);
+                            pointerToFree.Add(model_ptr);
+                            configData.Add(model, new long[2] { model_ptr.ToInt64(), modelSize });
+                        }
                     }
-                }
-                // Serialize the JSON configuration
-                string jsonConfig = JsonConvert.SerializeObject(configData);
+                    // Serialize the JSON configuration
+                    string jsonConfig = JsonConvert.SerializeObject(configData);
 
-                // Display pop-up notification
-                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    NeoMessageBox Popup = new(Properties.Resources.model_optimization, Properties.Resources.optimizing, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-
-                    Utilities.Controls.ToastNotificationData toast = new()
+                    // Display pop-up notification
+                    System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        Title = Properties.Resources.optimizing,
-                        Message = Properties.Resources.model_optimization,
-                        Duration = 60,
-                        ToastType = Utilities.Controls.ToastType.Warning,
-                        IconSource = "Alert",
-                    };
-                    Mediator.Instance.Notify("ShowToastNotification", toast);
-                }));
+                        NeoMessageBox Popup = new(Properties.Resources.model_optimization, Properties.Resources.optimizing, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
 
-                // Optimize models
-                OptimizeModels(processorInstance, jsonConfig, numCameras, numActors);
+                        Utilities.Controls.ToastNotificationData toast = new()
+                        {
+                            Title = Properties.Resources.optimizing,
+                            Message = Properties.Resources.model_optimization,
+                            Duration = 60,
+                            ToastType = Utilities.Controls.ToastType.Warning,
+                            IconSource = "Alert",
+                        };
+                        Mediator.Instance.Notify("ShowToastNotification", toast);
+                    }));
 
-                // Configure the plugin with the optimized models
-                Ready = ConfigureInternal(jsonConfig);
+                    bool ok;
+                    lock (_processorLock)
+                    {
+                        // Optimize models; an Unload since the check above leaves no processor
+                        if (processorInstance != IntPtr.Zero)
+                            OptimizeModels(processorInstance, jsonConfig, numCameras, numActors);
 
-                // Clean up allocated memory for models
-                foreach (IntPtr ptr in pointerToFree)
+                        // Configure the plugin with the optimized models
+                        ok = ConfigureInternal(jsonConfig);
+                    }
+                    Ready = ok;
+                }
+                catch (Exception ex)
                 {
-                    Marshal.FreeHGlobal(ptr);
+                    Logger.Log(MessageType.Error, "OmniView optimization failed: " + ex.Message);
+                }
+                finally
+                {
+                    // Clean up allocated memory for models
+                    foreach (IntPtr ptr in pointerToFree)
+                    {
+                        Marshal.FreeHGlobal(ptr);
+                    }
                 }
             });
         }

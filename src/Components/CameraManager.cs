@@ -110,6 +110,8 @@ namespace CalvaVo.Components
         public override void Deactivate()
         {
             base.Deactivate();
+            // A running recording is stopped and catalogued while its cameras still run.
+            StopRecording();
             // Playback is stopped before the tracks are torn down, so mapped components get their
             // handles back first.
             StopPlaybackOnDeactivate();
@@ -188,7 +190,7 @@ namespace CalvaVo.Components
                 Tracks.Add(track);
                 Project.UndoRedo.Add(new UndoRedoAction(
                     () => { DeactivateTrack(track); Tracks.Remove(track); },
-                    () => Tracks.Add(track),
+                    () => { Tracks.Add(track); if (track.SourceType == VideoSourceType.Webcam) ActivateWebcamTrack(track); },
                     "Add " + track.Name));
             });
 
@@ -197,12 +199,12 @@ namespace CalvaVo.Components
             {
                 if (track == null) return;
                 // The index is captured before removal. Undo inserts at that index, capped at the
-                // current count in case the list has since shrunk.
+                // current count in case the list has since shrunk, and restarts a webcam.
                 int idx = Tracks.IndexOf(track);
                 DeactivateTrack(track);
                 Tracks.Remove(track);
                 Project.UndoRedo.Add(new UndoRedoAction(
-                    () => Tracks.Insert(Math.Min(idx, Tracks.Count), track),
+                    () => { Tracks.Insert(Math.Min(idx, Tracks.Count), track); if (track.SourceType == VideoSourceType.Webcam) ActivateWebcamTrack(track); },
                     () => { DeactivateTrack(track); Tracks.Remove(track); },
                     "Remove " + track.Name));
             });
@@ -219,9 +221,9 @@ namespace CalvaVo.Components
                 };
                 if (dlg.ShowDialog() != true) return;
 
-                // The prior source is captured as a tuple so undo can put it back. CameraConfig is
-                // not part of it.
-                var old = (track.SourceType, track.FilePath, track.CameraId);
+                // The prior source is captured as a tuple so undo can put it back, restarting a
+                // webcam.
+                var old = (track.SourceType, track.FilePath, track.CameraId, track.CameraConfig);
 
                 // Release live webcam if switching away from one
                 track.LiveCamera?.Deactivate();
@@ -237,8 +239,8 @@ namespace CalvaVo.Components
                 _ = LoadFileThumbnailAsync(track);
 
                 Project.UndoRedo.Add(new UndoRedoAction(
-                    () => { track.SourceType = old.SourceType; track.FilePath = old.FilePath; track.CameraId = old.CameraId; },
-                    () => { track.FilePath = dlg.FileName; track.SourceType = VideoSourceType.File; },
+                    () => { track.SourceType = old.SourceType; track.FilePath = old.FilePath; track.CameraId = old.CameraId; track.CameraConfig = old.CameraConfig; if (old.SourceType == VideoSourceType.Webcam) ActivateWebcamTrack(track); },
+                    () => { DeactivateTrack(track); track.CameraId = null; track.CameraConfig = null; track.FilePath = dlg.FileName; track.SourceType = VideoSourceType.File; },
                     "Load file on " + track.Name));
             });
 
@@ -778,7 +780,7 @@ namespace CalvaVo.Components
             => !_isRecording && Tracks.Any(t =>
                 t.SourceType == VideoSourceType.Webcam
                 && !t.IsMuted
-                && t.LiveCamera?.cameraPtr != IntPtr.Zero);
+                && (t.LiveCamera?.cameraPtr ?? IntPtr.Zero) != IntPtr.Zero);
 
         public bool CanStopRecord => _isRecording;
 
@@ -836,7 +838,7 @@ namespace CalvaVo.Components
             {
                 if (track.SourceType != VideoSourceType.Webcam || track.IsMuted)
                     continue;
-                if (track.LiveCamera?.cameraPtr == IntPtr.Zero)
+                if ((track.LiveCamera?.cameraPtr ?? IntPtr.Zero) == IntPtr.Zero)
                     continue;
 
                 string filePath = null;

@@ -395,16 +395,19 @@ namespace CalvaVo.Views
         void UpdateCameraList()
         {
             // Rebuilt from the filtered view, so _videoCameras holds exactly the entities that
-            // have a VideoCamera.
-            _videoCameras.Clear();
-            if (FilteredCameraEntities?.View != null)
+            // have a VideoCamera; under the lock, as the frame callback reads it on its thread.
+            lock (_lockObj)
             {
-                foreach (var entity in FilteredCameraEntities.View)
+                _videoCameras.Clear();
+                if (FilteredCameraEntities?.View != null)
                 {
-                    var videoCamera = ((SceneEntity)entity).GetComponent<VideoCamera>();
-                    if (videoCamera != null)
+                    foreach (var entity in FilteredCameraEntities.View)
                     {
-                        _videoCameras.Add(videoCamera);
+                        var videoCamera = ((SceneEntity)entity).GetComponent<VideoCamera>();
+                        if (videoCamera != null)
+                        {
+                            _videoCameras.Add(videoCamera);
+                        }
                     }
                 }
             }

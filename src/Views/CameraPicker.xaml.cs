@@ -160,9 +160,11 @@ namespace CalvaVo.Views
                     });
                 }
 
-                // Setting the index also raises resList_SelectionChanged, which restarts the
-                // camera with the same capability.
+                // Detached while the index is set, so resList_SelectionChanged does not start the
+                // same camera on its own task while this handler starts it below.
+                resList.SelectionChanged -= resList_SelectionChanged;
                 resList.SelectedIndex = 0;
+                resList.SelectionChanged += resList_SelectionChanged;
 
                 var cam_cap = (resList.SelectedItem as ComboBoxItem)?.Content?.ToString();
 

@@ -35,6 +35,11 @@ namespace CalvaVo.WebView.Tracking3DView
         private readonly object _actorFrameLock = new();
         private readonly Dictionary<string, ActorFrame> _pendingActorFrames = new();
         private DateTime _lastTrackingFpsUpdate = DateTime.MinValue;
+        /// <summary>
+        /// The cameras and actors subscribed to, since a Reset of the views carries no OldItems.
+        /// </summary>
+        private readonly List<SceneEntity> _cameraEntities = new();
+        private readonly List<Actor> _actors = new();
 
         public Tracking3DControl()
         {
@@ -76,31 +81,36 @@ namespace CalvaVo.WebView.Tracking3DView
             // is 1 returns at once and does nothing.
             if (Interlocked.Exchange(ref _resetInProgress, 1) == 1) return;
 
-            await Dispatcher.InvokeAsync(async () =>
+            try
             {
-                // Pending frames are cleared before and after reset() because the tracking thread
-                // can enqueue between the checks of _resetInProgress and the flush; clearing on
-                // both sides keeps stale poses from being drawn on the reset scene.
+                await Dispatcher.InvokeAsync(async () =>
+                {
+                    // Pending frames are cleared before and after reset() because the tracking
+                    // thread can enqueue between the checks of _resetInProgress and the flush;
+                    // clearing on both sides keeps stale poses from being drawn on the reset scene.
+                    lock (_actorFrameLock)
+                        _pendingActorFrames.Clear();
+
+                    await RunScript("reset()");
+
+                    lock (_actorFrameLock)
+                        _pendingActorFrames.Clear();
+
+                }).Task.Unwrap();
+
+                // A short wait after reset() lets any frame already past the _resetInProgress check
+                // land in the queue, so the final clear below removes it before enqueuing is
+                // allowed again.
+                await Task.Delay(50);
+
                 lock (_actorFrameLock)
                     _pendingActorFrames.Clear();
-
-                await RunScript("reset()");
-
-                lock (_actorFrameLock)
-                    _pendingActorFrames.Clear();
-
-            }).Task.Unwrap();
-
-            // A short wait after reset() lets any frame already past the _resetInProgress check
-            // land in the queue, so the final clear below removes it before enqueuing is allowed
-            // again.
-            await Task.Delay(50);
-
-            lock (_actorFrameLock)
-                _pendingActorFrames.Clear();
-
-            // Enqueuing resumes only after the last clear.
-            Interlocked.Exchange(ref _resetInProgress, 0);
+            }
+            finally
+            {
+                // Enqueuing resumes only after the last clear, or after reset() threw.
+                Interlocked.Exchange(ref _resetInProgress, 0);
+            }
         }
 
         private async void Tracking3DControl_Loaded(object sender, RoutedEventArgs e)
@@ -139,6 +149,7 @@ namespace CalvaVo.WebView.Tracking3DView
                         // matching Tracking3DControl_IsVisibleChanged.
                         cam.is_visible = !this.IsVisible;
                         cam.PropertyChanged += Camera_PropertyChanged;
+                        _cameraEntities.Add(entity);
                         var cam_transform = entity?.GetComponent<Transform>();
                         if (cam_transform != null)
                             cam_transform.PropertyChanged += CameraTransformChanged;
@@ -152,6 +163,7 @@ namespace CalvaVo.WebView.Tracking3DView
                     if (actor != null && entity != null)
                     {
                         actor.PropertyChanged += Skeleton_PropertyChanged;
+                        _actors.Add(actor);
                         var list = FilteredActorEntities.View?.Cast<SceneEntity>().ToList();
                         if (list == null) continue;
                         // The index is the actor's position among the filtered actor entities and
@@ -255,6 +267,8 @@ namespace CalvaVo.WebView.Tracking3DView
                         var actor = entity?.GetComponent<Actor>();
                         if (actor != null)
                         {
+                            actor.PropertyChanged -= Skeleton_PropertyChanged;
+                            _actors.Remove(actor);
                             await Dispatcher.BeginInvoke(new Action(async () =>
                             {
                                 string evalScript = $"removeActorWrapper('{System.Web.HttpUtility.JavaScriptStringEncode(actor.Name)}')";
@@ -274,6 +288,7 @@ namespace CalvaVo.WebView.Tracking3DView
                         if (actor != null && entity != null)
                         {
                             actor.PropertyChanged += Skeleton_PropertyChanged;
+                            _actors.Add(actor);
                             // The position is read on the calling thread before the dispatch, so
                             // it reflects the view at the time of the Add event.
                             var list = FilteredActorEntities.View.Cast<SceneEntity>().ToList();
@@ -291,6 +306,10 @@ namespace CalvaVo.WebView.Tracking3DView
             }
             else if (e.Action == NotifyCollectionChangedAction.Reset)
             {
+                // Every actor leaves the page, so none stays subscribed.
+                foreach (Actor actor in _actors)
+                    actor.PropertyChanged -= Skeleton_PropertyChanged;
+                _actors.Clear();
                 await Dispatcher.BeginInvoke(new Action(async () =>
                 {
                     string script = $"removeAllActorsWrapper()";
@@ -312,6 +331,7 @@ namespace CalvaVo.WebView.Tracking3DView
                         if (camera != null)
                         {
                             camera.PropertyChanged += Camera_PropertyChanged;
+                            _cameraEntities.Add(entity);
                             Transform cam_transform = entity?.GetComponent<Transform>();
                             if (cam_transform != null)
                                 cam_transform.PropertyChanged += CameraTransformChanged;
@@ -338,6 +358,7 @@ namespace CalvaVo.WebView.Tracking3DView
                         if (camera != null)
                         {
                             camera.PropertyChanged -= Camera_PropertyChanged;
+                            _cameraEntities.Remove(entity);
                             Transform cam_transform = entity?.GetComponent<Transform>();
                             if (cam_transform != null)
                                 cam_transform.PropertyChanged -= CameraTransformChanged;
@@ -352,25 +373,24 @@ namespace CalvaVo.WebView.Tracking3DView
             }
             else if (e.Action == NotifyCollectionChangedAction.Reset)
             {
-                // Only entities listed in OldItems are unsubscribed and removed here.
-                if (e.OldItems != null)
+                // A Reset carries no OldItems: the cameras subscribed to that the view no longer
+                // holds are unsubscribed and removed here.
+                foreach (SceneEntity entity in _cameraEntities.Except(FilteredCameraEntities.View.Cast<SceneEntity>()).ToList())
                 {
-                    foreach (SceneEntity entity in e.OldItems)
-                    {
-                        VideoCamera camera = entity?.GetComponent(typeof(VideoCamera)) as VideoCamera;
+                    _cameraEntities.Remove(entity);
+                    VideoCamera camera = entity?.GetComponent(typeof(VideoCamera)) as VideoCamera;
 
-                        if (camera != null)
+                    if (camera != null)
+                    {
+                        camera.PropertyChanged -= Camera_PropertyChanged;
+                        Transform cam_transform = entity?.GetComponent(typeof(Transform)) as Transform;
+                        if (cam_transform != null)
+                            cam_transform.PropertyChanged -= CameraTransformChanged;
+                        Dispatcher.BeginInvoke(new Action(async () =>
                         {
-                            camera.PropertyChanged -= Camera_PropertyChanged;
-                            Transform cam_transform = entity?.GetComponent(typeof(Transform)) as Transform;
-                            if (cam_transform != null)
-                                cam_transform.PropertyChanged -= CameraTransformChanged;
-                            Dispatcher.BeginInvoke(new Action(async () =>
-                            {
-                                string script = $"deleteVideoCameraWrapper('{camera.GUID}')";
-                                await RunScript(script);
-                            }));
-                        }
+                            string script = $"deleteVideoCameraWrapper('{camera.GUID}')";
+                            await RunScript(script);
+                        }));
                     }
                 }
             }
@@ -598,10 +618,10 @@ namespace CalvaVo.WebView.Tracking3DView
             var userdata = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "CalvaVo", "WebView2Cache");
             var options = new CoreWebView2EnvironmentOptions(additionalWebView2Arguments);
-            var environment = await CoreWebView2Environment.CreateAsync(options: options, userDataFolder: userdata);
 
             try
             {
+                var environment = await CoreWebView2Environment.CreateAsync(options: options, userDataFolder: userdata);
                 await webView.EnsureCoreWebView2Async(environment);
                 // Cookies are cleared on every start, so page state kept in cookies does not carry
                 // over between runs.
@@ -666,7 +686,7 @@ namespace CalvaVo.WebView.Tracking3DView
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("WebView2 initialization failed: " + ex.Message);
+                Logger.Log(MessageType.Error, "WebView2 initialization failed: " + ex.Message);
             }
         }
 
