@@ -109,12 +109,13 @@ namespace CalvaVo.Components
         }
 
         /// <summary>
-        /// Called with null arguments from Activate; it only binds when no track is set yet,
-        /// matching the saved name.
+        /// Called with null arguments from Activate; it only binds when no track is set yet or the
+        /// set one has left the list, matching the saved name.
         /// </summary>
         void Controller_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (CurrentTrack == null)
+            // Tracks compare by name, so a re-added track of the same name is not the bound one.
+            if (CurrentTrack == null || Tracks?.Any(track => ReferenceEquals(track, CurrentTrack)) != true)
                 CurrentTrack = Tracks?.FirstOrDefault(track => track.Name == CurrentTrackName);
 
             if (CurrentTrack != null)
@@ -139,7 +140,8 @@ namespace CalvaVo.Components
             var tracks = go?.Tracks;
             if (tracks != null)
                 tracks.CollectionChanged -= Controller_CollectionChanged;
-            subscription?.Dispose();
+            // Clearing the track disposes the subscription; Activate binds the saved name again.
+            CurrentTrack = null;
         }
     }
 }

@@ -1,5 +1,6 @@
 using CalvaVo.Utilities;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -23,22 +24,26 @@ namespace CalvaVo.Components
         private const ushort UsageIdGamePad = 5;
 
         private readonly DeviceWatcher watcher;
+        private readonly HashSet<string> pending = new();
 
         public HidGameControllerCollection()
         {
             var hidId = HidDevice.GetDeviceSelector(UsagePageGenericDesktop, UsageIdGamePad);
             watcher = DeviceInformation.CreateWatcher(hidId);
 
-            // Watcher events arrive off the UI thread, which is why the change notifications below
-            // are marshalled to the dispatcher.
+            // Watcher events arrive off the UI thread, so the list itself is changed on the
+            // dispatcher, where the views read it. A device removed while it is still being
+            // created leaves the pending set, and is then disposed instead of added.
             watcher.Added += async (s, e) =>
             {
+                await Application.Current.Dispatcher.InvokeAsync(() => pending.Add(e.Id));
                 var device = await IHidGameController.CreateFromDeviceInformationAsync(e);
-                Add(device);
+                await Application.Current.Dispatcher.InvokeAsync(() => { if (pending.Remove(e.Id)) Add(device); else device.Dispose(); });
             };
 
-            watcher.Removed += (s, e) =>
+            watcher.Removed += (s, e) => Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                pending.Remove(e.Id);
                 var existing = this.FirstOrDefault(d => d.Information.Id == e.Id);
                 if (existing != null)
                 {
@@ -47,9 +52,9 @@ namespace CalvaVo.Components
                     existing.Dispose();
                     Remove(existing);
                 }
-            };
+            });
 
-            watcher.Updated += (s, e) =>
+            watcher.Updated += (s, e) => Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 var existing = this.FirstOrDefault(d => d.Information.Id == e.Id);
                 if (existing != null)
@@ -59,7 +64,7 @@ namespace CalvaVo.Components
                     // refresh the updated information.
                     SetItem(IndexOf(existing), existing);
                 }
-            };
+            });
 
             watcher.Start();
         }

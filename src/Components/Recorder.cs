@@ -263,19 +263,25 @@ namespace CalvaVo.Components
                                 frame_temp.keypoints = new float[236];
                                 Array.Copy(frame.keypoints, frame_temp.keypoints, 92);
                             }
-                            // This writes into the stored keyframe, so the recorded data itself is
-                            // changed. The BVH path clones the array first.
-                            frame.keypoints[95] = 1f;
+                            // A copy, so the stored keyframe is left as recorded.
+                            var frame_keypoints = (float[])frame.keypoints.Clone();
+                            frame_keypoints[95] = 1f;
 
                             var from_temp = CloneSkeleton(in skeleton_from.skeleton);
                             
                             if(actor != null)
-                                actor.IkRigProcessor?.FitSkeleton(ref from_temp, frame.keypoints, frame_temp.keypoints);
+                                actor.IkRigProcessor?.FitSkeleton(ref from_temp, frame_keypoints, frame_temp.keypoints);
 
                             var to_temp = CloneSkeleton(in skeleton_to.skeleton);
                             var remapped = actor?.IkRigProcessor?.Retarget(ref to_temp, skeleton_to.mapping);
-                            // If there is no actor or retarget returns null, .Value throws here.
-                            // The BVH path instead logs the error and skips the frame.
+                            // With no actor or no retargeted frame, the error is logged and the
+                            // frame skipped, as on the BVH path.
+                            if (remapped == null)
+                            {
+                                Logger.Log(MessageType.Error, "FBX export failed to retarget a frame.");
+                                continue;
+                            }
+
                             var sk = remapped.Value;
                             fbx_plugin.Key(ref sk, frame.timecode);
                         }
@@ -516,7 +522,7 @@ namespace CalvaVo.Components
         public Keyframe? GetNextFrameForPlayback(Dictionary<string, Dictionary<string, List<Keyframe>>> dict, TakeRecorder.Take takeInfo, double currentPlaybackTime, ref int last_keyframe_head, bool allowSkip = true)
         {
             if (!dict.TryGetValue(takeInfo.Slate, out var stored) ||
-                !stored.TryGetValue(takeInfo.Name, out var frames))
+                !stored.TryGetValue(takeInfo.Name, out var frames) || frames.Count == 0)
                 return null;
 
             Keyframe? currentFrame = null;

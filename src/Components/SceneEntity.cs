@@ -11,11 +11,9 @@ namespace CalvaVo.Components
     [JsonObject(MemberSerialization.OptIn)]
     public class SceneEntity : ViewModelBase
     {
-        /// <summary>
-        /// The parent argument is ignored and ParentScene stays null.
-        /// </summary>
         public SceneEntity(Scene parent = null)
         {
+            ParentScene = parent;
             // A newly constructed entity has no components yet, so this check always passes and
             // the Transform is always added.
             if (GetComponent<Transform>() == null)
@@ -40,12 +38,14 @@ namespace CalvaVo.Components
                 if (_isActive != value)
                 {
                     _isActive = value;
-                    // Deactivating also invalidates the id; the next activation keeps
-                    // ID.INVALID_ID.
+                    // Deactivating also invalidates the id; the next activation gives it back.
                     if(!_isActive && ID.IsValid(EntityId))
                     {
+                        _inactiveId = EntityId;
                         EntityId = ID.INVALID_ID;
                     }
+                    else if (_isActive && !ID.IsValid(EntityId))
+                        EntityId = _inactiveId;
                     
                     OnPropertyChanged(nameof(IsActive));
                 }
@@ -93,9 +93,7 @@ namespace CalvaVo.Components
             if (Components != null && !Components.Any(x => x.GetType() == component.GetType()))
             {
 
-                // Clearing IsActive first resets a valid EntityId to ID.INVALID_ID, so the entity
-                // loses its id whenever a component is added and setting IsActive back to true
-                // does not restore it.
+                // Clearing IsActive and setting it back keeps the entity's id.
                 IsActive = false;
                 Components.Add(component);
                 component.Activate();
@@ -151,6 +149,7 @@ namespace CalvaVo.Components
         }
 
         private Guid _entityId = ID.INVALID_ID;
+        private Guid _inactiveId = ID.INVALID_ID;
         private bool _isActive;
         private bool _isEnabled = true;
         private string _name;

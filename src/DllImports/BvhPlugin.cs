@@ -65,16 +65,14 @@ public class BvhPlugin : Plugin, IDisposable
     {
         // A second Dispose or Unload returns here, so the instance is destroyed and the library
         // freed at most once.
-        if (!disposing || pluginInstance == IntPtr.Zero)
+        if (!disposing || hModule == IntPtr.Zero)
             return;
 
         // The instance is destroyed while its module is still loaded, because freeing the module
         // first would leave DestroyBvhExporter pointing into unmapped code.
-        if (DestroyBvhExporter != null) DestroyBvhExporter(pluginInstance);
+        if (DestroyBvhExporter != null && pluginInstance != IntPtr.Zero) DestroyBvhExporter(pluginInstance);
         pluginInstance = IntPtr.Zero;
 
-        // The module is freed only if an instance was live, so a Load that returned false with a
-        // zero instance leaves hModule loaded.
         if (hModule != IntPtr.Zero) Interop.FreeLibrary(hModule);
         hModule = IntPtr.Zero;
     }

@@ -89,14 +89,14 @@ public class FbxPlugin : Plugin, IDisposable
 
     protected virtual void Dispose(bool disposing)
     {
-        // This guard makes repeated Dispose or Unload calls do nothing once the instance is
-        // cleared.
-        if (!disposing || pluginInstance == IntPtr.Zero)
+        // This guard makes repeated Dispose or Unload calls do nothing once the module is
+        // freed.
+        if (!disposing || hModule == IntPtr.Zero)
             return;
 
         // Destroy runs before FreeLibrary so the destroy function is still mapped when it is
         // called.
-        if (DestroyFbxExporter != null) DestroyFbxExporter(pluginInstance);
+        if (DestroyFbxExporter != null && pluginInstance != IntPtr.Zero) DestroyFbxExporter(pluginInstance);
         pluginInstance = IntPtr.Zero;
 
         if (hModule != IntPtr.Zero) Interop.FreeLibrary(hModule);

@@ -86,7 +86,16 @@ public abstract class IHidGameController(HidDevice device, FileStream fileStream
         // the same id.
         var device = await HidDevice.FromIdAsync(id, global::Windows.Storage.FileAccessMode.Read);
 
-        var stream = new FileStream(id, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+        FileStream stream;
+        try
+        {
+            stream = new FileStream(id, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+        }
+        catch
+        {
+            device?.Dispose();
+            throw;
+        }
 
         // Vendor 1406 with product 0x2006 or 0x2007 selects the JoyCon decoder; every other device
         // uses the generic one.

@@ -106,4 +106,14 @@ public class RecordingTests
         Assert.Equal(29, head);
         Assert.Equal(3f, recorder.GetNextFrameForPlayback(store, Take, 110, ref head)!.Value.keypoints[0]);
     }
+
+    [Fact]
+    public void PlaybackOfATakeWithNoFramesGivesNone()
+    {
+        var recorder = new Recorder(new SceneEntity());
+        var store = new TakeStore { [Take.Slate] = new() { [Take.Name] = new List<Keyframe>() } };
+        int head = 0;
+
+        Assert.Null(recorder.GetNextFrameForPlayback(store, Take, 100, ref head));
+    }
 }

@@ -86,6 +86,18 @@ public class SceneEntityTests
     }
 
     [Fact]
+    public void AddingAComponentToAnActiveEntityKeepsItsId()
+    {
+        var entity = new SceneEntity { IsActive = true };
+        var id = entity.EntityId;
+
+        new Actor(entity);
+
+        Assert.True(entity.IsActive);
+        Assert.Equal(id, entity.EntityId);
+    }
+
+    [Fact]
     public void JsonRoundTripKeepsComponentsAndOwner()
     {
         var entity = new SceneEntity { Name = "Actor_1" };
