@@ -271,11 +271,18 @@ namespace CalvaVo.Components
 
         private void EnqueueSkeleton(Skeleton skeleton)
         {
-            ResetSendChannel();
-            EnsureSendLoop();
-            // TryWrite fails silently once the channel is completed; on a full channel it evicts
-            // the oldest entry instead.
-            _skeletonChannel.Writer.TryWrite(new OutboundSkeleton(skeleton, Name));
+            // Skeletons arriving after Deactivate are dropped, so a removed subject is not sent
+            // again.
+            lock (_sendLock)
+            {
+                if (!IsEnabled)
+                    return;
+                ResetSendChannel();
+                EnsureSendLoop();
+                // TryWrite fails silently once the channel is completed; on a full channel it
+                // evicts the oldest entry instead.
+                _skeletonChannel.Writer.TryWrite(new OutboundSkeleton(skeleton, Name));
+            }
         }
 
         public void ProcessLiveLinkAsync()
@@ -303,15 +310,19 @@ namespace CalvaVo.Components
                 Initialize();
 
             AddSubject();
-            ResetSendChannel();
-            EnsureSendLoop();
+            lock (_sendLock)
+            {
+                ResetSendChannel();
+                EnsureSendLoop();
+            }
         }
 
         public override void Deactivate()
         {
             base.Deactivate();
             RemoveSubject();
-            StopSendLoop();
+            lock (_sendLock)
+                StopSendLoop();
         }
 
         public void OnRig(byte[] rig, double timecode) { }

@@ -28,6 +28,7 @@ namespace CalvaVo.Components
 
         private CancellationTokenSource _sendCts;
         private Task _sendTask;
+        private readonly object _sendLock = new object();
         /// <summary>
         /// Holds rig byte arrays. Each one is a private copy, because the send thread reads it
         /// after the caller has returned.
@@ -78,15 +79,19 @@ namespace CalvaVo.Components
         {
             base.Activate();
             AddSubject();
-            ResetSendChannel();
-            EnsureSendLoop();
+            lock (_sendLock)
+            {
+                ResetSendChannel();
+                EnsureSendLoop();
+            }
         }
 
         public override void Deactivate()
         {
             base.Deactivate();
             RemoveSubject();
-            StopSendLoop();
+            lock (_sendLock)
+                StopSendLoop();
         }
 
         private void ResetSendChannel()
@@ -147,9 +152,15 @@ namespace CalvaVo.Components
 
         private void EnqueueRig(byte[] rig)
         {
-            ResetSendChannel();
-            EnsureSendLoop();
-            _rigChannel.Writer.TryWrite(rig);
+            // Rigs arriving after Deactivate are dropped, so a removed subject is not sent again.
+            lock (_sendLock)
+            {
+                if (!IsEnabled)
+                    return;
+                ResetSendChannel();
+                EnsureSendLoop();
+                _rigChannel.Writer.TryWrite(rig);
+            }
         }
 
         public void ProcessUnityLinkAsync()

@@ -40,6 +40,7 @@ namespace CalvaVo.Components
 
         private CancellationTokenSource? _sendCts;
         private Task? _sendTask;
+        private readonly object _sendLock = new object();
         /// <summary>
         /// A completed channel cannot be reopened, so this flag tells ResetSendChannel when to swap
         /// in a new one.
@@ -83,15 +84,19 @@ namespace CalvaVo.Components
             AddSubject();
             // Must come before EnsureSendLoop so the new loop reads from an open channel rather
             // than the completed one.
-            ResetSendChannel();
-            EnsureSendLoop();
+            lock (_sendLock)
+            {
+                ResetSendChannel();
+                EnsureSendLoop();
+            }
         }
 
         public override void Deactivate()
         {
             base.Deactivate();
             RemoveSubject();
-            StopSendLoop();
+            lock (_sendLock)
+                StopSendLoop();
         }
 
         private void ResetSendChannel()
@@ -174,13 +179,19 @@ namespace CalvaVo.Components
 
         private void EnqueueRig(byte[] rig)
         {
-            // A rig arriving after Deactivate reopens the channel and restarts the loop.
-            ResetSendChannel();
-            EnsureSendLoop();
+            // A rig arriving after Deactivate is dropped, so a removed subject is not sent again.
+            // The lock keeps two callers from each starting a loop or swapping the channel.
+            lock (_sendLock)
+            {
+                if (!IsEnabled)
+                    return;
+                ResetSendChannel();
+                EnsureSendLoop();
 
-            // The result of TryWrite is ignored. With DropOldest it succeeds while the channel is
-            // open and only fails if the channel is completed.
-            _rigChannel.Writer.TryWrite(rig);
+                // The result of TryWrite is ignored. With DropOldest it succeeds while the channel
+                // is open and only fails if the channel is completed.
+                _rigChannel.Writer.TryWrite(rig);
+            }
         }
 
         public void ProcessUnityLinkAsync()

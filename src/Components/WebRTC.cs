@@ -96,7 +96,7 @@ namespace CalvaVo.Components
         /// <summary>
         /// Disconnects and destroys this component's stream through the plugin that created it.
         /// The fields are cleared first so later sends skip the stream, and the destroy waits for
-        /// a rig or morph send already inside the plugin's send lock.
+        /// a rig, morph or audio send already inside the plugin's send lock.
         /// </summary>
         public void RemoveSubject()
         {

@@ -196,12 +196,13 @@ namespace CalvaVo.DllImports
                 // Cleared even when DestroyUnityLink is unset, so a second Dispose skips the
                 // native teardown.
                 pluginInstance = IntPtr.Zero;
+            }
 
-                if (hModule != IntPtr.Zero)
-                {
-                    Interop.FreeLibrary(hModule);
-                    hModule = IntPtr.Zero;
-                }
+            // Freed even when no instance was made, since Load keeps the library loaded then.
+            if (disposing && hModule != IntPtr.Zero)
+            {
+                Interop.FreeLibrary(hModule);
+                hModule = IntPtr.Zero;
             }
         }
         #endregion

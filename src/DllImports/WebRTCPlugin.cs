@@ -40,8 +40,8 @@ namespace CalvaVo.DllImports
         public delegate void SetWebRTCDataCallbackDelegate(IntPtr streamingInterface, WebRTCDataCallback callback);
         public SetWebRTCDataCallbackDelegate SetWebRTCDataCallback = null;
         /// <summary>
-        /// Rig and morph sends share this lock, so two threads never run native send calls on the
-        /// same plugin object at once.
+        /// Rig, morph and audio sends share this lock, so two threads never run native send calls
+        /// on the same plugin object at once.
         /// </summary>
         public readonly object _sendLock = new object();
         /// <summary>
@@ -71,7 +71,10 @@ namespace CalvaVo.DllImports
         {
             if (streamingInterface == IntPtr.Zero) return;
             if (WebRTCSendAudio == null) return;
-            WebRTCSendAudio(streamingInterface, sample, size, sample_rate, channels, subject);
+            lock (_sendLock)
+            {
+                WebRTCSendAudio(streamingInterface, sample, size, sample_rate, channels, subject);
+            }
         }
         /// <summary>
         /// This can run more than once, because Dispose(bool) resets hModule to zero after freeing

@@ -153,4 +153,27 @@ public class LinkPluginTests
             GC.KeepAlive(callback);
         }
     }
+
+    [Fact]
+    public void WebRTCAudioWaitsForASendAlreadyInTheSendLock()
+    {
+        var plugin = new WebRTCPlugin();
+        Assert.True(plugin.Load());
+        IntPtr stream = plugin.CreateWebRTC();
+        try
+        {
+            var audio = new Thread(() => plugin.SendAudio(stream, new byte[1920], 1920, 48000, 2, "Actor 1"));
+            // The held lock stands for a rig send running on the tracking thread.
+            lock (plugin._sendLock)
+            {
+                audio.Start();
+                Assert.False(audio.Join(500));
+            }
+            Assert.True(audio.Join(5000));
+        }
+        finally
+        {
+            plugin.DestroyWebRTC(stream);
+        }
+    }
 }
