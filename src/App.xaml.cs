@@ -33,12 +33,10 @@ namespace CalvaVo
             MainWindow.Show();
 
             // A .json project passed on the command line is opened; otherwise, or when the file
-            // does not exist or can't be read (Load then hands back the blank Instance), a new
-            // project is created.
+            // does not exist or can't be read (Load then returns null), a new project is created.
             string file = e.Args.FirstOrDefault(a => Path.GetExtension(a).Equals(".json", StringComparison.OrdinalIgnoreCase));
-            Project blank = Project.Instance;
             Project project = file != null ? await Project.Load(file) : null;
-            if (project == null || project == blank)
+            if (project == null)
                 await NewProject();
 
             splash.Close();

@@ -73,10 +73,9 @@ namespace CalvaVo
 
             Project unloaded = Project.Instance;
             await unloaded.Unload();
-            // Load hands back the unloaded project when the file can't be read: a new one
-            // replaces it then.
+            // Load returns null when the file can't be read: a new project replaces it then.
             Project project = await Project.Load(dialog.FileName);
-            if (project == null || project == unloaded)
+            if (project == null)
                 await App.NewProject();
         }
 

@@ -125,89 +125,96 @@ namespace CalvaVo
             // The semaphore is held from seeding through plugin loading. DisablePlugins and the
             // unload path of TogglePlugin wait for it, so they never run during loading.
             await pluginsSemaphore.WaitAsync();
-            //Init Private Persistent objects
-
-
-            if (this.GetComponent<TakeRecorder>() == null)
+            try
             {
-                SceneEntity takeRecordedEntity = new SceneEntity() { Name = "TakeRecordedEntity" };
-                TakeRecorder takeRecorder = new TakeRecorder(takeRecordedEntity);
-                takeRecordedEntity.AddComponent(takeRecorder);
-                _persistentEntities?.Add(takeRecordedEntity);
-            }
+                //Init Private Persistent objects
 
 
-            if (this.GetComponent<SoundMixer>() == null)
-            {
-                SceneEntity entity = new SceneEntity() { Name = "SoundMixerEntity" };
-                SoundMixer soundMixer = new SoundMixer(entity);
-                entity.AddComponent(soundMixer);
-                _persistentEntities?.Add(entity);
-            }
-
-            if (this.GetComponent<GameControllerManager>() == null)
-            {
-                SceneEntity entity = new SceneEntity() { Name = "GameControllerManagerEntity" };
-                GameControllerManager soundMixer = new GameControllerManager(entity);
-                entity.AddComponent(soundMixer);
-                _persistentEntities?.Add(entity);
-            }
-
-
-            if (this.GetComponent<CameraManager>() == null)
-            {
-                SceneEntity entity = new SceneEntity() { Name = "CameraManagerEntity" };
-                CameraManager cameraManager = new CameraManager(entity);
-                entity.AddComponent(cameraManager);
-                _persistentEntities?.Add(entity);
-            }
-
-            // This is raised once the built-in entities exist, before the licence check and plugin
-            // loading.
-            OnInstanceChanged();
-
-            var checkCloudLicense = await LicenseModuleImport.Instance.checkCloudLicense();
-            if (checkCloudLicense)
-            {
-                LicenseModuleImport.Instance.GetQuotas();
-            }
-            else
-            {
-                // The toast is built on the UI thread. InitPlugins may resume on another thread
-                // after the awaited licence check.
-                await Application.Current.Dispatcher.InvokeAsync(() =>
+                if (this.GetComponent<TakeRecorder>() == null)
                 {
-                    string errorMessage = LicenseModuleImport.Instance.GetLastError();
-                    ToastNotificationData data = new ToastNotificationData()
+                    SceneEntity takeRecordedEntity = new SceneEntity() { Name = "TakeRecordedEntity" };
+                    TakeRecorder takeRecorder = new TakeRecorder(takeRecordedEntity);
+                    takeRecordedEntity.AddComponent(takeRecorder);
+                    _persistentEntities?.Add(takeRecordedEntity);
+                }
+
+
+                if (this.GetComponent<SoundMixer>() == null)
+                {
+                    SceneEntity entity = new SceneEntity() { Name = "SoundMixerEntity" };
+                    SoundMixer soundMixer = new SoundMixer(entity);
+                    entity.AddComponent(soundMixer);
+                    _persistentEntities?.Add(entity);
+                }
+
+                if (this.GetComponent<GameControllerManager>() == null)
+                {
+                    SceneEntity entity = new SceneEntity() { Name = "GameControllerManagerEntity" };
+                    GameControllerManager soundMixer = new GameControllerManager(entity);
+                    entity.AddComponent(soundMixer);
+                    _persistentEntities?.Add(entity);
+                }
+
+
+                if (this.GetComponent<CameraManager>() == null)
+                {
+                    SceneEntity entity = new SceneEntity() { Name = "CameraManagerEntity" };
+                    CameraManager cameraManager = new CameraManager(entity);
+                    entity.AddComponent(cameraManager);
+                    _persistentEntities?.Add(entity);
+                }
+
+                // This is raised once the built-in entities exist, before the licence check and plugin
+                // loading.
+                OnInstanceChanged();
+
+                var checkCloudLicense = await LicenseModuleImport.Instance.checkCloudLicense();
+                if (checkCloudLicense)
+                {
+                    LicenseModuleImport.Instance.GetQuotas();
+                }
+                else
+                {
+                    // The toast is built on the UI thread. InitPlugins may resume on another thread
+                    // after the awaited licence check.
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
-                        Title = "License",
-                        Message = errorMessage,
-                        Duration = 60,
-                        ToastType = ToastType.Error
-                    };
-                    Mediator.Instance.Notify("ShowToastNotification", data);
-                });
+                        string errorMessage = LicenseModuleImport.Instance.GetLastError();
+                        ToastNotificationData data = new ToastNotificationData()
+                        {
+                            Title = "License",
+                            Message = errorMessage,
+                            Duration = 60,
+                            ToastType = ToastType.Error
+                        };
+                        Mediator.Instance.Notify("ShowToastNotification", data);
+                    });
+                }
+
+                settings.Load();
+                // Unregistering first prevents a second handler when InitPlugins runs again for the
+                // same project.
+                Mediator.Instance.Unregister("PluginToggled", TogglePlugin);
+                Mediator.Instance.Register("PluginToggled", TogglePlugin);
+                Mediator.Instance.Unregister("ToggleTracking", ToggleTracking);
+                Mediator.Instance.Register("ToggleTracking", ToggleTracking);
+
+                // OmniViewCapture is always present after init, even when the file lists no plugins.
+                if (this.GetPlugin<OmniViewCapture>() == null)
+                    _plugins.Add(new OmniViewCapture());
+
+                //!Load all plugins
+                await Task.WhenAll(_plugins.Select(p => Task.Run(() =>
+                {
+                    if (p.Load())
+                        p.Configure(null);
+                })).ToList());
             }
-
-            settings.Load();
-            // Unregistering first prevents a second handler when InitPlugins runs again for the
-            // same project.
-            Mediator.Instance.Unregister("PluginToggled", TogglePlugin);
-            Mediator.Instance.Register("PluginToggled", TogglePlugin);
-            Mediator.Instance.Register("ToggleTracking", ToggleTracking);
-
-            // OmniViewCapture is always present after init, even when the file lists no plugins.
-            if (this.GetPlugin<OmniViewCapture>() == null)
-                _plugins.Add(new OmniViewCapture());
-
-            //!Load all plugins
-            await Task.WhenAll(_plugins.Select(p => Task.Run(() =>
+            finally
             {
-                if (p.Load())
-                    p.Configure(null);
-            })).ToList());
-            
-            pluginsSemaphore.Release();
+                // Released on a throw too, or DisablePlugins and Unload would wait forever.
+                pluginsSemaphore.Release();
+            }
 
             Logger.Log(MessageType.Info, "InitPlugins done");
         }
@@ -268,8 +275,10 @@ namespace CalvaVo
 
                 project.Path = file;
             }
-            // Tracking is switched off on every load, including a failed one.
+            // Tracking is switched off on every load, including a failed one, which returns null.
             Mediator.Instance.Notify("ToggleTracking", false);
+            if (project == null)
+                return null;
             if (Project.Instance?._persistentEntities != null)
             {
                 
@@ -495,10 +504,15 @@ namespace CalvaVo
         {
             await pluginsSemaphore.WaitAsync();
 
-            foreach (Plugin p in _plugins)
-                p.Unload();
-
-            pluginsSemaphore.Release();
+            try
+            {
+                foreach (Plugin p in _plugins)
+                    p.Unload();
+            }
+            finally
+            {
+                pluginsSemaphore.Release();
+            }
         }
         private async void TogglePlugin(object x)
         {
@@ -524,8 +538,14 @@ namespace CalvaVo
             {
                 // An unload waits for any InitPlugins or DisablePlugins in progress.
                 await pluginsSemaphore.WaitAsync();
-                plugin?.Unload();
-                pluginsSemaphore.Release();
+                try
+                {
+                    plugin?.Unload();
+                }
+                finally
+                {
+                    pluginsSemaphore.Release();
+                }
                 if (plugin != null)
                     _plugins.Remove(plugin);
             }
@@ -638,6 +658,7 @@ namespace CalvaVo
             _plugins.Clear();
 
             Mediator.Instance.Unregister("PluginToggled", TogglePlugin);
+            Mediator.Instance.Unregister("ToggleTracking", ToggleTracking);
 
             Logger.Log(MessageType.Info, "Project unloaded");
         }

@@ -23,7 +23,8 @@ public static class ResourceLoader
         }
 
         MemoryStream ms = new MemoryStream();
-        strm.Stream.CopyTo(ms);
+        using (strm.Stream)
+            strm.Stream.CopyTo(ms);
         byte[] arr = ms.ToArray();
         IntPtr ptr = Marshal.AllocHGlobal(arr.Length);
         Marshal.Copy(arr, 0, ptr, arr.Length);

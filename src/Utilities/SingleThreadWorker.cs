@@ -151,6 +151,9 @@ namespace CalvaVo.Utilities
 
             // Ensure thread is running
             Start();
+            // Stop cancels this token and drops what is still queued
+            CancellationToken token;
+            lock (_lock) token = _cts?.Token ?? new CancellationToken(true);
 
             var tcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
             _workQueue.Add(() =>
@@ -166,8 +169,8 @@ namespace CalvaVo.Utilities
                 }
             });
 
-            // Block until this task is done
-            tcs.Task.GetAwaiter().GetResult();
+            // Block until this task is done, or Stop cancels it
+            tcs.Task.WaitAsync(token).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -183,6 +186,9 @@ namespace CalvaVo.Utilities
 
             // Ensure thread is running
             Start();
+            // Stop cancels this token and drops what is still queued
+            CancellationToken token;
+            lock (_lock) token = _cts?.Token ?? new CancellationToken(true);
 
             var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             _workQueue.Add(() =>
@@ -198,8 +204,8 @@ namespace CalvaVo.Utilities
                 }
             });
 
-            // Block until the result is set
-            return tcs.Task.GetAwaiter().GetResult();
+            // Block until the result is set, or Stop cancels it
+            return tcs.Task.WaitAsync(token).GetAwaiter().GetResult();
         }
 
         public void Dispose()

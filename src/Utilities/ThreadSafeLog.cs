@@ -20,9 +20,10 @@ namespace CalvaVo.Utilities
 
         public void LogMessageFromCpp(string message)
         {
-            if (!isStopping)
+            lock (logQueue)
             {
-                logQueue.Add($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}");
+                if (!isStopping)
+                    logQueue.Add($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}");
             }
         }
 
@@ -35,16 +36,21 @@ namespace CalvaVo.Utilities
 
         public void Log(string message)
         {
-            if (!isStopping)
+            lock (logQueue)
             {
-                logQueue.Add($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}");
+                if (!isStopping)
+                    logQueue.Add($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}");
             }
         }
 
         public void Stop()
         {
-            isStopping = true; // Set the flag to stop logging
-            logQueue.CompleteAdding(); // Mark the queue to signal the background task to stop
+            // Under the lock, so no Log call sits between its flag check and its Add
+            lock (logQueue)
+            {
+                isStopping = true; // Set the flag to stop logging
+                logQueue.CompleteAdding(); // Mark the queue to signal the background task to stop
+            }
             logTask.Wait(); // Block until the background task completes
         }
 
@@ -62,6 +68,7 @@ namespace CalvaVo.Utilities
             catch (Exception ex)
             {
                 Console.Error.WriteLine($"Failed to process log queue: {ex.Message}");
+                isStopping = true; // Nothing takes from the queue any more, so stop filling it
             }
         }
     }
@@ -69,15 +76,23 @@ namespace CalvaVo.Utilities
     public class ConsoleLoggerWriter : TextWriter
     {
         private readonly ThreadSafeLogger logger;
+        private readonly StringBuilder line = new StringBuilder();
 
         public ConsoleLoggerWriter(ThreadSafeLogger logger)
         {
             this.logger = logger;
         }
 
+        // Single characters (a bare newline, a char array) gather into one line until a newline.
         public override void Write(char value)
         {
-            logger.Log(value.ToString());
+            if (value == '\n')
+            {
+                logger.Log(line.ToString().TrimEnd('\r'));
+                line.Clear();
+            }
+            else
+                line.Append(value);
         }
 
         public override void Write(string value)

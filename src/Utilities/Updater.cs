@@ -139,7 +139,7 @@ namespace CalvaVo.Utilities
             }
             if (local_version.Major == version?.Major && local_version < version)
             {
-                if (!File.Exists(path) || MD5(path) != hash)
+                if (!File.Exists(path) || !string.Equals(MD5(path), hash, StringComparison.OrdinalIgnoreCase))
                 {
                     ToastNotificationData notification = new()
                     {

@@ -98,8 +98,8 @@ namespace CalvaVo.Windows
             foreach (var setting in settings)
             {
 
-                //omit null or empty values
-                if (setting.Value.Value == null || string.IsNullOrEmpty(setting.Value.Value.ToString()))
+                //omit settings with neither a value nor a default; a cleared text keeps its row
+                if (string.IsNullOrEmpty((setting.Value.Value ?? setting.Value.Default)?.ToString()))
                     continue;
 
                 //check hidden setting

@@ -57,7 +57,7 @@ namespace CalvaVo.Windows
                 // first shown. SaveButton_Click compares against it to decide whether the capture
                 // plugin needs a reload. If the category is never selected, the baseline stays
                 // empty and any save counts as a change.
-                if (selectedCategory == "Motion Capture") mocap_settings = JsonConvert.SerializeObject(settings);
+                if (selectedCategory == "Motion Capture" && mocap_settings == "") mocap_settings = JsonConvert.SerializeObject(settings);
                 GenerateUI(settings);
             }
         }
@@ -122,9 +122,13 @@ namespace CalvaVo.Windows
                         groupGrid.Children.Add(subLabel);
 
                         UIElement subInputControl = CreateInputControl(subSetting.Value, setting.Key);
-                        Grid.SetRow(subInputControl, groupRowIndex);
-                        Grid.SetColumn(subInputControl, 1);
-                        groupGrid.Children.Add(subInputControl);
+                        // An unknown type gets no editor, so its row holds only the label.
+                        if (subInputControl != null)
+                        {
+                            Grid.SetRow(subInputControl, groupRowIndex);
+                            Grid.SetColumn(subInputControl, 1);
+                            groupGrid.Children.Add(subInputControl);
+                        }
 
                         groupRowIndex++;
                     }
@@ -429,8 +433,9 @@ namespace CalvaVo.Windows
         }
         internal static bool IsNumericInput(string text)
         {
-            // Empty text counts as valid so the field can be cleared while typing.
-            if (string.IsNullOrEmpty(text)) return true;
+            // Empty text, or "-" alone, counts as valid so the field can be cleared or a negative
+            // number started while typing.
+            if (string.IsNullOrEmpty(text) || text == "-") return true;
 
             // Allow only one decimal point
             if (text.Count(c => c == '.') > 1)

@@ -81,9 +81,10 @@ namespace CalvaVo.Windows
         {
             InitializeComponent();
             DataContext = Project.Instance;
-            // The handler is never detached, so the static event keeps this window reachable after
-            // it closes.
-            Project.InstanceChanged += (_, _) => DataContext = Project.Instance;
+            // The handler is detached on close, so the static event doesn't keep this window alive.
+            EventHandler onInstanceChanged = (_, _) => DataContext = Project.Instance;
+            Project.InstanceChanged += onInstanceChanged;
+            Closed += (_, _) => Project.InstanceChanged -= onInstanceChanged;
             view.HorizontalAlignment = HorizontalAlignment.Stretch;
             view.VerticalAlignment = VerticalAlignment.Stretch;
             this.ContentHost.Children.Add(view);

@@ -33,6 +33,26 @@ public class ShellTests
     }
 
     [Fact]
+    public void StopCancelsAnInvokeStillQueued()
+    {
+        var worker = new SingleThreadWorker();
+        using var started = new ManualResetEventSlim();
+        using var gate = new ManualResetEventSlim();
+        new Thread(() => { try { worker.Invoke(() => { started.Set(); gate.Wait(); }); } catch (OperationCanceledException) { } }) { IsBackground = true }.Start();
+        started.Wait();
+        Exception error = null;
+        var caller = new Thread(() => { try { worker.Invoke(() => { }); } catch (Exception e) { error = e; } }) { IsBackground = true };
+        caller.Start();
+        SpinWait.SpinUntil(() => caller.ThreadState.HasFlag(ThreadState.WaitSleepJoin));
+
+        worker.Stop();
+        gate.Set();
+
+        Assert.True(caller.Join(5000));
+        Assert.IsAssignableFrom<OperationCanceledException>(error);
+    }
+
+    [Fact]
     public void PreferencesStartFromTheSchemaAndAChangeIsReadBack()
     {
         string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalvaVo", "AppSettings.json");
