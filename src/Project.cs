@@ -150,8 +150,8 @@ namespace CalvaVo
                 if (this.GetComponent<GameControllerManager>() == null)
                 {
                     SceneEntity entity = new SceneEntity() { Name = "GameControllerManagerEntity" };
-                    GameControllerManager soundMixer = new GameControllerManager(entity);
-                    entity.AddComponent(soundMixer);
+                    GameControllerManager gameControllerManager = new GameControllerManager(entity);
+                    entity.AddComponent(gameControllerManager);
                     _persistentEntities?.Add(entity);
                 }
 
