@@ -71,8 +71,7 @@ namespace CalvaVo
             if (dialog.ShowDialog(this) != true)
                 return;
 
-            Project unloaded = Project.Instance;
-            await unloaded.Unload();
+            await Project.Instance.Unload();
             // Load returns null when the file can't be read: a new project replaces it then.
             Project project = await Project.Load(dialog.FileName);
             if (project == null)
