@@ -27,21 +27,21 @@ public class OffsetConverter : System.Windows.Data.IValueConverter
 /// </summary>
 public class NullItemConverter : System.Windows.Data.IValueConverter
 {
-    private DynamicNone mm;
-    public NullItemConverter(DynamicNone None) => this.mm = None;
+    private DynamicNone none;
+    public NullItemConverter(DynamicNone none) => this.none = none;
 
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
-        object c = value == null ? mm : value;
+        object c = value == null ? none : value;
         Console.WriteLine($"NullItemConverter: Convert '{value}' to '{c}'");
-        return value ?? mm;
+        return value ?? none;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
-        object c = value == mm ? null : value;
+        object c = value == none ? null : value;
         Console.WriteLine($"NullItemConverter: Convert '{value}' back to '{c}'");
-        return (value != mm) ? value : null;
+        return (value != none) ? value : null;
     }
 }
 
@@ -51,11 +51,11 @@ public class NullItemConverter : System.Windows.Data.IValueConverter
 /// </summary>
 public class NoneAppendConverter : IValueConverter
 {
-    private DynamicNone mm;
-    public NoneAppendConverter(DynamicNone None) => this.mm = None;
+    private DynamicNone none;
+    public NoneAppendConverter(DynamicNone none) => this.none = none;
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
-        var composite = new CompositeCollection { mm };
+        var composite = new CompositeCollection { none };
         if (value is System.Collections.IEnumerable ien)
             composite.Add(new CollectionContainer { Collection = ien });
         return composite;
@@ -72,13 +72,13 @@ public class NoneAppendConverter : IValueConverter
 public class NullableComboBox : UserControl
 {
     private readonly ComboBox combo = new ComboBox();
-    private readonly DynamicNone None = new DynamicNone();
+    private readonly DynamicNone none = new DynamicNone();
 
     public NullableComboBox()
     {
         // Source is this control, so these bindings do not depend on DataContext.
-        combo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("ItemsSource") { Source = this, Converter = new NoneAppendConverter(None) });
-        combo.SetBinding(Selector.SelectedItemProperty, new Binding("SelectedItem") { Source = this, Converter = new NullItemConverter(None) });
+        combo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("ItemsSource") { Source = this, Converter = new NoneAppendConverter(none) });
+        combo.SetBinding(Selector.SelectedItemProperty, new Binding("SelectedItem") { Source = this, Converter = new NullItemConverter(none) });
         combo.SetBinding(Selector.SelectedIndexProperty, new Binding("SelectedIndex") { Source = this, Converter = new OffsetConverter() });
         combo.SetBinding(ItemsControl.DisplayMemberPathProperty, new Binding("DisplayMemberPath") { Source = this });
         combo.SetBinding(ItemsControl.ItemContainerStyleProperty, new Binding("ItemContainerStyle") { Source = this });
@@ -117,7 +117,7 @@ public class NullableComboBox : UserControl
     /// </summary>
     public static readonly DependencyProperty SelectedIndexProperty = DependencyProperty.Register("SelectedIndex", typeof(int), typeof(NullableComboBox), new FrameworkPropertyMetadata(-1, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault | FrameworkPropertyMetadataOptions.Journal));
     public static readonly DependencyProperty DisplayMemberPathProperty = DependencyProperty.Register("DisplayMemberPath", typeof(string), typeof(NullableComboBox),
-        new FrameworkPropertyMetadata(string.Empty, (d, e) => { ((NullableComboBox)d).None.DynamicMemberPath = (string)e.NewValue; }));
+        new FrameworkPropertyMetadata(string.Empty, (d, e) => { ((NullableComboBox)d).none.DynamicMemberPath = (string)e.NewValue; }));
 
     public static readonly DependencyProperty ItemContainerStyleProperty = DependencyProperty.Register("ItemContainerStyle", typeof(Style), typeof(NullableComboBox), new PropertyMetadata(null));
 
