@@ -99,10 +99,10 @@ namespace CalvaVo.Utilities
                     return (null, null);
                 }
 
-                response.Headers.TryGetValues("x-amz-meta-version", out IEnumerable<string>? version_str);
-                response.Headers.TryGetValues("x-amz-meta-hash", out IEnumerable<string>? hashs);
-                string? version = version_str?.First();
-                string? hash = hashs?.First();
+                response.Headers.TryGetValues("x-amz-meta-version", out IEnumerable<string>? versions);
+                response.Headers.TryGetValues("x-amz-meta-hash", out IEnumerable<string>? hashes);
+                string? version = versions?.First();
+                string? hash = hashes?.First();
                 if (version == null)
                 {
                     return (null, hash);
