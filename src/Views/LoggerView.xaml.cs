@@ -51,17 +51,17 @@ public partial class LoggerView : System.Windows.Controls.UserControl
 
         if (toggleInfo.IsChecked.GetValueOrDefault())
         {
-            filter |= 1;
+            filter |= (int)MessageType.Info;
         }
 
         if (toggleWarnings.IsChecked.GetValueOrDefault())
         {
-            filter |= 2;
+            filter |= (int)MessageType.Warning;
         }
 
         if (toggleErrors.IsChecked.GetValueOrDefault())
         {
-            filter |= 4;
+            filter |= (int)MessageType.Error;
         }
 
         // Other views copy the toggles first; the logger filter is then applied once from this
