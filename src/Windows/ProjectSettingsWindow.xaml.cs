@@ -178,9 +178,9 @@ namespace CalvaVo.Windows
 
                 // The brush is applied only when the theme resource exists; otherwise the border
                 // stays transparent.
-                if (TryFindResource("MaterialDesign.Brush.Primary.Faint") is Brush primaryHueMidBrush)
+                if (TryFindResource("MaterialDesign.Brush.Primary.Faint") is Brush faintBrush)
                 {
-                    border.Background = primaryHueMidBrush;
+                    border.Background = faintBrush;
                 }
 
                 border.MinHeight = 60;
