@@ -315,7 +315,7 @@ namespace CalvaVo.Windows
                         break;
                     
                     case "button":
-                        var button2 = new Button {
+                        var messageButton = new Button {
                             Content = setting.Value.Label,                            
                             Margin = new Thickness(0, 0, 0, 0),
                             Width = 200,
@@ -323,7 +323,7 @@ namespace CalvaVo.Windows
                             Foreground = TryFindResource("MaterialDesign.Brush.Primary.Light") as Brush,
                             HorizontalAlignment = HorizontalAlignment.Left
                         };
-                        button2.Click += (s, e) => {
+                        messageButton.Click += (s, e) => {
                             
                             // Saves before notifying so that the handler sees the settings on
                             // disk; Default holds the mediator message name, which must not be
@@ -331,7 +331,7 @@ namespace CalvaVo.Windows
                             AppSettings.Instance.Save();
                             Mediator.Instance.Notify(setting.Value.Default!.ToString()!,settings);//send request and setting
                         };                        
-                        input = button2;
+                        input = messageButton;
                         Grid.SetColumnSpan(input, 2);
                         // Button rows hide the label and let the button span both columns.
                         label.Visibility = Visibility.Collapsed;
