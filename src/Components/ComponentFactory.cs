@@ -8,7 +8,7 @@ internal static class ComponentFactory
     /// Indexed by the integer value of ComponentType, so entries must stay in the same order as
     /// that enum.
     /// </summary>
-    static readonly Func<SceneEntity, object, Component>[] _function = new Func<SceneEntity, object, Component>[]
+    static readonly Func<SceneEntity, object, Component>[] _creationFunctions = new Func<SceneEntity, object, Component>[]
     {
         (SceneEntity entity, object data) => new Transform(entity),
     };
@@ -18,7 +18,7 @@ internal static class ComponentFactory
     /// </summary>
     public static Func<SceneEntity, object, Component> GetCreationFunction(ComponentType componentType)
     {
-        return _function[(int)componentType];
+        return _creationFunctions[(int)componentType];
     }
 
     /// <summary>
