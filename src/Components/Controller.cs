@@ -100,8 +100,8 @@ namespace CalvaVo.Components
 
             // Exponential smoothing with weight 0.5: from 0 towards a steady input of 1 the value
             // goes 0.5, 0.75, 0.875.
-            var l = 0.5;
-            TrackpadValue = l * TrackpadValue + (1f - l) * axis;
+            var weight = 0.5;
+            TrackpadValue = weight * TrackpadValue + (1f - weight) * axis;
         }
 
         public Controller()
@@ -112,7 +112,7 @@ namespace CalvaVo.Components
         /// Called with null arguments from Activate; it only binds when no track is set yet or the
         /// set one has left the list, matching the saved name.
         /// </summary>
-        void Controller_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        void Tracks_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // Tracks compare by name, so a re-added track of the same name is not the bound one.
             if (CurrentTrack == null || Tracks?.Any(track => ReferenceEquals(track, CurrentTrack)) != true)
@@ -127,19 +127,19 @@ namespace CalvaVo.Components
         /// </summary>
         public void Activate()
         {
-            var go = Project.Instance.GetComponent<GameControllerManager>();
-            var tracks = go?.Tracks;
+            var manager = Project.Instance.GetComponent<GameControllerManager>();
+            var tracks = manager?.Tracks;
             if (tracks != null)
-                tracks.CollectionChanged += Controller_CollectionChanged;
-            Controller_CollectionChanged(null, null);
+                tracks.CollectionChanged += Tracks_CollectionChanged;
+            Tracks_CollectionChanged(null, null);
         }
 
         public void Deactivate()
         {
-            var go = Project.Instance.GetComponent<GameControllerManager>();
-            var tracks = go?.Tracks;
+            var manager = Project.Instance.GetComponent<GameControllerManager>();
+            var tracks = manager?.Tracks;
             if (tracks != null)
-                tracks.CollectionChanged -= Controller_CollectionChanged;
+                tracks.CollectionChanged -= Tracks_CollectionChanged;
             // Clearing the track disposes the subscription; Activate binds the saved name again.
             CurrentTrack = null;
         }
