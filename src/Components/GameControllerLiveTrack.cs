@@ -9,15 +9,15 @@ namespace CalvaVo.Components
     /// </summary>
     public sealed class GameControllerLiveTrack : IGameControllerTrack
     {
-        private IHidGameController GameController;
+        private IHidGameController _gameController;
 
-        public GameControllerLiveTrack(IHidGameController GameController)
+        public GameControllerLiveTrack(IHidGameController gameController)
         {
-            this.GameController = GameController;
+            _gameController = gameController;
         }
         public IDisposable Subscribe(IObserver<GameControllerState> observer)
         {
-            return GameController.Subscribe(observer);
+            return _gameController.Subscribe(observer);
         }
         public ControllerSourceType SourceType
             => ControllerSourceType.Live;
@@ -25,12 +25,12 @@ namespace CalvaVo.Components
         /// Joy-Con controllers get the joystick icon; every other controller gets the gamepad icon.
         /// </summary>
         public MaterialDesignThemes.Wpf.PackIconKind Icon
-            => GameController is HidJoyCon ? MaterialDesignThemes.Wpf.PackIconKind.Joystick : MaterialDesignThemes.Wpf.PackIconKind.Controller;
-        public Color Color => GameController.Color;
+            => _gameController is HidJoyCon ? MaterialDesignThemes.Wpf.PackIconKind.Joystick : MaterialDesignThemes.Wpf.PackIconKind.Controller;
+        public Color Color => _gameController.Color;
         /// <summary>
         /// The hashed device id is added so two controllers of the same model get distinct names,
         /// since tracks are matched and compared by name.
         /// </summary>
-        public string Name => GameController.Information.Name + " " + Utilities.Utilities.GenerateSha256Hash(GameController.Information.Id);
+        public string Name => _gameController.Information.Name + " " + Utilities.Utilities.GenerateSha256Hash(_gameController.Information.Id);
     }
 }
