@@ -14,9 +14,9 @@ namespace CalvaVo.Components
     {
         public readonly IGameControllerTrack gameControllerTrack;
         private readonly IDisposable subscription;
-        public GameControllerTrackViewModel(IGameControllerTrack GameControllerTrack)
+        public GameControllerTrackViewModel(IGameControllerTrack track)
         {
-            gameControllerTrack = GameControllerTrack;
+            gameControllerTrack = track;
             // Virtual tracks are not subscribed here; the view model copies the axis once and then
             // writes changes back to the track.
             if (gameControllerTrack is GameControllerVirtualTrack virt)
@@ -101,9 +101,7 @@ namespace CalvaVo.Components
 
         public bool Equals(GameControllerTrackViewModel other)
         {
-            string name = Name;
-            var text = other?.Name;
-            return name == text;
+            return Name == other?.Name;
         }
         public override bool Equals(object obj)
         {
