@@ -28,8 +28,8 @@ namespace CalvaVo.Components
 
         public HidGameControllerCollection()
         {
-            var hidId = HidDevice.GetDeviceSelector(UsagePageGenericDesktop, UsageIdGamePad);
-            watcher = DeviceInformation.CreateWatcher(hidId);
+            var selector = HidDevice.GetDeviceSelector(UsagePageGenericDesktop, UsageIdGamePad);
+            watcher = DeviceInformation.CreateWatcher(selector);
 
             // Watcher events arrive off the UI thread, so the list itself is changed on the
             // dispatcher, where the views read it. A device removed while it is still being
