@@ -153,7 +153,7 @@ public class HidGameController(HidDevice device, FileStream fileStream, DeviceIn
 public class HidJoyCon(HidDevice device, FileStream fileStream, DeviceInformation deviceInformation)
     : IHidGameController(device, fileStream, deviceInformation)
 {
-    readonly System.Collections.Concurrent.ConcurrentDictionary<uint, TaskCompletionSource<byte[]>> TCS = [];
+    readonly System.Collections.Concurrent.ConcurrentDictionary<uint, TaskCompletionSource<byte[]>> pendingReads = [];
 
     enum JoyConType
     {
@@ -196,9 +196,9 @@ public class HidJoyCon(HidDevice device, FileStream fileStream, DeviceInformatio
                 // Only replies whose bytes 13 to 14 read 0x1090 are matched; the following two
                 // bytes are looked up as the offset of the pending read.
                 if (BinaryPrimitives.ReadUInt16LittleEndian(data[13..]) != 0x1090) break;
-                if (!TCS.TryGetValue(BinaryPrimitives.ReadUInt16LittleEndian(data[15..]), out var kv)) break;
+                if (!pendingReads.TryGetValue(BinaryPrimitives.ReadUInt16LittleEndian(data[15..]), out var pending)) break;
                 // The reply payload from byte 20 onward completes the waiting RequestSPI call.
-                kv.SetResult(data[20..].ToArray());
+                pending.SetResult(data[20..].ToArray());
                 break;
 
             // StandardFull
@@ -259,7 +259,7 @@ public class HidJoyCon(HidDevice device, FileStream fileStream, DeviceInformatio
     {
         // The entry is registered before writing so that a fast reply is not missed; a second read
         // of the same offset replaces it.
-        TCS[offset] = new();
+        pendingReads[offset] = new();
         var data = new byte[49];
         data[0] = 0x01; // OutputReportId.RumbleAndSubcommand
         data[10] = 0x10; // 有線 SubcommandId.SPIRead
@@ -267,7 +267,7 @@ public class HidJoyCon(HidDevice device, FileStream fileStream, DeviceInformatio
         data[15] = readlen;
         await FileStream.WriteAsync(data);
         // Throws TimeoutException if no matching reply arrives within ten seconds.
-        return await TCS[offset].Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return await pendingReads[offset].Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     async Task SetAnalogStickMode(bool continuous = true)
