@@ -118,10 +118,9 @@ namespace CalvaVo.Components
                     {
                         // A fresh clone of the NeoBot template is made each frame, so every fit
                         // starts from the template rather than from the previous result.
-                        Skeleton e = Recorder.CloneSkeleton(in NeoBot.skeleton);
-                        e.boneCount = e.bones.Length;
-                        IkRigProcessor?.FitSkeleton(ref e, keypoint_buffer, raw_keypoint_buffer);
-                        Skeleton skeleton = e;
+                        Skeleton skeleton = Recorder.CloneSkeleton(in NeoBot.skeleton);
+                        skeleton.boneCount = skeleton.bones.Length;
+                        IkRigProcessor?.FitSkeleton(ref skeleton, keypoint_buffer, raw_keypoint_buffer);
                         // Here the offsets are bone index × 7, and unnamed bones leave zeros. This
                         // differs from the compact packing in Bones.
                         float[] buffer = new float[skeleton.boneCount * 7];
@@ -141,12 +140,12 @@ namespace CalvaVo.Components
                             }
                             if (parent != -1)
                             {
-                                lines.Add((skeleton).GetGlobalTransform(i).Translation.X);
-                                lines.Add((skeleton).GetGlobalTransform(i).Translation.Y);
-                                lines.Add((skeleton).GetGlobalTransform(i).Translation.Z);
-                                lines.Add((skeleton).GetGlobalTransform(parent).Translation.X);
-                                lines.Add((skeleton).GetGlobalTransform(parent).Translation.Y);
-                                lines.Add((skeleton).GetGlobalTransform(parent).Translation.Z);
+                                lines.Add(skeleton.GetGlobalTransform(i).Translation.X);
+                                lines.Add(skeleton.GetGlobalTransform(i).Translation.Y);
+                                lines.Add(skeleton.GetGlobalTransform(i).Translation.Z);
+                                lines.Add(skeleton.GetGlobalTransform(parent).Translation.X);
+                                lines.Add(skeleton.GetGlobalTransform(parent).Translation.Y);
+                                lines.Add(skeleton.GetGlobalTransform(parent).Translation.Z);
                             }
                         }
                         Mediator.Instance.Notify("SendSkeleton", this, buffer);
