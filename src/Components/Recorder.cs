@@ -376,7 +376,7 @@ namespace CalvaVo.Components
                 var index = 0;
                 var count = keyframe_animations.Count;
 
-                using var rust_ik_rig_processor = new CalvaVo.DllImports.IKRigProcessor();
+                using var ik_rig_processor = new CalvaVo.DllImports.IKRigProcessor();
                 foreach (var frame in keyframe_animations)
                 {
                     var frame_temp = keyframe_keypoints != null && index < keyframe_keypoints.Count ? keyframe_keypoints[index] : new Keyframe();
@@ -393,9 +393,9 @@ namespace CalvaVo.Components
                     var frame_keypoints = (float[])frame.keypoints.Clone();
                     frame_keypoints[95] = 1f;
                     var from_temp = CloneSkeleton(in skeleton_from.skeleton);
-                    rust_ik_rig_processor.FitSkeleton(ref from_temp, frame_keypoints, frame_temp.keypoints);
+                    ik_rig_processor.FitSkeleton(ref from_temp, frame_keypoints, frame_temp.keypoints);
                     var to_temp = CloneSkeleton(in skeleton_to.skeleton);
-                    var remapped = rust_ik_rig_processor.Retarget(ref to_temp, skeleton_to.mapping);
+                    var remapped = ik_rig_processor.Retarget(ref to_temp, skeleton_to.mapping);
                     if (remapped == null)
                     {
                         Logger.Log(MessageType.Error, $"{format} export failed to retarget a frame.");
