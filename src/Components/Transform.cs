@@ -474,28 +474,27 @@ namespace CalvaVo.Components
             // Convert degrees to radians
             Vector3 eulerRad = angles * DegreesToRad;
 
-            // The variable names do not match the axes used: X is fed to the values named roll, Y
-            // to pitch and Z to yaw.
-            float halfRollZ = eulerRad.X * 0.5f;
-            float cr = (float)Math.Cos(halfRollZ);
-            float sr = (float)Math.Sin(halfRollZ);
+            // The X, Y and Z angles take the places of roll, pitch and yaw in the usual formula.
+            float halfX = eulerRad.X * 0.5f;
+            float cx = (float)Math.Cos(halfX);
+            float sx = (float)Math.Sin(halfX);
 
-            float halfPitchX = eulerRad.Y * 0.5f;
-            float cp = (float)Math.Cos(halfPitchX);
-            float sp = (float)Math.Sin(halfPitchX);
+            float halfY = eulerRad.Y * 0.5f;
+            float cy = (float)Math.Cos(halfY);
+            float sy = (float)Math.Sin(halfY);
 
-            float halfYawY = eulerRad.Z * 0.5f;
-            float cy = (float)Math.Cos(halfYawY);
-            float sy = (float)Math.Sin(halfYawY);
+            float halfZ = eulerRad.Z * 0.5f;
+            float cz = (float)Math.Cos(halfZ);
+            float sz = (float)Math.Sin(halfZ);
             
             // The components are set individually, and for finite input angles the result has unit
             // length.
             return new Quaternion
             {
-                W = (cr * cp * cy) + (sr * sp * sy),
-                X = (sr * cp * cy) + (cr * sp * sy),
-                Y = (cr * sp * cy) - (sr * cp * sy),
-                Z = (cr * cp * sy) - (sr * sp * cy)
+                W = (cx * cy * cz) + (sx * sy * sz),
+                X = (sx * cy * cz) + (cx * sy * sz),
+                Y = (cx * sy * cz) - (sx * cy * sz),
+                Z = (cx * cy * sz) - (sx * sy * cz)
             };
         }
     }
