@@ -35,7 +35,6 @@ namespace CalvaVo
             {
                 transform.PropertyChanged += (s, arg) =>
                 {
-                    _ = arg.PropertyName;
                     _propertyChanged = true;
                     // Whole Position, Rotation or Scale replacements, such as an undo or redo
                     // restoring a value, reset the flag so they are not recorded as new edits.
