@@ -20,8 +20,8 @@ public partial class ComponentView : UserControl
     // Visibility of the delete button
     public Visibility DeleteButton
     {
-        get { return (Visibility)GetValue(DeleteProperty); }
-        set { SetValue(DeleteProperty, value); }
+        get { return (Visibility)GetValue(DeleteButtonProperty); }
+        set { SetValue(DeleteButtonProperty, value); }
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ public partial class ComponentView : UserControl
     /// Registered under the name "DeleteButton" to match the CLR property and the ElementName
     /// binding; renaming either breaks the binding silently.
     /// </summary>
-    public static readonly DependencyProperty DeleteProperty =
+    public static readonly DependencyProperty DeleteButtonProperty =
             DependencyProperty.Register("DeleteButton", typeof(Visibility), typeof(ComponentView));
 
     public static readonly DependencyProperty ComponentContentProperty =
