@@ -4,20 +4,18 @@ using CalvaVo.DllImports;
 using CalvaVo.Utilities;
 using CalvaVo.Utilities.Controls;
 using CalvaVo.Windows;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using Application = System.Windows.Application;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Window = System.Windows.Window;
 
 namespace CalvaVo.Views;
 
-public partial class TakeRecorderView : UserControl, IComponentConnector, IStyleConnector
+public partial class TakeRecorderView : UserControl
 {
     /// <summary>
     /// Command properties are reassigned in SetCommands without raising change notification, so
