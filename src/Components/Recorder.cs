@@ -92,7 +92,7 @@ namespace CalvaVo.Components
                                 info.skeleton.boneCount = skeleton_data.Skeleton.Count;
                                 // The bones array has a fixed size of 120 and is indexed by bone
                                 // id, not list order. An id of 120 or more would throw here.
-                                info.skeleton.bones = new Bone[120];
+                                info.skeleton.bones = new Bone[Skeleton.MaxBones];
 
                                 //Array Indexed By Bone.id
                                 skeleton_data.Skeleton.ForEach(bone =>
