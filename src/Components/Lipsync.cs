@@ -33,8 +33,8 @@ namespace CalvaVo.Components
         private Task _sinkAudioTask;
         private AudioTrack _subscribedTrack;
 
-        private bool pc;
-        private bool pd;
+        private bool _capturing;
+        private bool _muted;
 
         [JsonProperty]
         public Controller LeftController { get; private set; } = new Controller();
@@ -73,17 +73,17 @@ namespace CalvaVo.Components
         /// -1 means no track. Values of 0 and up index soundMixer.Tracks directly and
         /// AvailableTracks at one higher, because AvailableTracks keeps "None" at 0.
         /// </summary>
-        private int pb = -1;
+        private int _selectedTrackId = -1;
 
         [JsonProperty]
         public int SelectedTrackId
         {
-            get => pb;
+            get => _selectedTrackId;
             set
             {
-                if (pb != value)
+                if (_selectedTrackId != value)
                 {
-                    pb = value;
+                    _selectedTrackId = value;
                     OnPropertyChanged(nameof(SelectedTrackId));
                     OnPropertyChanged(nameof(SelectedTrack));
                     // While active, any change drops the old track's handlers and zeroes all weights
@@ -131,12 +131,12 @@ namespace CalvaVo.Components
 
         public bool capturing
         {
-            get => pc;
+            get => _capturing;
             set
             {
-                if (pc != value)
+                if (_capturing != value)
                 {
-                    pc = value;
+                    _capturing = value;
                     OnPropertyChanged(nameof(capturing));
                 }
             }
@@ -149,12 +149,12 @@ namespace CalvaVo.Components
 
         public bool Muted
         {
-            get => pd;
+            get => _muted;
             set
             {
-                if (pd != value)
+                if (_muted != value)
                 {
-                    pd = value;
+                    _muted = value;
                     OnPropertyChanged(nameof(Muted));
                 }
             }
