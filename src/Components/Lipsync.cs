@@ -294,14 +294,14 @@ namespace CalvaVo.Components
             OnPropertyChanged(nameof(activateToggleEnabled));
         }
 
-        private void OnAudioDataArrived(float[] obj)
+        private void OnAudioDataArrived(float[] samples)
         {
             // lipsync is null until the background creation in Activate finishes, and again after
             // Deactivate; audio arriving then is ignored.
-            float[] sample = lipsync?.Process(obj.ToShort(), obj.Length);
-            if (sample != null)
+            float[] visemes = lipsync?.Process(samples.ToShort(), samples.Length);
+            if (visemes != null)
             {
-                setLipsyncValues(sample);
+                setLipsyncValues(visemes);
             }
         }
 
