@@ -400,14 +400,11 @@ namespace CalvaVo.Components
             .ObserveOn(lipScheduler)
             .Subscribe(tuple =>
             {
-                float[] Values = tuple.Values;
-                double? Timecode = tuple.Timecode;
-
                 foreach (IDataSink iDataSink in Owner.GetComponents<IDataSink>())
                 {
                     // Each sink gets the same array instance, so a sink that changes it affects
                     // the sinks after it.
-                    iDataSink?.OnBlendshape(Values, Timecode ?? 0);
+                    iDataSink?.OnBlendshape(tuple.Values, tuple.Timecode ?? 0);
                 }
             });
 
