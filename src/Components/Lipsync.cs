@@ -255,23 +255,19 @@ namespace CalvaVo.Components
 
         public void setLeftPadValues(float[] values)
         {
-            float[] uiCopy = new float[values.Length];
             using (_weightsLock.EnterScope())
             {
                 // Writes values.Length slots starting at 13; more than 4 values would overwrite
                 // the right pad slots, and more than 8 overflows the array and throws.
                 Array.Copy(values, 0, _morphWeights, 13, values.Length);
-                Array.Copy(values, uiCopy, values.Length);
             }
         }
 
         public void setRightPadValues(float[] values)
         {
-            float[] uiCopy = new float[values.Length];
             using (_weightsLock.EnterScope())
             {
                 Array.Copy(values, 0, _morphWeights, 17, values.Length);
-                Array.Copy(values, uiCopy, values.Length);
             }
         }
 
@@ -413,13 +409,11 @@ namespace CalvaVo.Components
 
         public void setLipsyncValues(float[] values)
         {
-            float[] uiCopy = new float[13];
             using (_weightsLock.EnterScope())
             {
                 // Processor output is read from index 1; element 0 is skipped, so values needs at
                 // least 14 entries or Array.Copy throws.
                 Array.Copy(values, 1, _morphWeights, 0, 13);
-                Array.Copy(values, 1, uiCopy, 0, 13);
             }
         }
 
@@ -599,12 +593,9 @@ namespace CalvaVo.Components
             if (values == null || values.Length < _morphWeights.Length)
                 return;
 
-            float[] valuesCopy;
             using (_weightsLock.EnterScope())
             {
                 Array.Copy(values, _morphWeights, _morphWeights.Length);
-                valuesCopy = new float[_morphWeights.Length];
-                Array.Copy(values,valuesCopy, _morphWeights.Length);
             }
         }       
     }
