@@ -203,11 +203,11 @@ namespace CalvaVo.Components
 						try
 						{
 							using var enumerator = new MMDeviceEnumerator();
-							var cap = enumerator.GetDevice(track.MicDeviceId);
+							var device = enumerator.GetDevice(track.MicDeviceId);
 							// Event-sync WASAPI capture with 10 ms latency. The 100 ms buffer
 							// drops overflow instead of growing, so a stalled output cannot pile
 							// up delay.
-							track.WasapiCap = new WasapiCapture(cap, useEventSync: true, audioBufferMillisecondsLength: 10);
+							track.WasapiCap = new WasapiCapture(device, useEventSync: true, audioBufferMillisecondsLength: 10);
 							track.MicBuffer = new BufferedWaveProvider(track.WasapiCap.WaveFormat)
 							{
 								BufferDuration = TimeSpan.FromMilliseconds(100),
@@ -494,8 +494,8 @@ namespace CalvaVo.Components
 			try
 			{
 				using var enumerator = new MMDeviceEnumerator();
-				var cap = enumerator.GetDevice(MicDeviceIds[deviceIndex]);
-				track.WasapiCap = new WasapiCapture(cap, useEventSync: true, audioBufferMillisecondsLength: 10);
+				var device = enumerator.GetDevice(MicDeviceIds[deviceIndex]);
+				track.WasapiCap = new WasapiCapture(device, useEventSync: true, audioBufferMillisecondsLength: 10);
 				var captureFormat = track.WasapiCap.WaveFormat;
 				track.MicBuffer = new BufferedWaveProvider(captureFormat)
 				{
