@@ -53,11 +53,11 @@ public class Microphone : IDisposable
 
             var deviceResult = await graph.CreateDeviceInputNodeAsync(MediaCategory.Media, prop, info);
 
-            var devceInput = deviceResult.DeviceInputNode;
+            var deviceInput = deviceResult.DeviceInputNode;
 
             var output = graph.CreateFrameOutputNode(prop);
 
-            devceInput.AddOutgoingConnection(output);
+            deviceInput.AddOutgoingConnection(output);
 
             // Runs once per graph quantum on an audio thread. Exceptions are logged and swallowed
             // so that one bad frame does not stop capture.
@@ -83,7 +83,7 @@ public class Microphone : IDisposable
 
             graph.QuantumStarted += handler;
             graph.Start();
-            return new Microphone(graph, devceInput, output, handler, info);
+            return new Microphone(graph, deviceInput, output, handler, info);
         }
         catch (Exception ex)
         {
