@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
-using System.Windows.Markup;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
 using Windows.Media.Audio;
@@ -14,8 +12,6 @@ using Windows.Media;
 using Windows.Media.Render;
 using Windows.Storage;
 using Windows.Media.Playback;
-using System.Windows.Data;
-using System.Windows;
 using System.Threading;
 using Windows.Media.Transcoding;
 
@@ -248,51 +244,3 @@ public class AudioFileReader : IDisposable
         }
     }
 }
-
-public class TruthyToObjectConverter<T> : MarkupExtension, IValueConverter
-{
-    public T Truthy { get; set; }
-    public T Falsy { get; set; }
-
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-    {
-        return IsTruthy(value) ? Truthy : Falsy;
-    }
-
-    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-    {
-        // Only one-way bindings are supported.
-        throw new NotSupportedException();
-    }
-
-    /// <summary>
-    /// Returns itself so the converter can be used inline as a markup extension.
-    /// </summary>
-    public override object ProvideValue(IServiceProvider serviceProvider)
-    {
-        return this;
-    }
-
-    /// <summary>
-    /// Null, false, blank strings and numeric zeros count as false. Any other object counts as
-    /// true, including numeric types not listed here.
-    /// </summary>
-    private static bool IsTruthy(object value)
-    {
-        return value switch
-        {
-            null => false,
-            bool b => b,
-            string s => !string.IsNullOrWhiteSpace(s),
-            int i => i != 0,
-            long l => l != 0,
-            float f => f != 0f,
-            double d => d != 0d,
-            decimal dec => dec != 0m,
-            _ => true
-        };
-    }
-}
-
-public class TruthyToVisibilityConverter : TruthyToObjectConverter<Visibility> { }
-public class TruthyToBoolConverter : TruthyToObjectConverter<bool> { }
