@@ -8,7 +8,7 @@ using CalvaVo.Utilities;
 namespace CalvaVo.Views;
 
 /// <summary>
-/// Interaction logic for SoundMixer.xaml
+/// Interaction logic for SoundMixerView.xaml
 /// </summary>
 public partial class SoundMixerView : System.Windows.Controls.UserControl
 {
