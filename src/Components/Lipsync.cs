@@ -33,8 +33,8 @@ namespace CalvaVo.Components
         private Task _sinkAudioTask;
         private AudioTrack _subscribedTrack;
 
-        private bool pc;
-        private bool pd;
+        private bool _capturing;
+        private bool _muted;
 
         [JsonProperty]
         public Controller LeftController { get; private set; } = new Controller();
@@ -73,17 +73,17 @@ namespace CalvaVo.Components
         /// -1 means no track. Values of 0 and up index soundMixer.Tracks directly and
         /// AvailableTracks at one higher, because AvailableTracks keeps "None" at 0.
         /// </summary>
-        private int pb = -1;
+        private int _selectedTrackId = -1;
 
         [JsonProperty]
         public int SelectedTrackId
         {
-            get => pb;
+            get => _selectedTrackId;
             set
             {
-                if (pb != value)
+                if (_selectedTrackId != value)
                 {
-                    pb = value;
+                    _selectedTrackId = value;
                     OnPropertyChanged(nameof(SelectedTrackId));
                     OnPropertyChanged(nameof(SelectedTrack));
                     // While active, any change drops the old track's handlers and zeroes all weights
@@ -131,12 +131,12 @@ namespace CalvaVo.Components
 
         public bool capturing
         {
-            get => pc;
+            get => _capturing;
             set
             {
-                if (pc != value)
+                if (_capturing != value)
                 {
-                    pc = value;
+                    _capturing = value;
                     OnPropertyChanged(nameof(capturing));
                 }
             }
@@ -149,12 +149,12 @@ namespace CalvaVo.Components
 
         public bool Muted
         {
-            get => pd;
+            get => _muted;
             set
             {
-                if (pd != value)
+                if (_muted != value)
                 {
-                    pd = value;
+                    _muted = value;
                     OnPropertyChanged(nameof(Muted));
                 }
             }
@@ -255,23 +255,19 @@ namespace CalvaVo.Components
 
         public void setLeftPadValues(float[] values)
         {
-            float[] uiCopy = new float[values.Length];
             using (_weightsLock.EnterScope())
             {
                 // Writes values.Length slots starting at 13; more than 4 values would overwrite
                 // the right pad slots, and more than 8 overflows the array and throws.
                 Array.Copy(values, 0, _morphWeights, 13, values.Length);
-                Array.Copy(values, uiCopy, values.Length);
             }
         }
 
         public void setRightPadValues(float[] values)
         {
-            float[] uiCopy = new float[values.Length];
             using (_weightsLock.EnterScope())
             {
                 Array.Copy(values, 0, _morphWeights, 17, values.Length);
-                Array.Copy(values, uiCopy, values.Length);
             }
         }
 
@@ -294,14 +290,14 @@ namespace CalvaVo.Components
             OnPropertyChanged(nameof(activateToggleEnabled));
         }
 
-        private void OnAudioDataArrived(float[] obj)
+        private void OnAudioDataArrived(float[] samples)
         {
             // lipsync is null until the background creation in Activate finishes, and again after
             // Deactivate; audio arriving then is ignored.
-            float[] sample = lipsync?.Process(obj.ToShort(), obj.Length);
-            if (sample != null)
+            float[] visemes = lipsync?.Process(samples.ToShort(), samples.Length);
+            if (visemes != null)
             {
-                setLipsyncValues(sample);
+                setLipsyncValues(visemes);
             }
         }
 
@@ -400,14 +396,11 @@ namespace CalvaVo.Components
             .ObserveOn(lipScheduler)
             .Subscribe(tuple =>
             {
-                float[] Values = tuple.Values;
-                double? Timecode = tuple.Timecode;
-
                 foreach (IDataSink iDataSink in Owner.GetComponents<IDataSink>())
                 {
                     // Each sink gets the same array instance, so a sink that changes it affects
                     // the sinks after it.
-                    iDataSink?.OnBlendshape(Values, Timecode ?? 0);
+                    iDataSink?.OnBlendshape(tuple.Values, tuple.Timecode ?? 0);
                 }
             });
 
@@ -416,13 +409,11 @@ namespace CalvaVo.Components
 
         public void setLipsyncValues(float[] values)
         {
-            float[] uiCopy = new float[13];
             using (_weightsLock.EnterScope())
             {
                 // Processor output is read from index 1; element 0 is skipped, so values needs at
                 // least 14 entries or Array.Copy throws.
                 Array.Copy(values, 1, _morphWeights, 0, 13);
-                Array.Copy(values, 1, uiCopy, 0, 13);
             }
         }
 
@@ -602,12 +593,9 @@ namespace CalvaVo.Components
             if (values == null || values.Length < _morphWeights.Length)
                 return;
 
-            float[] valuesCopy;
             using (_weightsLock.EnterScope())
             {
                 Array.Copy(values, _morphWeights, _morphWeights.Length);
-                valuesCopy = new float[_morphWeights.Length];
-                Array.Copy(values,valuesCopy, _morphWeights.Length);
             }
         }       
     }
