@@ -302,30 +302,30 @@ namespace CalvaVo.Views
                 var actorComponents = Project.Instance.GetComponents<Actor>().ToArray();
                 // Skeletons map to actors by position: skeleton i drives the i-th Actor component.
                 // Skeletons beyond the number of actors are ignored.
-                foreach (var (bone_i, bone) in skeletons.Value.skeletons.Index())
+                foreach (var (skeletonIndex, skeleton) in skeletons.Value.skeletons.Index())
                 {
-                    // check each bone to see if it's registered with an actor
-                    if (actorComponents is null || actorComponents.Length <= bone_i)
+                    // check each skeleton to see if it's registered with an actor
+                    if (actorComponents is null || actorComponents.Length <= skeletonIndex)
                         continue;
-                    var actor_component = actorComponents != null ? actorComponents[bone_i] : null;
+                    var actor_component = actorComponents != null ? actorComponents[skeletonIndex] : null;
                     if (actor_component == null || Project.Instance == null)
                         continue;
                     if (_tracking_mode)
                     {
                         // The tracking flag is written only in tracking mode, so a late frame
                         // after tracking is turned off cannot mark actors as tracked again.
-                        actor_component.Tracking = (bone.tracking_state == 1);
+                        actor_component.Tracking = (skeleton.tracking_state == 1);
                     }
-                    if (bone.tracking_state == 1)
+                    if (skeleton.tracking_state == 1)
                     {
-                        actor_component.keypoint_buffer = bone.keypoints;
-                        actor_component.raw_keypoint_buffer = bone.raw_keypoints; 
-                        actor_component.Bones = bone.bones;                   
+                        actor_component.keypoint_buffer = skeleton.keypoints;
+                        actor_component.raw_keypoint_buffer = skeleton.raw_keypoints; 
+                        actor_component.Bones = skeleton.bones;                   
                         actor_component.Update();
 
                         if (actor_component.ikRig is { })
                             // Store ID.
-                            actor_component.ikRig[actor_component.ikRig.Length - 1] = (byte)bone_i;
+                            actor_component.ikRig[actor_component.ikRig.Length - 1] = (byte)skeletonIndex;
                     }
                 }
             }
