@@ -476,10 +476,10 @@ namespace CalvaVo.Views
         }
         void ListBox_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var b = sender as ListBox;
+            var listBox = sender as ListBox;
             // Any click on the list clears the selection.
-            if (b?.SelectedItem is not null)
-                b.SelectedItem = null;
+            if (listBox?.SelectedItem is not null)
+                listBox.SelectedItem = null;
         }
     }
 }
