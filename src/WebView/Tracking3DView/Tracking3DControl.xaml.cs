@@ -603,8 +603,8 @@ namespace CalvaVo.WebView.Tracking3DView
                         if (updatedCamera.VideoData != null)
                         {
                             string b64 = Convert.ToBase64String(updatedCamera.VideoData);
-                            string base64_b64_string_escaped = System.Web.HttpUtility.JavaScriptStringEncode(b64);
-                            string script = $"updateVideoCameraWrapper('data:image/jpeg;base64,{base64_b64_string_escaped}', '{updatedCamera.GUID}')";
+                            string b64Escaped = System.Web.HttpUtility.JavaScriptStringEncode(b64);
+                            string script = $"updateVideoCameraWrapper('data:image/jpeg;base64,{b64Escaped}', '{updatedCamera.GUID}')";
                             await RunScript(script);
                         }
                     }));
