@@ -196,7 +196,7 @@ namespace CalvaVo.WebView.Tracking3DView
             string script = $"updateSkeleton('{System.Web.HttpUtility.JavaScriptStringEncode(actor.Name)}',{arrayAsString});";
             Dispatcher.BeginInvoke(new Action(async () =>
             {
-                 await RunScript(script.ToString());
+                 await RunScript(script);
             }));
         }
 
