@@ -24,10 +24,7 @@ namespace CalvaVo
         /// </summary>
         private readonly object _processorLock = new();
 
-        private bool _ready
-        {
-            set; get;
-        }
+        private bool _ready;
         public bool Ready
         {
             set
