@@ -166,13 +166,13 @@ namespace CalvaVo
         /// </summary>
         private bool ConfigureInternal(string json_config)
         {
-            int unreadingModelsStage = 0;
+            int unready = 0;
             if (UnreadyModels != null && processorInstance != IntPtr.Zero)
             {
-                unreadingModelsStage = UnreadyModels(processorInstance, json_config);
+                unready = UnreadyModels(processorInstance, json_config);
             }
 
-            if (unreadingModelsStage > 0)
+            if (unready > 0)
             {
                 // BeginInvoke does not wait, so the warning appears while Initialize is already
                 // running on this background thread.
@@ -200,7 +200,7 @@ namespace CalvaVo
                     bool ok = Initialize(processorInstance, json_config);
                     // The ready toast is shown only when the warning was shown before, so a plain
                     // reconfigure stays silent.
-                    if (ok && unreadingModelsStage > 0)
+                    if (ok && unready > 0)
                     {
                         Utilities.Controls.ToastNotificationData toast = new()
                         {
