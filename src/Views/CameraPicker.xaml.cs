@@ -81,9 +81,9 @@ namespace CalvaVo.Views
                     // reselect previous item.
                     foreach (var item in camList.Items)
                     {
-                        if (item is ComboBoxItem _i)
+                        if (item is ComboBoxItem comboItem)
                         {
-                            var live_name = _i.DataContext?.ToString();
+                            var live_name = comboItem.DataContext?.ToString();
 
                             // If the previous camera is gone nothing is selected, and its stream
                             // is not stopped here.
@@ -245,8 +245,8 @@ namespace CalvaVo.Views
         /// </summary>
         public void OnNewVideoFrame(nint camera, nint frameGetter, nint user_data)
         {
-            var nextFrame = Marshal.GetDelegateForFunctionPointer<GetFrameFunc>(frameGetter);
-            DecodedFrame? decodedFrame = nextFrame(camera, 0);
+            var getFrame = Marshal.GetDelegateForFunctionPointer<GetFrameFunc>(frameGetter);
+            DecodedFrame? decodedFrame = getFrame(camera, 0);
 
             if (!decodedFrame.HasValue)
             {
@@ -258,9 +258,9 @@ namespace CalvaVo.Views
             var height = decodedFrame.Value.height;
 
             // copy the unmanaged memory into a managed space.
-            byte[] rgbaFrame = new byte[width * height * 3];
+            byte[] bgrFrame = new byte[width * height * 3];
             // Copied before returning so the native buffer is not read after the callback ends.
-            Marshal.Copy(decodedFrame.Value.buffer, rgbaFrame, 0, width * height * 3);
+            Marshal.Copy(decodedFrame.Value.buffer, bgrFrame, 0, width * height * 3);
 
             // Process the decoded frame on the ui thread.
             Application.Current?.Dispatcher.Invoke(() =>
@@ -282,7 +282,7 @@ namespace CalvaVo.Views
                         var backBuffer = writableBitmap.BackBuffer;
 
                         // copy back the decoded frame onto the ui thread.
-                        Marshal.Copy(rgbaFrame, 0, backBuffer, width * height * 3);
+                        Marshal.Copy(bgrFrame, 0, backBuffer, width * height * 3);
 
                         // indicate what area of the bitmap needs to be updated.
                         writableBitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
