@@ -133,7 +133,7 @@ namespace CalvaVo.Views
 
         private void OnAddCamera(object sender, RoutedEventArgs e)
         {
-            OnCameraAdded?.Invoke((this as object), new EventArgs());
+            OnCameraAdded?.Invoke(this, new EventArgs());
             this.Close();
         }
 
