@@ -841,8 +841,7 @@ namespace CalvaVo.Components
                 if ((track.LiveCamera?.cameraPtr ?? IntPtr.Zero) == IntPtr.Zero)
                     continue;
 
-                string filePath = null;
-                        filePath = BuildRecordingPath(slate, takeName, track);
+                string filePath = BuildRecordingPath(slate, takeName, track);
                 // The path is built per track, so each webcam writes its own file.
                 if (CamKitNeoImport.PrepareRecordingToFile(track.CameraId, filePath))
                     prepared.Add((track, filePath));
