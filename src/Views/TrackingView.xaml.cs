@@ -97,7 +97,7 @@ namespace CalvaVo.Views
             }, x =>
             {
                 // Sixteen actors is a hard cap, whatever the licence quota allows.
-                if (outliner.Items.Count >= 16) return false;
+                if (outliner.Items.Count >= Actors.MaxActors) return false;
                 // Without an "actor" entry in the licence quota, adding actors is always refused.
                 if (!LicenseModuleImport.Quota.TryGetValue("actor", out int maxActorCount)) return false;
                 if (outliner.Items.Count >= maxActorCount) return false;
