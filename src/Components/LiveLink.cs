@@ -203,14 +203,14 @@ namespace CalvaVo.Components
 
         public void AddSubject()
         {
-            LiveLinkPlugin ikRigPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
-            ikRigPlugin?.AddSubject(this.Name);
+            LiveLinkPlugin liveLinkPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
+            liveLinkPlugin?.AddSubject(this.Name);
         }
 
         public void RemoveSubject()
         {
-            LiveLinkPlugin ikRigPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
-            ikRigPlugin?.RemoveSubject(this.Name);
+            LiveLinkPlugin liveLinkPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
+            liveLinkPlugin?.RemoveSubject(this.Name);
         }
 
         private void EnsureSendLoop()
