@@ -157,7 +157,7 @@ namespace CalvaVo.Components
 
                         foreach (var bone in skeletonData.Skeleton)
                         {
-                            Bone bone1 = new Bone()
+                            Bone mannyBone = new Bone()
                             {
                                 name = bone.name,
                                 x = -bone.position.x,
@@ -174,7 +174,7 @@ namespace CalvaVo.Components
                             };
                             // Slots are indexed by id, not by list order, so ids need not be
                             // contiguous while boneCount is the list length.
-                            manny.bones[bone.id] = bone1;
+                            manny.bones[bone.id] = mannyBone;
                         }
                     }
 
