@@ -153,7 +153,7 @@ namespace CalvaVo.Components
                         manny.boneCount = skeletonData.Skeleton.Count;
                         // Fixed capacity of 120; a bone id at 120 or higher throws on the
                         // assignment below.
-                        manny.bones = new Bone[120];
+                        manny.bones = new Bone[Skeleton.MaxBones];
 
                         foreach (var bone in skeletonData.Skeleton)
                         {
