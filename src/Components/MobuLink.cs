@@ -163,7 +163,7 @@ namespace CalvaVo.Components
             }
         }
 
-        public void ProcessUnityLinkAsync()
+        public void ProcessMobuLink()
         {            
             byte[] ikRig = Owner.GetComponent<Actor>()?.ikRig;
             if (ikRig != null)
