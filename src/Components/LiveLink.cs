@@ -285,7 +285,7 @@ namespace CalvaVo.Components
             }
         }
 
-        public void ProcessLiveLinkAsync()
+        public void ProcessLiveLink()
         {
             // Retargets into manny's buffers on the caller's thread; only the queued result goes
             // to the send thread.
@@ -297,7 +297,7 @@ namespace CalvaVo.Components
         public override void Update()
         {
             base.Update();
-            ProcessLiveLinkAsync();
+            ProcessLiveLink();
         }
 
         public override void Activate()

@@ -194,7 +194,7 @@ namespace CalvaVo.Components
             }
         }
 
-        public void ProcessUnityLinkAsync()
+        public void ProcessUnityLink()
         {
             byte[]? rig = Owner.GetComponent<Actor>()?.ikRig;
 
