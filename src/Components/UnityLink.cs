@@ -121,18 +121,18 @@ namespace CalvaVo.Components
 
         public void AddSubject()
         {
-            UnityPlugin? _unityLinkPlugin = Project.Instance?.GetPlugin(typeof(UnityPlugin)) as UnityPlugin;
+            UnityPlugin? unityPlugin = Project.Instance?.GetPlugin(typeof(UnityPlugin)) as UnityPlugin;
 
-            if (_unityLinkPlugin != null)
-                _unityLinkPlugin.AddSubject(Name);
+            if (unityPlugin != null)
+                unityPlugin.AddSubject(Name);
         }
 
         public void RemoveSubject()
         {
-            UnityPlugin? _unityLinkPlugin = Project.Instance?.GetPlugin(typeof(UnityPlugin)) as UnityPlugin;
+            UnityPlugin? unityPlugin = Project.Instance?.GetPlugin(typeof(UnityPlugin)) as UnityPlugin;
 
-            if (_unityLinkPlugin != null)
-                _unityLinkPlugin.RemoveSubject(Name);
+            if (unityPlugin != null)
+                unityPlugin.RemoveSubject(Name);
         }
 
         private void EnsureSendLoop()
@@ -171,9 +171,9 @@ namespace CalvaVo.Components
                 }
                 // The plugin is looked up again for each frame, so a plugin that is missing or
                 // removed just drops that frame.
-                UnityPlugin? _unityLinkPlugin = Project.Instance?.GetPlugin(typeof(UnityPlugin)) as UnityPlugin;
+                UnityPlugin? unityPlugin = Project.Instance?.GetPlugin(typeof(UnityPlugin)) as UnityPlugin;
 
-                _unityLinkPlugin?.SendSkeleton(ref rig, Name);
+                unityPlugin?.SendSkeleton(ref rig, Name);
             }
         }
 
