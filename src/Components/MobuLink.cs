@@ -145,7 +145,7 @@ namespace CalvaVo.Components
                 {
                     // Name is read at send time, not at enqueue, so a rename applies to rigs that
                     // are already queued.
-                    plugin.SendSkeleton(ref rig, Name);
+                    plugin.SendRig(ref rig, Name);
                 }
             }
         }

@@ -50,7 +50,7 @@ namespace CalvaVo.Components
         {
             return Channel.CreateBounded<byte[]>(new BoundedChannelOptions(capacity: 16)
             {
-                // Only one reader loop should drain this channel. This avoids duplicate UnityPlugin.SendSkeleton
+                // Only one reader loop should drain this channel. This avoids duplicate UnityPlugin.SendRig
                 // calls when activate/deactivate cycles create/cancel send loops.
                 SingleReader = true,
                 SingleWriter = false,
@@ -173,7 +173,7 @@ namespace CalvaVo.Components
                 // removed just drops that frame.
                 UnityPlugin? unityPlugin = Project.Instance?.GetPlugin(typeof(UnityPlugin)) as UnityPlugin;
 
-                unityPlugin?.SendSkeleton(ref rig, Name);
+                unityPlugin?.SendRig(ref rig, Name);
             }
         }
 

@@ -130,7 +130,7 @@ namespace CalvaVo.DllImports
         /// rig must not be null, because rig.Length is read before the native call. A null subject
         /// drops the frame without logging.
         /// </summary>
-        public void SendSkeleton(ref byte[] rig, string subject)
+        public void SendRig(ref byte[] rig, string subject)
         {
             if (pluginInstance == IntPtr.Zero)
             {

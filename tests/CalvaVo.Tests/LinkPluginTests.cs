@@ -55,7 +55,7 @@ public class LinkPluginTests
             byte[] rig = Enumerable.Range(0, 3361).Select(i => (byte)(i * 7)).ToArray();
 
             plugin.AddSubject("Actor 1");
-            plugin.SendSkeleton(ref rig, "Actor 1");
+            plugin.SendRig(ref rig, "Actor 1");
             plugin.RemoveSubject("Actor 1");
 
             Message[] messages = { Receive(receiver), Receive(receiver), Receive(receiver) };
