@@ -153,11 +153,11 @@ namespace CalvaVo.Components
                         manny.boneCount = skeletonData.Skeleton.Count;
                         // Fixed capacity of 120; a bone id at 120 or higher throws on the
                         // assignment below.
-                        manny.bones = new Bone[120];
+                        manny.bones = new Bone[Skeleton.MaxBones];
 
                         foreach (var bone in skeletonData.Skeleton)
                         {
-                            Bone bone1 = new Bone()
+                            Bone mannyBone = new Bone()
                             {
                                 name = bone.name,
                                 x = -bone.position.x,
@@ -174,7 +174,7 @@ namespace CalvaVo.Components
                             };
                             // Slots are indexed by id, not by list order, so ids need not be
                             // contiguous while boneCount is the list length.
-                            manny.bones[bone.id] = bone1;
+                            manny.bones[bone.id] = mannyBone;
                         }
                     }
 
@@ -203,14 +203,14 @@ namespace CalvaVo.Components
 
         public void AddSubject()
         {
-            LiveLinkPlugin ikRigPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
-            ikRigPlugin?.AddSubject(this.Name);
+            LiveLinkPlugin liveLinkPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
+            liveLinkPlugin?.AddSubject(this.Name);
         }
 
         public void RemoveSubject()
         {
-            LiveLinkPlugin ikRigPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
-            ikRigPlugin?.RemoveSubject(this.Name);
+            LiveLinkPlugin liveLinkPlugin = Project.Instance?.GetPlugin(typeof(LiveLinkPlugin)) as LiveLinkPlugin;
+            liveLinkPlugin?.RemoveSubject(this.Name);
         }
 
         private void EnsureSendLoop()
@@ -285,7 +285,7 @@ namespace CalvaVo.Components
             }
         }
 
-        public void ProcessLiveLinkAsync()
+        public void ProcessLiveLink()
         {
             // Retargets into manny's buffers on the caller's thread; only the queued result goes
             // to the send thread.
@@ -297,7 +297,7 @@ namespace CalvaVo.Components
         public override void Update()
         {
             base.Update();
-            ProcessLiveLinkAsync();
+            ProcessLiveLink();
         }
 
         public override void Activate()
