@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CalvaVo.Tests;
 
-public class CoreSlipTests
+public class PluginAndComponentTests
 {
     private class NativePlugin : Plugin
     {
